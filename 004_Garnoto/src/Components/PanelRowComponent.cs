@@ -1,0 +1,43 @@
+using Castle.MonoRail.Framework;
+using eDocument.Controls;
+using eDocument.Core.Model;
+using Garnoto.Common;
+
+namespace Garnoto.Components
+{
+    [ViewComponentDetails("PanelRow")]
+    public class PanelRowComponent : ViewerComponent
+    {
+        [ViewComponentParam("panel", Required = true)]
+        public Panel Panel { get; set; }
+        
+        [ViewComponentParam("panelrow", Required = true)]
+        public string PanelRow { get; set; }
+        
+        [ViewComponentParam("rowNumber", Required = true)]
+        public int RowNumber { get; set; }
+
+        public PanelRowComponent()
+        {
+            // Default used when the view passes no row number.
+            RowNumber = 1;
+        }
+        
+        public override void Render()
+        {
+            // The scope snapshots the bag and restores the earlier values on dispose, so nested
+            // rows do not overwrite the caller's "panel" or "rownumber".
+            using (var scope = new ScopedPropertyBag(PropertyBag))
+            {
+                scope.Set("panel", Panel);
+                scope.Set("panelrow", new FieldIdentificator(PanelRow));
+                scope.Set("spacebetweenrows", Panel.SpaceBetweenRows);
+                scope.Set("rownumber", RowNumber);
+
+                // Rendered into a buffer and written as text instead of going straight to the
+                // response writer.
+                RenderViewNow("/Components/Page/PanelRow");
+            }
+        }        
+    }
+}

@@ -1,0 +1,26 @@
+using System;
+using System.Linq;
+using Castle.MonoRail.Framework;
+using Garnoto.Filters;
+using eDocument.Core;
+using Garnoto.Helpers;
+using CoreService = eDocument.Core.Services;
+
+namespace Garnoto.Controllers
+{
+    /// <summary>
+    /// Loads ContactInformation from the submitted consumer PropertyBag
+    /// </summary>
+    [Helper(typeof(DeviceHelper))]
+    [Filter(ExecuteWhen.BeforeAction | ExecuteWhen.AfterAction, typeof(DeviceDetectFilter), ExecutionOrder = 100)]
+    public class ContactController : Controller
+    {
+        public void Index(string consumer)
+        {
+            string consumerUsername = consumer;
+            var consumerContextResponse = CoreService.CoreService.Default.GetConsumerContext(consumerUsername);
+            PropertyBag["SubmittedConsumer"] = consumerContextResponse.ConsumerContext.Consumer;
+            RenderView("/Shared/contactinfo");
+        }
+    }
+}

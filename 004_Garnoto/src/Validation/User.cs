@@ -1,0 +1,27 @@
+using Castle.Components.Validator;
+using Garnoto.Resources;
+
+namespace Garnoto.Validation
+{
+    /// <summary>
+    /// Unlike Passwords, the length and repeat checks here run on every validation run, not only
+    /// one phase.
+    /// </summary>
+    public class User {
+        [ValidateNonEmpty(ErrorMessageKey = "EmailAddressRequired", ResourceType = typeof (Resource))]
+        [ValidateEmail(ErrorMessageKey = "EmailAddressNotValid", ResourceType = typeof (Resource))]
+        public string Email { get; set; }
+
+        [ValidateNonEmpty(ErrorMessageKey = "PasswordRequired", ResourceType = typeof (Resource))]
+        [ValidateLength(8, 50, ErrorMessageKey = "PasswordLengthMismatch", ResourceType = typeof (Resource), RunWhen = RunWhen.Everytime)]
+        public string Password { get; set; }
+
+        /// <summary>
+        /// RepeatPassword must be present and equal to Password, compared by property name.
+        /// </summary>
+        [ValidateNonEmpty(ErrorMessageKey = "RepeatPasswordRequired", ResourceType = typeof (Resource), RunWhen = RunWhen.Everytime)]
+        [ValidateSameAs("Password", ErrorMessageKey = "UnEqualPassword", ResourceType = typeof (Resource), RunWhen = RunWhen.Everytime)]
+        public string RepeatPassword { get; set; }
+
+    }
+}
