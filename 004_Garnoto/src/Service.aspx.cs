@@ -10,7 +10,7 @@ namespace Garnoto
 	/// Thin pass-through that exposes template, category and consumer lookups by forwarding each
 	/// call to CoreService.Default.
 	/// </summary>
-	public class Service : ICoreService
+	public class Service : ICoreService, eDocument.Core.Services.Service.ICoreService
 	{
 		public eDocument.Core.Services.Service.GetTemplatesResponse GetTemplates(Guid guid, Guid id, bool notInCategory, bool checkConsumerPublishedFromAndToDate)
 		{

@@ -33,7 +33,7 @@ namespace Garnoto.Components
                     ? iterator.CurrentSection.DocumentMapCaption
                     : iterator.CurrentSection.Caption;
 
-                PropertyBag["name"] = documentMapCaption.ModifySectionCaption(consumer);
+                PropertyBag["name"] = StringModifiers.ModifySectionCaption(documentMapCaption, consumer);
                 PropertyBag["location"] = iterator.SectionLocation.ToString();
                 var currentSection = !ViewerContext.IsShowingSummaryPage &&
                                         iterator.CurrentSection == ViewerContext.Iterator.CurrentSection;

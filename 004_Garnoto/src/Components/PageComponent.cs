@@ -788,12 +788,12 @@ namespace Garnoto.Components
 					{
 						if (executable.Input != null)
 						{
-							foreach (var inputField in executable.Input)
+							foreach (var executableInput in executable.Input)
 							{
 								bag.Set("itemName", null);
-								var checkBoxList = inputField as CheckBoxList;
-								var radioButtonList = inputField as RadioButtonList;
-								var multipleChoice = inputField as MultipleChoiceControl;
+								var checkBoxList = executableInput as CheckBoxList;
+								var radioButtonList = executableInput as RadioButtonList;
+								var multipleChoice = executableInput as MultipleChoiceControl;
 
 								if(checkBoxList != null || radioButtonList != null)
 								{
@@ -811,7 +811,7 @@ namespace Garnoto.Components
 											else if (radioButtonList != null)
 												bag.Set("itemName", options[i].Name);
 
-											bag.Set("input", new List<Field>() { inputField });
+											bag.Set("input", new List<Field>() { executableInput });
 											bag.Set("output", executable.Output);
 											render("/Components/Page/Executable");
 										}
@@ -819,7 +819,7 @@ namespace Garnoto.Components
 								}
 								else
 								{
-									bag.Set("input", new List<Field> { inputField } );
+									bag.Set("input", new List<Field> { executableInput } );
 									bag.Set("output", executable.Output);
 									render("/Components/Page/Executable");
 								}

@@ -12,6 +12,7 @@ using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.SessionState;
+using HttpResponse = System.Web.HttpResponse;
 
 namespace Garnoto.Controllers
 {

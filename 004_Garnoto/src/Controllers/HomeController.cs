@@ -9,6 +9,9 @@ using Garnoto.Filters;
 
 namespace Garnoto.Controllers
 {
+    using Service = eDocument.Core.Services.Service;
+    using Garnoto.Models;
+
     [Filter(ExecuteWhen.Always, typeof(DeviceDetectFilter), ExecutionOrder = 99)]
     [Filter(ExecuteWhen.BeforeAction, typeof(IdPortenFilter), ExecutionOrder = 100)]
     public class HomeController : Controller
@@ -29,7 +32,7 @@ namespace Garnoto.Controllers
             set { Session["searchQuery"] = value; }
         }
 
-        public HomeController() : this(new Service()) { }
+        public HomeController() : this(new Garnoto.Service()) { }
 
         public HomeController(ICoreService service)
         {

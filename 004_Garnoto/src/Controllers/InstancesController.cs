@@ -12,6 +12,8 @@ using Garnoto.Models;
 
 namespace Garnoto.Controllers
 {
+    using Service = eDocument.Core.Services.Service;
+
     public class InstancesController : Controller
     {
         private static readonly ResourceManager TemplateResourceManager = new ResourceManager("TemplateNames");

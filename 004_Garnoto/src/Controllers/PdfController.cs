@@ -4,6 +4,8 @@ using Garnoto.Exceptions;
 
 namespace Garnoto.Controllers
 {
+    using Service = eDocument.Core.Services.Service;
+
     public class PdfController : Controller
     {
         public void Index(string shortname, string culture)

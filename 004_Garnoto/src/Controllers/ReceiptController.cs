@@ -20,6 +20,8 @@ using HttpRequest = System.Web.HttpRequest;
 
 namespace Garnoto.Controllers
 {
+    using Service = eDocument.Core.Services.Service;
+
     [Filter(ExecuteWhen.Always, typeof(DeviceDetectFilter), ExecutionOrder = 100)]
     public class ReceiptController : Controller
     {

@@ -33,7 +33,7 @@ namespace Garnoto.Controllers
             TraceFilter.ResetTrace(Context);
 
             // If an ajax-request, the layout is not supposed to be rendered
-            if (IsAjax(Request.Headers["X-Requested-With"])) CancelLayout();
+            if (Controller.IsAjax(Request.Headers["X-Requested-With"])) CancelLayout();
 
             // If it's one of our own exceptions, we're allowed to build nicer error messages. 
             var komException = exception as KomException;
@@ -145,7 +145,7 @@ namespace Garnoto.Controllers
             PropertyBag["errormessage"] = komException.Message;
             PropertyBag["issue"] = komException.ErrorReference;
             PropertyBag["time"] = DateTime.Now;
-            PropertyBag["url"] = GetFullSiteRoot(Context, false) + Request.Url;
+            PropertyBag["url"] = Controller.GetFullSiteRoot(Context, false) + Request.Url;
             PropertyBag["referrer"] = TraceFilter.GetReferrer();
         }
     }

@@ -2,6 +2,7 @@ namespace Garnoto.Controllers;
 
 using eDocument.Core.Model;
 using eDocument.Core.Services;
+using Service = eDocument.Core.Services.Service;
 
 using Filters;
 

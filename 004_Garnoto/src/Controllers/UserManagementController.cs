@@ -9,16 +9,16 @@ using Brevity;
 using Castle.Components.Validator;
 using Castle.MonoRail.Framework;
 using eDocument.Core.Services;
-using eFactory.Ums.Entities;
+using galneLin.Ums.Entities;
 using log4net;
 using Garnoto.Exceptions;
 using Garnoto.Filters;
 using Garnoto.Models;
 using Garnoto.Resources;
-using Garnoto.Utils;
 using Garnoto.Validation;
 using Bralenor.Ums.Services;
 using SSP.MinID;
+using AuthenticateValues = Bralenor.Ums.BLL.AuthenticateValues;
 
 namespace Garnoto.Controllers
 {

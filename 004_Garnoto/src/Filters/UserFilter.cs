@@ -3,7 +3,7 @@ using System.Web;
 using Castle.MonoRail.Framework;
 using eDocument.Core.Services;
 using eDocument.Core.Services.Service;
-using eFactory.Ums.Entities;
+using galneLin.Ums.Entities;
 using Garnoto.Models;
 using Garnoto.Resources;
 using log4net;

@@ -37,8 +37,14 @@ namespace eDocument.Controls.Validators
 {
     using eDocument.Integration.Validator;
 
+    /// <summary>A field of the form that checks other fields rather than holding a value.</summary>
+    public interface IValidator
+    {
+        ValidateResult Validate(IValidateRequest request);
+    }
+
     [Serializable]
-    public abstract class Validator
+    public abstract class Validator : IValidator
     {
         public abstract ValidateResult Validate(IValidateRequest request);
 

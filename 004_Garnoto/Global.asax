@@ -1,0 +1,1 @@
+<%@ Application Inherits="Garnoto.Global" Language="C#" %>

@@ -1,0 +1,238 @@
+// Stand-in for the eDocument forms engine (eDocument.Viewer): the form document built from a
+// template's definition: pages (sections) holding fields.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Xml;
+using System.Xml.Schema;
+using eDocument.Controls;
+using eDocument.Core.Model;
+
+namespace eDocument.DOM
+{
+    public enum Layout
+    {
+        absolute,
+        basic,
+        table,
+        Stacked
+    }
+
+    [Serializable]
+    public class ReadMoreItem
+    {
+        public string Target { get; set; }
+
+        public string Url { get; set; }
+
+        public string Caption { get; set; }
+
+        /// <summary>The address the link goes to.</summary>
+        public string GetNavigateUrl()
+        {
+            return Url;
+        }
+    }
+
+    [Serializable]
+    public class ReadMoreControl
+    {
+        private List<ReadMoreItem> _items = new List<ReadMoreItem>();
+
+        public List<ReadMoreItem> ReadMoreItems
+        {
+            get { return _items; }
+            set { _items = value; }
+        }
+    }
+
+    /// <summary>A page of the form.</summary>
+    [Serializable]
+    public class Section : IFieldContainer
+    {
+        private List<Field> _fields = new List<Field>();
+
+        public string SectionID { get; set; }
+
+        public string Caption { get; set; }
+
+        /// <summary>The caption in the list of pages; the caption when empty.</summary>
+        public string DocumentMapCaption { get; set; }
+
+        public string HelpText { get; set; }
+
+        public string Explanation { get; set; }
+
+        public string SummaryPageCaption { get; set; }
+
+        public Layout Layout { get; set; }
+
+        public List<Field> Fields
+        {
+            get { return _fields; }
+            set { _fields = value; }
+        }
+
+        public ReadMoreControl ReadMoreControl { get; set; }
+
+        /// <summary>When the page is part of the form; null or empty: always.</summary>
+        public ConditionCollection VisibleConditions { get; set; }
+
+        /// <summary>Where the page is, as the viewer's links name it.</summary>
+        public object SectionLocation
+        {
+            get { return SectionID; }
+        }
+
+        public int FieldCount
+        {
+            get { return Fields.Count; }
+        }
+
+        public bool EvaluateVisible(ICoreModel model)
+        {
+            return VisibleConditions == null || VisibleConditions.Evaluate(model, null);
+        }
+
+        public bool ContainsField(Field field)
+        {
+            return Fields.Contains(field);
+        }
+
+        /// <summary>Whether every shown field on the page has a valid value.</summary>
+        public bool IsValid(ICoreModel consumer)
+        {
+            return Validate(consumer).Count == 0;
+        }
+
+        /// <summary>The problems with the values of the page's shown fields: required fields left empty, numbers and dates that are not.</summary>
+        public List<ValidateResult> Validate(ICoreModel model)
+        {
+            var results = new List<ValidateResult>();
+            foreach (var field in Fields.OfType<InputField>())
+            {
+                if (!field.EvaluateVisible(model, null, false)) continue;
+                var panel = field as Panel;
+                if (panel != null)
+                {
+                    foreach (var row in panel.GetPanelRowInstances(model))
+                        foreach (var inner in panel.GetFields().OfType<InputField>().Where(f => f.EvaluateVisible(model, row, false)))
+                            Check(inner, model, row, results);
+                }
+                else
+                {
+                    Check(field, model, null, results);
+                }
+            }
+            return results;
+        }
+
+        private void Check(InputField field, ICoreModel model, IFieldIdentificator container, List<ValidateResult> results)
+        {
+            string message = null;
+            if (field.IsEmpty(model, container))
+            {
+                if (field.Required) message = Message("Required");
+            }
+            else if (field is NumberBox && ((NumberBox)field).GetValue(model, container) == null)
+                message = Message("NotANumber");
+            else if (field is DateBox && ((DateBox)field).GetValue(model, container) == null)
+                message = Message("NotADate");
+            if (message != null)
+                results.Add(new ValidateResult { IsValid = false, ErrorMessage = message, Field = field, Container = container, Page = this });
+        }
+
+        private static string Message(string name)
+        {
+            return eDocument.Core.Resources.ValidationMessages.ResourceManager.GetString(name, System.Threading.Thread.CurrentThread.CurrentUICulture);
+        }
+    }
+
+    /// <summary>A form: its pages, with the template it was built from.</summary>
+    [Serializable]
+    public class Document
+    {
+        private List<Section> _sections = new List<Section>();
+
+        public string ShortName { get; set; }
+
+        public int VersionNumber { get; set; }
+
+        public string Caption { get; set; }
+
+        /// <summary>The culture the form is written in, e.g. nb-NO.</summary>
+        public string Culture { get; set; }
+
+        public string SummaryPageHelpText { get; set; }
+
+        public ReadMoreControl ReadMoreControl { get; set; }
+
+        /// <summary>A fixed amount to pay, in kroner; 0 for none.</summary>
+        public decimal PaymentAmount { get; set; }
+
+        /// <summary>The name of a number field whose value is the amount to pay, or null.</summary>
+        public string PaymentField { get; set; }
+
+        public List<Section> Sections
+        {
+            get { return _sections; }
+            set { _sections = value; }
+        }
+
+        /// <summary>Every field of the form, those in panels and grids included.</summary>
+        public IEnumerable<Field> GetAllFields()
+        {
+            foreach (var section in Sections)
+                foreach (var field in section.Fields)
+                {
+                    yield return field;
+                    var panel = field as Panel;
+                    if (panel != null) foreach (var inner in panel.GetFields()) yield return inner;
+                    var grid = field as DataGrid;
+                    if (grid != null) foreach (var column in grid.RowTemplate.RowColumns) yield return column.Field;
+                }
+        }
+
+        public Field GetFirstFieldWithName(string name)
+        {
+            return GetAllFields().FirstOrDefault(f => string.Equals(f.Name, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>The identity-number fields of the people who sign the form.</summary>
+        public IEnumerable<SocialSecurityNumberBox> GetSigners(ICoreModel model)
+        {
+            return GetAllFields().OfType<SocialSecurityNumberBox>().Where(f => f.Signer && f.EvaluateVisible(model, null, true)).ToList();
+        }
+
+        /// <summary>The schema of the form's data: one element per field, named by the field's name, in page order.</summary>
+        public XmlSchema GetXsd()
+        {
+            var schema = new XmlSchema { ElementFormDefault = XmlSchemaForm.Qualified };
+            var sequence = new XmlSchemaSequence();
+            foreach (var field in Sections.SelectMany(s => s.Fields).OfType<InputField>())
+                sequence.Items.Add(ElementOf(field));
+            schema.Items.Add(new XmlSchemaElement { Name = XmlConvert.EncodeLocalName(ShortName ?? "form"), SchemaType = new XmlSchemaComplexType { Particle = sequence } });
+            var set = new XmlSchemaSet();
+            set.Add(schema);
+            set.Compile();
+            return schema;
+        }
+
+        private static XmlSchemaElement ElementOf(InputField field)
+        {
+            var element = new XmlSchemaElement { Name = XmlConvert.EncodeLocalName(field.Name ?? field.OuterGuid), MinOccurs = field.Required ? 1 : 0 };
+            var panel = field as Panel;
+            if (panel != null)
+            {
+                var inner = new XmlSchemaSequence();
+                foreach (var f in panel.GetFields().OfType<InputField>()) inner.Items.Add(ElementOf(f));
+                element.MaxOccursString = panel.MaxRows > 0 ? panel.MaxRows.ToString() : "unbounded";
+                element.SchemaType = new XmlSchemaComplexType { Particle = inner };
+                return element;
+            }
+            var type = field is NumberBox ? "decimal" : field is DateBox ? "date" : "string";
+            element.SchemaTypeName = new XmlQualifiedName(type, XmlSchema.Namespace);
+            return element;
+        }
+    }
+}
