@@ -161,7 +161,7 @@ namespace Garnoto.Controllers
 			if (string.IsNullOrEmpty(url))
 				return url;
 			Uri absolute;
-			if (Uri.TryCreate(url, UriKind.Absolute, out absolute))
+			if (!url.StartsWith("/") && Uri.TryCreate(url, UriKind.Absolute, out absolute)) // Mono takes "/path" for an absolute file: URI
 			{
 				var isWebScheme = absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps;
 				return isWebScheme && string.Equals(absolute.Host, Request.Uri.Host, StringComparison.OrdinalIgnoreCase) ? url : null;

@@ -3,16 +3,165 @@ using System.Collections.Generic;
 using System.Web;
 using System.Web.Security;
 using Castle.MonoRail.Framework;
+using eDocument.Controls;
+using eDocument.Viewer.Model.Context;
+using eDocument.Viewer.Util;
+using Garnoto.Exceptions;
+using Garnoto.Filters;
+using Garnoto.Helpers;
+using Garnoto.Models;
+using Garnoto.Resources;
 using Newtonsoft.Json;
 using SSP.MinID.Core;
 
 namespace Garnoto.Controllers
 {
 	/// <summary>
-	/// The form viewer: starts, resumes and previews forms.
+	/// The form viewer: starts, resumes and previews forms. New, Resume and Preview show the form the
+	/// route names; every other action goes on with the form of the session (ViewerFilter): Show shows
+	/// its current page (or its summary page), Post takes the posted page and does what was clicked.
+	/// The filters run after the base chain: the session timeout first, the device, the login prompt,
+	/// then the viewer, which needs the consumer, the user and the prompt's outcome.
 	/// </summary>
+	[Helper(typeof(DeviceHelper))]
+	[Filter(ExecuteWhen.BeforeAction, typeof(SessionTimeOutFilter), ExecutionOrder = 8)]
+	[Filter(ExecuteWhen.Always, typeof(DeviceDetectFilter), ExecutionOrder = 9)]
+	[Filter(ExecuteWhen.BeforeAction, typeof(PromptFilter), ExecutionOrder = 10)]
+	[Filter(ExecuteWhen.BeforeAction, typeof(ViewerFilter), ExecutionOrder = 11)]
+	[Filter(ExecuteWhen.AfterAction, typeof(ViewerPostFilter), ExecutionOrder = 12)]
 	public class ViewerController : Controller
 	{
+		private ViewerContext ViewerContext { get { return (ViewerContext)PropertyBag["viewerContext"]; } }
+
+		public void New() { Show(); }
+
+		public void Resume() { Show(); }
+
+		public void Preview() { Show(); }
+
+		/// <summary>
+		/// The current page, or the summary page with every problem of the form; submitting is offered
+		/// (canSubmit) only when there is none and the form is not a preview.
+		/// </summary>
+		public void Show()
+		{
+			PropertyBag["viewerUrl"] = ViewerUrl();
+			PropertyBag["preview"] = ViewerContext.ViewerMode == ViewerMode.Preview;
+			if (ViewerContext.IsShowingSummaryPage)
+			{
+				if (ViewerContext.ValidateAll() && ViewerContext.ViewerMode != ViewerMode.Preview) PropertyBag["canSubmit"] = true;
+				RenderView("summary");
+			}
+			else
+				RenderView("form");
+		}
+
+		/// <summary>
+		/// Takes the values of the page shown, then: next (checks the page; the last page leads to the
+		/// summary page), previous, summary, page (go to a page: the document map and the summary's
+		/// links), save, submit or flowrule (submit through that workflow rule). A move ends in a redirect
+		/// to Show; problems, a save and a refused submit are shown at once.
+		/// </summary>
+		public void Post(string cmd, string page, string flowrule)
+		{
+			var viewer = ViewerContext;
+			if (!ViewerContext.IsShowingSummaryPage)
+			{
+				viewer.PostValues(Request.Form, new HttpFileCollectionWrapper(HttpContext.Current.Request.Files));
+				SessionVariables.SavedValuesToCoreModel = true;
+			}
+			SessionVariables.PreviousRequestAction = cmd;
+			SessionVariables.PreviousRequestLocation = Convert.ToString(viewer.Iterator.SectionLocation);
+
+			var anchor = string.Empty;
+			if (!string.IsNullOrEmpty(flowrule)) cmd = "submit";
+			else if (!string.IsNullOrEmpty(page)) cmd = "page";
+			switch ((cmd ?? string.Empty).ToLowerInvariant())
+			{
+				case "next":
+					if (!viewer.ValidateCurrentPage())
+					{
+						Show();
+						return;
+					}
+					if (!viewer.MoveNext()) ViewerContext.IsShowingSummaryPage = true;
+					break;
+				case "previous":
+					if (ViewerContext.IsShowingSummaryPage) ViewerContext.IsShowingSummaryPage = false;
+					else viewer.MovePrevious();
+					break;
+				case "summary":
+					ViewerContext.IsShowingSummaryPage = true;
+					break;
+				case "page":
+					ViewerContext.IsShowingSummaryPage = false;
+					viewer.MoveTo(page);
+					anchor = "#" + page.Substring(page.LastIndexOf(',') + 1);
+					break;
+				case "save":
+					Save();
+					return;
+				case "submit":
+					Submit(flowrule);
+					return;
+			}
+			RedirectToUrl(ViewerUrl() + "/show" + anchor);
+		}
+
+		/// <summary>Saves a logged-in user's draft, which can then be resumed by /&lt;consumer&gt;/sak/&lt;refid&gt;.</summary>
+		private void Save()
+		{
+			if (ViewerContext.ViewerMode == ViewerMode.Preview) { Show(); return; }
+			if (string.IsNullOrEmpty(User))
+				PropertyBag["viewerMessage"] = Resource.SaveDraftNotLoggedIn;
+			else
+				PropertyBag["savedReference"] = ViewerContext.Save(User).ReferenceNumber;
+			Show();
+		}
+
+		/// <summary>
+		/// Submits a form without problems and sends the user to its receipt; the receipt, the instance's
+		/// pages and the workflow read what is left in the session under the reference number.
+		/// </summary>
+		private void Submit(string flowrule)
+		{
+			var viewer = ViewerContext;
+			if (viewer.ViewerMode == ViewerMode.Preview || !viewer.ValidateAll())
+			{
+				ViewerContext.IsShowingSummaryPage = true;
+				Show();
+				return;
+			}
+			var form = (Form)PropertyBag["form"];
+			// Payment (DibsController) and signing (DifiSignController) come before submitting; their
+			// buttons (pay_/sign_ sections of ForwardButton) are not built yet.
+			if (form.IsToBePaid() || form.IsToBeSigned()) throw new KomException("err");
+
+			var refid = viewer.Submit(User, flowrule).ReferenceNumber;
+			var document = viewer.Iterator.Document;
+			var emailField = string.IsNullOrEmpty(document.ReceiptEmailField) ? null : document.GetFirstFieldWithName(document.ReceiptEmailField) as InputField;
+			Session["FormReceiptText_" + refid] = document.ReceiptText;
+			Session["EmailRecipients_" + refid] = emailField != null ? emailField.GetStringValue(viewer.CoreModel) : null;
+			Session["model_" + refid] = viewer.CoreModel;
+			Session["workflowEndpointName_" + refid] = viewer.CoreModel.GetMeta("edoc:Workflow.CurrentEndpoint");
+
+			ViewerFilter.RemoveSessionVariables();
+			SessionVariables.JustSubmitted = true;
+			RedirectToUrl(string.Format("{0}/{1}/kvittering/{2}", Context.ApplicationPath, ControllerContext.CustomActionParameters["consumer"], refid));
+		}
+
+		/// <summary>The address of the form in the session: /consumer/shortname[/version], /consumer/sak/refid or /consumer/preview.</summary>
+		private string ViewerUrl()
+		{
+			var root = Context.ApplicationPath + "/" + ControllerContext.CustomActionParameters["consumer"] + "/";
+			switch (ViewerContext.Mode)
+			{
+				case ViewerMode.Resume: return root + "sak/" + ViewerContext.Id;
+				case ViewerMode.Preview: return root + "preview";
+				default: return root + ViewerContext.Id + (ViewerContext.Version != null ? "/" + ViewerContext.Version : string.Empty);
+			}
+		}
+
 		/// <summary>
 		/// Writes the Dictionary an action returns as JSON, and cancels the action's view.
 		/// </summary>

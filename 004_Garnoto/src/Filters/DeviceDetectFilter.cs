@@ -117,13 +117,13 @@ namespace Garnoto.Filters
             // Device-specific views and layouts use the base name plus the device name and are
             // only used when the .vm file exists.
             var viewname = controllerContext.SelectedViewName + device.Name;
-            if (File.Exists(HttpContext.Current.Server.MapPath(@"~\Views\" + viewname + ".vm")))
+            if (File.Exists(HttpContext.Current.Server.MapPath("~/Views/" + viewname + ".vm")))
                 controllerContext.SelectedViewName = viewname;
 
             if (controllerContext.LayoutNames != null && controllerContext.LayoutNames.Length > 0)
             {
                 var layoutname = controllerContext.LayoutNames[0] + device.Name;
-                if (File.Exists(HttpContext.Current.Server.MapPath(@"~\Views\Layouts\" + layoutname + ".vm")))
+                if (File.Exists(HttpContext.Current.Server.MapPath("~/Views/Layouts/" + layoutname + ".vm")))
                     controllerContext.LayoutNames[0] = layoutname;
             }
 

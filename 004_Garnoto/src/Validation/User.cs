@@ -4,8 +4,8 @@ using Garnoto.Resources;
 namespace Garnoto.Validation
 {
     /// <summary>
-    /// Unlike Passwords, the length and repeat checks here run on every validation run, not only
-    /// one phase.
+    /// Unlike Passwords, the length check here runs on every validation run; the repeat check only on
+    /// insert runs (new user), since log in has no repeat field.
     /// </summary>
     public class User {
         [ValidateNonEmpty(ErrorMessageKey = "EmailAddressRequired", ResourceType = typeof (Resource))]
@@ -17,10 +17,10 @@ namespace Garnoto.Validation
         public string Password { get; set; }
 
         /// <summary>
-        /// RepeatPassword must be present and equal to Password, compared by property name.
+        /// On insert RepeatPassword must be present and equal to Password, compared by property name.
         /// </summary>
-        [ValidateNonEmpty(ErrorMessageKey = "RepeatPasswordRequired", ResourceType = typeof (Resource), RunWhen = RunWhen.Everytime)]
-        [ValidateSameAs("Password", ErrorMessageKey = "UnEqualPassword", ResourceType = typeof (Resource), RunWhen = RunWhen.Everytime)]
+        [ValidateNonEmpty(ErrorMessageKey = "RepeatPasswordRequired", ResourceType = typeof (Resource), RunWhen = RunWhen.Insert)]
+        [ValidateSameAs("Password", ErrorMessageKey = "UnEqualPassword", ResourceType = typeof (Resource), RunWhen = RunWhen.Insert)]
         public string RepeatPassword { get; set; }
 
     }

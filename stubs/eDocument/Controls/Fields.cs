@@ -319,6 +319,14 @@ namespace eDocument.Controls
     {
         /// <summary>The file types allowed, e.g. ".pdf .jpg"; empty for any.</summary>
         public string AllowedExtensions { get; set; }
+
+        /// <summary>Whether a file of that name may be attached (its extension is one of the allowed, ignoring case).</summary>
+        public bool IsAllowed(string fileName)
+        {
+            if (string.IsNullOrWhiteSpace(AllowedExtensions)) return true;
+            var extension = System.IO.Path.GetExtension(fileName ?? "");
+            return Array.Exists(AllowedExtensions.Split(' '), e => e.Length > 0 && string.Equals(e, extension, StringComparison.OrdinalIgnoreCase));
+        }
     }
 
     [Serializable]

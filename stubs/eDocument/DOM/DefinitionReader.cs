@@ -1,6 +1,7 @@
 // Stand-in for the eDocument forms engine (eDocument.Viewer): reads a template's form definition
 // (the XML kept as the version's binary) into a Document.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -16,24 +17,55 @@ namespace eDocument.DOM
     /// label and panel (min, max, holding fields). Every field has id (a JS-safe identifier) and may have name, caption, help,
     /// explanation, summaryCaption, required, hidden, enabled, x, y and query; &lt;if field op value/&gt; children (op a
     /// LogicalOperator, default Equals; conditions="all" for all of them) decide when a field or page shows.
+    /// validator and prefill hold plug-ins (Controls/Plugins.cs). The form's cultures (space-separated, default its
+    /// culture) are the languages it is offered in; a text attribute X has its translation in X.&lt;culture&gt; (e.g.
+    /// caption.en), an option's in text.&lt;culture&gt;. receiptText and receiptEmail (a field's name) are for the receipt.
     /// </summary>
     internal static class DefinitionReader
     {
+        [ThreadStatic]
+        private static string _culture;
+
         public static Document Read(byte[] definition)
         {
+            return Read(Load(definition), null);
+        }
+
+        public static XElement Load(byte[] definition)
+        {
             using (var stream = new MemoryStream(definition))
-                return Read(XDocument.Load(stream).Root);
+                return XDocument.Load(stream).Root;
+        }
+
+        /// <summary>The languages the form is offered in, its own first.</summary>
+        public static List<string> Cultures(XElement form)
+        {
+            var own = (string)form.Attribute("culture") ?? "nb-NO";
+            var cultures = ((string)form.Attribute("cultures") ?? "").Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+            cultures.Remove(own);
+            cultures.Insert(0, own);
+            return cultures;
         }
 
         public static Document Read(XElement form)
         {
+            return Read(form, null);
+        }
+
+        /// <summary>The form with its texts in the culture (where the definition translates them).</summary>
+        public static Document Read(XElement form, string culture)
+        {
+            _culture = culture;
             var document = new Document
             {
                 ShortName = (string)form.Attribute("shortname"),
                 VersionNumber = (int?)form.Attribute("version") ?? 0,
-                Caption = (string)form.Attribute("caption"),
+                Caption = Text(form, "caption"),
                 Culture = (string)form.Attribute("culture") ?? "nb-NO",
-                SummaryPageHelpText = (string)form.Attribute("summaryHelp"),
+                Cultures = Cultures(form),
+                SummaryPageHelpText = Text(form, "summaryHelp"),
+                ReceiptText = Text(form, "receiptText"),
+                ReceiptEmailField = (string)form.Attribute("receiptEmail"),
                 PaymentAmount = (decimal?)form.Attribute("payment") ?? 0m,
                 PaymentField = (string)form.Attribute("paymentField"),
                 ReadMoreControl = ReadMore(form.Element("readMore"))
@@ -44,11 +76,11 @@ namespace eDocument.DOM
                 var section = new Section
                 {
                     SectionID = (string)p.Attribute("id"),
-                    Caption = (string)p.Attribute("caption"),
-                    DocumentMapCaption = (string)p.Attribute("mapCaption"),
-                    HelpText = (string)p.Attribute("help"),
-                    Explanation = (string)p.Attribute("explanation"),
-                    SummaryPageCaption = (string)p.Attribute("summaryCaption") ?? (string)p.Attribute("caption"),
+                    Caption = Text(p, "caption"),
+                    DocumentMapCaption = Text(p, "mapCaption"),
+                    HelpText = Text(p, "help"),
+                    Explanation = Text(p, "explanation"),
+                    SummaryPageCaption = Text(p, "summaryCaption") ?? Text(p, "caption"),
                     Layout = (Layout)Enum.Parse(typeof(Layout), (string)p.Attribute("layout") ?? "basic"),
                     ReadMoreControl = ReadMore(p.Element("readMore"))
                 };
@@ -67,6 +99,7 @@ namespace eDocument.DOM
                     if (field == null) continue;
                     field.VisibleConditions = Conditions(f, document);
                     field.VisibleConditions.FieldCollection.Add(field);
+                    if (field is PluginField) ((PluginField)field).Configure(f, document);
                 }
             }
             return document;
@@ -82,7 +115,7 @@ namespace eDocument.DOM
                 position += 10;
                 field.OuterGuid = (string)e.Attribute("id");
                 field.Name = (string)e.Attribute("name") ?? field.OuterGuid;
-                field.Caption = (string)e.Attribute("caption");
+                field.Caption = Text(e, "caption");
                 field.IsHidden = (bool?)e.Attribute("hidden") ?? false;
                 field.XPos = (int?)e.Attribute("x") ?? 0;
                 field.YPos = (int?)e.Attribute("y") ?? position;
@@ -92,9 +125,9 @@ namespace eDocument.DOM
                 var input = field as InputField;
                 if (input != null)
                 {
-                    input.HelpText = (string)e.Attribute("help");
-                    input.Explanation = (string)e.Attribute("explanation");
-                    input.SummaryPageCaption = (string)e.Attribute("summaryCaption") ?? field.Caption;
+                    input.HelpText = Text(e, "help");
+                    input.Explanation = Text(e, "explanation");
+                    input.SummaryPageCaption = Text(e, "summaryCaption") ?? field.Caption;
                     input.Required = (bool?)e.Attribute("required") ?? false;
                     input.Enabled = (bool?)e.Attribute("enabled") ?? true;
                     input.ShowBuiltInCaption = true;
@@ -103,7 +136,7 @@ namespace eDocument.DOM
                 var choice = field as MultipleChoiceControl;
                 if (choice != null)
                     foreach (var o in e.Elements("option"))
-                        choice.Options.Add(new FieldOption { Name = (string)o.Attribute("name") ?? o.Value, Caption = o.Value });
+                        choice.Options.Add(new FieldOption { Name = (string)o.Attribute("name") ?? o.Value, Caption = Text(o, "text") ?? o.Value });
 
                 var panel = field as Panel;
                 if (panel != null)
@@ -137,6 +170,8 @@ namespace eDocument.DOM
                 case "hidden": return new HiddenBox();
                 case "label": return new DataLabel();
                 case "panel": return new Panel();
+                case "validator": return new ValidatorField();
+                case "prefill": return new PrefillField();
                 case "choice":
                     switch ((string)e.Attribute("type") ?? "radio")
                     {
@@ -165,12 +200,23 @@ namespace eDocument.DOM
             return conditions;
         }
 
+        /// <summary>The attribute's text in the culture being read (full name, then language), else as written.</summary>
+        private static string Text(XElement e, string name)
+        {
+            if (_culture != null)
+            {
+                var translated = e.Attribute(name + "." + _culture) ?? e.Attribute(name + "." + _culture.Split('-')[0]);
+                if (translated != null) return translated.Value;
+            }
+            return (string)e.Attribute(name);
+        }
+
         private static ReadMoreControl ReadMore(XElement e)
         {
-            if (e == null) return null;
+            if (e == null) return new ReadMoreControl();
             return new ReadMoreControl
             {
-                ReadMoreItems = e.Elements("item").Select(i => new ReadMoreItem { Url = (string)i.Attribute("url"), Target = (string)i.Attribute("target"), Caption = i.Value }).ToList()
+                ReadMoreItems = e.Elements("item").Select(i => new ReadMoreItem { Url = (string)i.Attribute("url"), Target = (string)i.Attribute("target"), Caption = Text(i, "text") ?? i.Value }).ToList()
             };
         }
     }

@@ -124,6 +124,7 @@ namespace eDocument.DOM
                     Check(field, model, null, results);
                 }
             }
+            results.AddRange(RunValidators(model));
             return results;
         }
 
@@ -138,8 +139,22 @@ namespace eDocument.DOM
                 message = Message("NotANumber");
             else if (field is DateBox && ((DateBox)field).GetValue(model, container) == null)
                 message = Message("NotADate");
+            else if (field is FileBox && !((FileBox)field).IsAllowed(field.GetStringValue(model, container)))
+                message = string.Format(Message("NotAllowedFileType"), ((FileBox)field).AllowedExtensions);
             if (message != null)
                 results.Add(new ValidateResult { IsValid = false, ErrorMessage = message, Field = field, Container = container, Page = this });
+        }
+
+        /// <summary>The page's custom validators (plug-ins) that fail, with this page on their results.</summary>
+        private IEnumerable<ValidateResult> RunValidators(ICoreModel model)
+        {
+            foreach (var validator in Fields.OfType<eDocument.Controls.Validators.IValidator>())
+            {
+                var result = validator.Validate(new eDocument.Integration.Validator.ValidateRequest(model, null));
+                if (result == null || result.IsValid) continue;
+                result.Page = this;
+                yield return result;
+            }
         }
 
         private static string Message(string name)
@@ -162,6 +177,15 @@ namespace eDocument.DOM
 
         /// <summary>The culture the form is written in, e.g. nb-NO.</summary>
         public string Culture { get; set; }
+
+        /// <summary>The cultures the form is offered in, its own first.</summary>
+        public List<string> Cultures { get; set; }
+
+        /// <summary>The text the receipt shows, or null.</summary>
+        public string ReceiptText { get; set; }
+
+        /// <summary>The name of the field holding the e-mail address the receipt goes to, or null.</summary>
+        public string ReceiptEmailField { get; set; }
 
         public string SummaryPageHelpText { get; set; }
 

@@ -2,6 +2,7 @@
 // form fields mapped to their inputs and write into the fields mapped to their outputs.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using eDocument.Controls;
 
 namespace eDocument.Integration.Prefill
@@ -39,8 +40,18 @@ namespace eDocument.Integration.Prefill
         public InputField Field { get; set; }
     }
 
+    /// <summary>What the engine needs of a prefill plug-in whatever its members: its fields and its trigger.</summary>
+    public interface IPrefillFields
+    {
+        IEnumerable<InputField> Inputs { get; }
+
+        IEnumerable<InputField> Outputs { get; }
+
+        void Trigger(PrefillIntegrationContext context);
+    }
+
     [Serializable]
-    public abstract class MultipleInputPrefillIntegrationBase<TIn, TOut>
+    public abstract class MultipleInputPrefillIntegrationBase<TIn, TOut> : IPrefillFields
     {
         private List<PrefillIntegrationInputField<TIn>> _inputFields = new List<PrefillIntegrationInputField<TIn>>();
         private List<PrefillIntegrationOutputField<TOut>> _outputFields = new List<PrefillIntegrationOutputField<TOut>>();
@@ -55,6 +66,16 @@ namespace eDocument.Integration.Prefill
         {
             get { return _outputFields; }
             set { _outputFields = value; }
+        }
+
+        IEnumerable<InputField> IPrefillFields.Inputs
+        {
+            get { return InputFields.Select(f => f.Field).Where(f => f != null); }
+        }
+
+        IEnumerable<InputField> IPrefillFields.Outputs
+        {
+            get { return OutputFields.Select(f => f.Field).Where(f => f != null); }
         }
 
         /// <summary>Runs the prefill when its input changes.</summary>

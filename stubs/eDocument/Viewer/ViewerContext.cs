@@ -3,12 +3,17 @@
 // factory the host creates contexts with.
 using System;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Web;
+using System.Xml.Linq;
 using eDocument.Controls;
 using eDocument.Core;
 using eDocument.Core.Model;
+using eDocument.Core.Services;
+using eDocument.DOM;
 using eDocument.Core.Services.Service;
 using eDocument.Viewer.Common;
 using eDocument.Viewer.Events;
@@ -134,6 +139,148 @@ namespace eDocument.Viewer.Model.Context
             if (!string.IsNullOrEmpty(id) && !string.IsNullOrEmpty(text)) _focusHelp[id] = text;
         }
 
+        // The model of the form being filled in is kept in the session under this key; the viewer's
+        // place in it (page, saved instance) is kept in the model's meta values.
+        internal const string CoreModelKey = "____coremodel";
+        internal const string LocationKey = "edoc:Viewer.Location";
+        internal const string ReferenceKey = "edoc:Viewer.ReferenceNumber";
+        internal const string StatusKey = "edoc:Workflow.CurrentStatus";
+        internal const string EndpointKey = "edoc:Workflow.CurrentEndpoint";
+
+        /// <summary>
+        /// Takes the values posted for the fields of the current page (a field's input is named by its id,
+        /// a panel row's fields by row_field; several values of a check-box list are joined by ';'; a file
+        /// is kept in the store's attachments, the field holding its name), then runs the executables whose input changed.
+        /// </summary>
+        public void PostValues(NameValueCollection form, HttpFileCollectionBase files)
+        {
+            foreach (var field in Iterator.CurrentSection.Fields.OfType<InputField>())
+            {
+                var panel = field as Panel;
+                if (panel == null) Post(field, null, form, files);
+                else foreach (var row in panel.GetPanelRowInstances(CoreModel))
+                    foreach (var inner in panel.GetFields().OfType<InputField>()) Post(inner, row, form, files);
+            }
+            RunExecutables();
+        }
+
+        private void Post(InputField field, IFieldIdentificator container, NameValueCollection form, HttpFileCollectionBase files)
+        {
+            if (field.IsHidden || field is Panel || field is DataGrid || field is DataLabel || !field.EvaluateEnabled(CoreModel, container)) return;
+            var name = container == null ? field.OuterGuid : container.OuterGuid + "_" + field.OuterGuid;
+            if (!(field is FileBox))
+            {
+                var values = form.GetValues(name);
+                field.SetStringValue(values == null ? null : string.Join(";", values), CoreModel, container);
+                return;
+            }
+            if (form[name + "_remove"] != null) field.SetStringValue(null, CoreModel, container);
+            var file = files != null ? files[name] : null;
+            if (file == null || file.ContentLength == 0) return;
+            var id = Guid.NewGuid().ToString("N");
+            var folder = Path.Combine(CoreService.Default.Store.Path, "attachments");
+            Directory.CreateDirectory(folder);
+            file.SaveAs(Path.Combine(folder, id));
+            field.SetStringValue(Path.GetFileName(file.FileName.Replace('\\', '/')), CoreModel, container);
+            CoreModel.SetValue(field.OuterGuid + ".attachment", container, id);
+        }
+
+        /// <summary>Runs each executable of the form whose input values differ from those it last ran with.</summary>
+        public void RunExecutables()
+        {
+            foreach (var executable in Iterator.Document.GetAllFields().OfType<IExecutable>())
+            {
+                var signature = string.Join("|", executable.Input.Where(i => i != null).Select(i => i.GetStringValue(CoreModel)).Where(v => !string.IsNullOrEmpty(v)));
+                if (signature == (executable.GetStringValue(CoreModel) ?? "")) continue;
+                if (ExecutionContext != null) ExecutionContext.SecurityLevel = SecurityLevel;
+                executable.Execute(ExecutionContext, CoreModel);
+                executable.SetStringValue(signature, CoreModel);
+            }
+        }
+
+        /// <summary>Checks the current page; the problems become the ValidationErrors.</summary>
+        public bool ValidateCurrentPage()
+        {
+            ValidationErrors = Iterator.CurrentSection.Validate(CoreModel);
+            return !HasValidationErrors();
+        }
+
+        /// <summary>Checks every page the form has with its values, in page order.</summary>
+        public bool ValidateAll()
+        {
+            ValidationErrors = Iterator.Document.Sections.Where(s => s.EvaluateVisible(CoreModel)).SelectMany(s => s.Validate(CoreModel)).ToList();
+            return !HasValidationErrors();
+        }
+
+        public bool MoveNext()
+        {
+            return Remember(Iterator.MoveNext(CoreModel));
+        }
+
+        public bool MovePrevious()
+        {
+            return Remember(Iterator.MovePrevious(CoreModel));
+        }
+
+        /// <summary>Goes to the page a location starts with (page[,field]), if the form has it with its values.</summary>
+        public bool MoveTo(string location)
+        {
+            var page = (location ?? "").Split(',')[0];
+            var section = Iterator.Document.Sections.FirstOrDefault(s => s.SectionID == page && s.EvaluateVisible(CoreModel));
+            return Remember(section != null && Iterator.MoveTo(page));
+        }
+
+        private bool Remember(bool moved)
+        {
+            ((CoreModel)CoreModel).SetMeta(LocationKey, Convert.ToString(Iterator.SectionLocation));
+            return moved;
+        }
+
+        /// <summary>Saves the form as a draft of the user; the first save gives it a reference number.</summary>
+        public Instance Save(string userId)
+        {
+            return Store(userId, false, null);
+        }
+
+        /// <summary>Submits the form (through the workflow rule of that name, if the template has a workflow).</summary>
+        public Instance Submit(string userId, string flowRuleName)
+        {
+            return Store(userId, true, flowRuleName);
+        }
+
+        private Instance Store(string userId, bool submit, string flowRuleName)
+        {
+            if (ViewerMode == ViewerMode.Preview) throw new InvalidOperationException("A preview is neither saved nor submitted.");
+            var model = (CoreModel)CoreModel;
+            var store = CoreService.Default.Store;
+            var reference = model.GetMeta(ReferenceKey) ?? (Instance != null ? Instance.ReferenceNumber : null);
+            var instance = (reference != null ? store.Find(reference) : null) ?? new Instance();
+            if (submit && Template.Flow != null)
+            {
+                var status = model.GetMeta(StatusKey) ?? "";
+                var rule = Template.Flow.Rules.FirstOrDefault(r => r.Name == flowRuleName && (r.FromStatus.Name ?? "") == status);
+                if (rule != null)
+                {
+                    model.SetMeta(StatusKey, rule.ToStatus.Name);
+                    model.SetMeta(EndpointKey, rule.Name);
+                }
+            }
+            var consumer = ConsumerContext.Consumer;
+            instance.ShortName = Template.ShortName;
+            instance.FormID = Template.FormID;
+            instance.VersionNumber = Template.VersionNumber;
+            instance.InstanceName = Template.Name ?? Iterator.Document.Caption;
+            instance.IsSubmitted = submit;
+            instance.UserId = userId ?? instance.UserId;
+            instance.ConsumerID = consumer.ConsumerID;
+            instance.SubmittedByConsumerName = consumer.Name;
+            instance.SubmittedByConsumerUsername = consumer.Username;
+            instance.SavedWithSecurityLevel = SecurityLevel;
+            Instance = store.Save(instance, XElement.Parse(model.ExtractXml(true, false, true).OuterXml));
+            model.SetMeta(ReferenceKey, Instance.ReferenceNumber);
+            return Instance;
+        }
+
         public List<Resource> GetAvailableResources()
         {
             if (AvailableResources != null) return AvailableResources;
@@ -203,7 +350,123 @@ namespace eDocument.Viewer
             Uri requestUri, CopySettings copySettings, bool readOnly, int? securityLevel, Device device, IDictionary<string, string> prefillValues,
             string consumerUsername)
         {
-            throw new NotImplementedException();
+            var service = CoreService.Default;
+            var session = HttpContext.Current != null ? HttpContext.Current.Session : null;
+            var model = initializeCoreModel || session == null ? null : session[ViewerContext.CoreModelKey] as CoreModel;
+            var fresh = model == null;
+            Instance instance = null;
+            GetEDocumentTemplateResponse found;
+
+            if (mode == ViewerMode.Resume)
+            {
+                instance = service.Store.Find(id);
+                if (instance == null || instance.ConsumerID != consumerId)
+                    return Fail(raiseError, CoreService.InstanceNotFound, string.Format("Cannot find specified document [{0}]", id));
+                if (!string.IsNullOrEmpty(instance.FlowAuthorizationType))
+                {
+                    // A workflow step: the type the instance names decides who may go on with it.
+                    var args = new AuthorizeEventArgs { AuthorizationType = instance.FlowAuthorizationType };
+                    if (RequiresAuthorization != null) RequiresAuthorization(args);
+                    if (args.IsAuthorized != true) return null;
+                }
+                else if (instance.IsSubmitted)
+                    return Fail(raiseError, "EDOCSERVER-30", "Document has already been submitted!");
+                else if (instance.UserId != userId)
+                    return Fail(raiseError, CoreService.InstanceNotFound, string.Format("Cannot find specified document [{0}]", id));
+                found = service.GetEDocumentTemplate(instance.ShortName, null, instance.VersionNumber);
+                if (fresh && found.IsSuccess) model = CoreModel.FromXml(service.Store.LoadData(id) ?? new XElement("data"));
+            }
+            else if (mode == ViewerMode.Preview)
+            {
+                // A preview shows the template (version) whose id it is given, whoever publishes it.
+                Guid previewId;
+                found = Guid.TryParse(id, out previewId) ? service.GetEDocumentTemplate(previewId)
+                    : new GetEDocumentTemplateResponse { ErrorCode = CoreService.TemplateNotFound, Message = "Not a preview id: " + id };
+            }
+            else
+            {
+                // A device with its own variant of the form gets the variant.
+                var variant = device == null ? null : service.Catalog.Templates.FirstOrDefault(t =>
+                    string.Equals(t.ParentShortName, id, StringComparison.OrdinalIgnoreCase) && string.Equals(t.DeviceName, device.Name, StringComparison.OrdinalIgnoreCase));
+                found = service.GetEDocumentTemplate(variant != null ? variant.ShortName : id, consumerUsername, version);
+            }
+            if (!found.IsSuccess) return Fail(raiseError, found.ErrorCode, found.Message);
+            var template = found.eDocumentTemplate;
+
+            if (mode != ViewerMode.Preview && template.RequiredSecurityLevel > (securityLevel ?? 0) && RequiresHigherSecurityLevel != null &&
+                !RequiresHigherSecurityLevel(new RequiresHigherSecurityLevelArgs { RequiredSecurityLevel = template.RequiredSecurityLevel.Value }))
+                return null;
+
+            // The form is read in the model's culture if it offers it, else in the one asked for, else in its own.
+            var definition = DefinitionReader.Load(template.VersionBinary);
+            var cultures = DefinitionReader.Cultures(definition);
+            var wanted = model == null ? (culture ?? CultureInfo.CurrentUICulture).Name : model.EffectiveUICulture;
+            var chosen = cultures.FirstOrDefault(c => c == wanted) ?? cultures.FirstOrDefault(c => c.Split('-')[0] == wanted.Split('-')[0]) ?? cultures[0];
+            var document = DefinitionReader.Read(definition, chosen);
+
+            if (model == null)
+            {
+                model = new CoreModel();
+                if (template.Flow != null) model.SetMeta(ViewerContext.StatusKey, "");
+                // The values kept for the user, then those the host gives, fill the fields of the same name.
+                var prefill = (mode == ViewerMode.New && userId != null ? service.Store.GetPrefill(userId) : new PrefillData[0])
+                    .Select(p => new KeyValuePair<string, string>(p.Key, p.Value)).Concat(prefillValues ?? new Dictionary<string, string>());
+                foreach (var value in prefill)
+                {
+                    var field = document.GetFirstFieldWithName(value.Key) as InputField;
+                    if (field != null) field.SetStringValue(value.Value, model);
+                }
+            }
+            model.EffectiveUICulture = chosen;
+            if (session != null) session[ViewerContext.CoreModelKey] = model;
+
+            var iterator = new eDocumentIterator(document);
+            var location = model.GetMeta(ViewerContext.LocationKey);
+            if (location == null || !document.Sections.Any(s => s.SectionID == location && s.EvaluateVisible(model)) || !iterator.MoveTo(location))
+                iterator.MoveNext(model);
+
+            var consumerContext = service.GetConsumerContext(consumerId).ConsumerContext;
+            var subscription = new SubscriptionContext();
+            if (ConfigureRequest != null) ConfigureRequest(new ViewerRequest());
+            var context = new ViewerContext
+            {
+                ViewerMode = mode,
+                Template = template,
+                Iterator = iterator,
+                CoreModel = model,
+                ConsumerContext = consumerContext,
+                SubscriptionContext = subscription,
+                SecurityLevel = securityLevel,
+                Instance = instance,
+                AvailableResources = cultures.Select(c => new Resource { CultureInfo = new CultureInfo(c) }).ToList(),
+                ExecutionContext = new ViewerExecutionContext
+                {
+                    SecurityLevel = securityLevel,
+                    Consumer = consumerContext != null ? consumerContext.Consumer : null,
+                    Subscription = subscription
+                }
+            };
+            if (ContextCreated != null) ContextCreated(context);
+            return context;
+        }
+
+        private static ViewerContext Fail(Action<IErrorInformation> raiseError, string code, string message)
+        {
+            raiseError(new ViewerError { ErrorCode = code, Message = message });
+            return null;
+        }
+
+        private class ViewerError : IErrorInformation
+        {
+            public void Log()
+            {
+            }
+
+            public string Message { get; set; }
+
+            public string ErrorCode { get; set; }
+
+            public string ErrorReference { get; set; }
         }
     }
 }

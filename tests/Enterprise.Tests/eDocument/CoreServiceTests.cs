@@ -130,7 +130,7 @@ namespace Enterprise.Tests.eDocument
             var response = _service.GetInstance(saved.InstanceID);
             Assert.True(response.IsSuccess);
             Assert.Equal(saved.ReferenceNumber, response.Instance.ReferenceNumber);
-            Assert.Equal(DateTime.Now.Year + "-000001", response.Instance.ReferenceNumber);
+            Assert.Matches("^[A-Z]{6}$", response.Instance.ReferenceNumber);
             Assert.Equal("Kari", CoreModel.FromXml(_service.Store.LoadData(saved.ReferenceNumber)).GetValue("SOKER_NAVN", null));
             Assert.Equal("EDOCSERVER-21", _service.GetInstance(Guid.NewGuid()).ErrorCode);
         }

@@ -187,12 +187,19 @@ namespace eDocument.Core.Services
         /// <summary>The current version of a template; with a consumer, only a template that consumer publishes.</summary>
         public GetEDocumentTemplateResponse GetEDocumentTemplate(string shortName, string consumerUsername)
         {
+            return GetEDocumentTemplate(shortName, consumerUsername, null);
+        }
+
+        /// <summary>A version of a template (by its number; null: the current one); with a consumer, only a template that consumer publishes.</summary>
+        public GetEDocumentTemplateResponse GetEDocumentTemplate(string shortName, string consumerUsername, int? versionNumber)
+        {
             return Run<GetEDocumentTemplateResponse>(r =>
             {
                 var template = Catalog.FindTemplate(shortName);
                 if (template != null && consumerUsername != null && template.PublicationFor(consumerUsername) == null) template = null;
                 if (template == null) { r.Fail<Response>(TemplateNotFound, string.Format("Cannot find template '{0}'.", shortName)); return; }
-                var version = template.CurrentVersion;
+                var version = versionNumber == null ? template.CurrentVersion : template.Versions.FirstOrDefault(v => v.Number == versionNumber);
+                if (version == null && versionNumber != null) { r.Fail<Response>(TemplateNotFound, string.Format("Cannot find instance of schema with name {0} and version {1}.", shortName, versionNumber)); return; }
                 if (version == null) { r.Fail<Response>(TemplateBlocked, string.Format("Schema {0} is blocked and cannot be used to create new documents", shortName)); return; }
                 r.eDocumentTemplate = ToTemplate(template, version);
             });
@@ -315,9 +322,36 @@ namespace eDocument.Core.Services
             });
         }
 
+        /// <summary>The blank form as a PDF: a page's caption over its fields, each with a box to write in (choices list their options).</summary>
         public GetTemplatePdfResponse GetTemplatePdf(string shortName, Guid consumerId, int? version, string culture)
         {
-            throw new NotImplementedException();
+            return Run<GetTemplatePdfResponse>(r =>
+            {
+                var consumer = Catalog.FindConsumer(consumerId);
+                var template = Catalog.FindTemplate(shortName);
+                if (consumer == null || template == null || template.PublicationFor(consumer.Username) == null) { r.Fail<Response>(TemplateNotFound, string.Format("Cannot find template '{0}'.", shortName)); return; }
+                var v = version == null ? template.CurrentVersion : template.Versions.FirstOrDefault(x => x.Number == version && !x.Blocked);
+                if (v == null) { r.Fail<Response>(TemplateBlocked, string.Format("Schema {0} {1} is blocked and cannot be used to create new documents", shortName, version)); return; }
+                var document = eDocument.DOM.DefinitionReader.Read(Catalog.ReadDefinition(v));
+                var sections = new List<PdfSection> { new PdfSection(null).Add("Skjema", (template.FormID ?? template.ShortName) + ", versjon " + v.Number) };
+                sections.AddRange(document.Sections.Select(s => { var p = new PdfSection(s.Caption); BlankLines(s.Fields, "", p); return p; }));
+                r.PdfBinary = PdfWriter.Write(document.Caption ?? template.Name, sections);
+                r.FormID = template.FormID;
+                r.TemplateName = template.Name;
+            });
+        }
+
+        private static void BlankLines(IEnumerable<eDocument.Controls.Field> fields, string prefix, PdfSection section)
+        {
+            foreach (var field in fields.Where(f => !(f is eDocument.Controls.HiddenBox)))
+            {
+                var label = prefix + (field.Caption ?? field.Name);
+                var panel = field as eDocument.Controls.Panel;
+                var choice = field as eDocument.Controls.MultipleChoiceControl;
+                if (panel != null) BlankLines(panel.GetFields(), label + ": ", section);
+                else if (choice != null) section.Add(label, string.Join(" ", choice.Options.Select(o => "[ ] " + o.Caption)));
+                else section.Add(label, field is eDocument.Controls.DataLabel ? "" : null);
+            }
         }
 
         public GetInstanceHtmlResponse GetInstanceHtml(string referenceNumber, string user, string token, Guid consumerId, string cssUrl, string culture)

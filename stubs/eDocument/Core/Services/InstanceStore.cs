@@ -19,6 +19,7 @@ namespace eDocument.Core.Services
     internal class InstanceStore
     {
         private static readonly object Lock = new object();
+        private static readonly Random Random = new Random();
         private readonly string _path;
 
         public InstanceStore(string path)
@@ -129,13 +130,11 @@ namespace eDocument.Core.Services
 
         private string NextReferenceNumber(DateTime now)
         {
-            // Year and a running number, e.g. 2024-000017.
-            var prefix = now.Year.ToString(CultureInfo.InvariantCulture) + "-";
-            var last = Directory.GetFiles(_path, prefix + "*.xml")
-                .Select(f => System.IO.Path.GetFileNameWithoutExtension(f).Substring(prefix.Length))
-                .Select(s => { int n; return int.TryParse(s, out n) ? n : 0; })
-                .DefaultIfEmpty(0).Max();
-            return prefix + (last + 1).ToString("000000", CultureInfo.InvariantCulture);
+            // Six capital letters (the portal's case addresses take no other), drawn until unused.
+            string reference;
+            do reference = new string(Enumerable.Range(0, 6).Select(i => (char)('A' + Random.Next(26))).ToArray());
+            while (File.Exists(FileOf(reference)));
+            return reference;
         }
 
         private string FileOf(string referenceNumber)
