@@ -59,12 +59,18 @@ namespace Garnoto.Controllers
 		/// <summary>
 		/// Takes the values of the page shown, then: next (checks the page; the last page leads to the
 		/// summary page), previous, summary, page (go to a page: the document map and the summary's
-		/// links), save, submit or flowrule (submit through that workflow rule). A move ends in a redirect
-		/// to Show; problems, a save and a refused submit are shown at once.
+		/// links), save, submit or flowrule (submit through that workflow rule); location names the page
+		/// posted. A move ends in a redirect to Show; problems, a save and a refused submit are shown at once.
 		/// </summary>
-		public void Post(string cmd, string page, string flowrule)
+		public void Post(string cmd, string page, string flowrule, string location)
 		{
 			var viewer = ViewerContext;
+			if (!string.IsNullOrEmpty(location))
+			{
+				// The page that was posted, also when the browser went back to an earlier one.
+				ViewerContext.IsShowingSummaryPage = false;
+				viewer.MoveTo(location);
+			}
 			if (!ViewerContext.IsShowingSummaryPage)
 			{
 				viewer.PostValues(Request.Form, new HttpFileCollectionWrapper(HttpContext.Current.Request.Files));
@@ -96,7 +102,9 @@ namespace Garnoto.Controllers
 				case "page":
 					ViewerContext.IsShowingSummaryPage = false;
 					viewer.MoveTo(page);
-					anchor = "#" + page.Substring(page.LastIndexOf(',') + 1);
+					// To the field a summary link names (its element id).
+					var field = page.Substring(page.LastIndexOf(',') + 1);
+					if (System.Text.RegularExpressions.Regex.IsMatch(field, "^[A-Za-z0-9_]+$")) anchor = "#" + field;
 					break;
 				case "save":
 					Save();

@@ -41,8 +41,16 @@ namespace Enterprise.Tests.Portal
 		{
 			var response = browser.Post(form + "/post", Form(pairs));
 			if (response.Status != 302) return response;
-			Assert.StartsWith("/demo/", new Uri(response.Location).AbsolutePath);
-			return browser.Get(new Uri(response.Location).PathAndQuery);
+			Assert.StartsWith("/demo/", Local(response.Location));
+			return browser.Get(Local(response.Location));
+		}
+
+		/// <summary>The path and query of a redirect within the portal, as sent (Mono's Uri would escape it again).</summary>
+		static string Local(string location)
+		{
+			if (location.StartsWith(PortalClient.BaseUrl + "/")) location = location.Substring(PortalClient.BaseUrl.Length);
+			Assert.StartsWith("/", location);
+			return location.Split('#')[0];
 		}
 
 		static string Submitted(PortalResponse response)
@@ -72,7 +80,7 @@ namespace Enterprise.Tests.Portal
 
 			var page = Start("/demo/vannmaler");
 			Assert.Equal(200, page.Status);
-			Assert.Contains("<h2>Måleren</h2>", page.Text);
+			Assert.Contains("<h2>M&#229;leren</h2>", page.Text);
 			Assert.Contains("name=\"MALERNR\"", page.Text);
 		}
 
@@ -99,7 +107,7 @@ namespace Enterprise.Tests.Portal
 			// A required field left empty: the page stays, with the message on the field and in the guidance.
 			var blocked = Post(form, "cmd", "next", "MALERNR", "1234567", "BOLIG", "enebolig");
 			Assert.Equal(200, blocked.Status);
-			Assert.Contains("<h2>Måleren</h2>", blocked.Text);
+			Assert.Contains("<h2>M&#229;leren</h2>", blocked.Text);
 			Assert.Contains("<a href=\"#ADRESSE\">", blocked.Text);
 			Assert.Contains("id=\"ADRESSE_outer\" class=\"field error\"", blocked.Text);
 
@@ -121,10 +129,15 @@ namespace Enterprise.Tests.Portal
 			Assert.Equal(302, moved.Status);
 
 			// Previous keeps what was posted; the document map goes to a page.
-			var third = browser.Get(new Uri(moved.Location).PathAndQuery);
+			var third = browser.Get(Local(moved.Location));
 			Assert.Contains("<h2>Kontakt</h2>", third.Text);
 			var back = Post(form, "cmd", "previous", "VARSEL", "epost");
 			Assert.Contains("<span class=\"file\">maler.jpg</span>", back.Text);
+
+			// A page the browser went back to is taken as that page; the prefill runs again on its changed input.
+			var again = Post(form, "location", "maleren", "cmd", "next", "MALERNR", "7654321", "ADRESSE", "Storgata 1", "BOLIG", "enebolig");
+			Assert.Contains("value=\"VM-7654321\"", again.Text);
+			Assert.Contains("value=\"01.02.2024\"", again.Text);
 			Assert.Contains("<h2>Kontakt</h2>", Post(form, "page", "kontakt", "AVLEST", "01.02.2024", "STAND", "123,5", "ANTALL", "10").Text);
 
 			// A field shown by a condition is then required.
@@ -134,14 +147,14 @@ namespace Enterprise.Tests.Portal
 			// The last page leads to the summary page: values by page, in page order, and submitting is offered.
 			var summary = Post(form, "cmd", "next", "VARSEL", "epost", "EPOST", "kari@example.no", "SVAR", "ja");
 			Assert.Contains("<h2>Oppsummering</h2>", summary.Text);
-			var order = new[] { "1234567", "VM-1234567", "maler.jpg", "E-post", "kari@example.no" }.Select(v => summary.Text.IndexOf(">" + v + "<", StringComparison.Ordinal)).ToList();
+			var order = new[] { "7654321", "VM-7654321", "maler.jpg", "E-post", "kari@example.no" }.Select(v => summary.Text.IndexOf(">" + v + "<", StringComparison.Ordinal)).ToList();
 			Assert.DoesNotContain(-1, order);
 			Assert.Equal(order.OrderBy(i => i), order);
 			Assert.Contains("name=\"cmd\" value=\"submit\"", summary.Text);
 
 			var instance = Stored(Submitted(browser.Post(form + "/post", Form("cmd", "submit"))));
 			Assert.Equal("submitted", (string)instance.Attribute("status"));
-			Assert.Equal("VM-1234567", Value(instance, "MALERREF"));
+			Assert.Equal("VM-7654321", Value(instance, "MALERREF"));
 			Assert.Equal("epost", Value(instance, "VARSEL"));
 			Assert.Equal("maler.jpg", Value(instance, "BILDE"));
 
@@ -193,7 +206,7 @@ namespace Enterprise.Tests.Portal
 			var ask = browser.Get("/demo/tilbakemelding");
 			Assert.Equal(302, ask.Status);
 			Assert.EndsWith("/demo/leavedraft?retur=%2fdemo%2ftilbakemelding", ask.Location);
-			var page = browser.Get(new Uri(ask.Location).PathAndQuery);
+			var page = browser.Get(Local(ask.Location));
 			Assert.Contains("leavedraftyes", page.Text);
 			Assert.Contains("/demo/vannmaler", page.Text);
 
@@ -232,7 +245,7 @@ namespace Enterprise.Tests.Portal
 		[Fact]
 		public void AnExpiredSessionIsSentToTheTimeoutPage()
 		{
-			Assert.StartsWith(PortalClient.BaseUrl + "/demo/SessionTimeout?url=", browser.Post("/demo/vannmaler/post", Form("cmd", "next")).Location);
+			Assert.StartsWith("/demo/SessionTimeout?url=", Local(browser.Post("/demo/vannmaler/post", Form("cmd", "next")).Location));
 
 			// A browser that had a form open when its session ran out (SessionTimeOutFilter).
 			using (var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false }))
@@ -240,7 +253,7 @@ namespace Enterprise.Tests.Portal
 				var request = new HttpRequestMessage(HttpMethod.Get, PortalClient.BaseUrl + "/demo/vannmaler");
 				request.Headers.Add("Cookie", "ASP.NET_SessionId=abcdefabcdefabcdefabcdef; UserHasActiveForm=/demo/vannmaler");
 				var response = http.SendAsync(request).Result;
-				Assert.Equal(PortalClient.BaseUrl + "/demo/SessionTimeout?url=%2fdemo%2fvannmaler", response.Headers.Location.OriginalString);
+				Assert.Equal("/demo/SessionTimeout?url=%2fdemo%2fvannmaler", Local(response.Headers.Location.OriginalString));
 			}
 		}
 	}

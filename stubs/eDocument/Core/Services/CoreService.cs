@@ -354,14 +354,92 @@ namespace eDocument.Core.Services
             }
         }
 
+        /// <summary>One of the user's instances as a page of its own: its shown pages with each shown field's caption and value.</summary>
         public GetInstanceHtmlResponse GetInstanceHtml(string referenceNumber, string user, string token, Guid consumerId, string cssUrl, string culture)
         {
-            throw new NotImplementedException();
+            return Run<GetInstanceHtmlResponse>(r =>
+            {
+                string title;
+                var sections = Filled(referenceNumber, user, consumerId, null, culture, r, out title);
+                if (sections == null) return;
+                Func<string, string> e = System.Net.WebUtility.HtmlEncode;
+                var html = new System.Text.StringBuilder("<!DOCTYPE html>\n<html>\n<head>\n<meta charset=\"utf-8\">\n<title>" + e(title) + "</title>\n");
+                if (!string.IsNullOrEmpty(cssUrl)) html.Append("<link rel=\"stylesheet\" href=\"" + e(cssUrl) + "\">\n");
+                html.Append("</head>\n<body>\n<h1>" + e(title) + "</h1>\n");
+                foreach (var section in sections)
+                {
+                    if (!string.IsNullOrEmpty(section.Heading)) html.Append("<h2>" + e(section.Heading) + "</h2>\n");
+                    html.Append("<dl>\n");
+                    foreach (var line in section.Lines) html.Append("<dt>" + e(line.Label) + "</dt><dd>" + e(line.Value).Replace("\n", "<br>") + "</dd>\n");
+                    html.Append("</dl>\n");
+                }
+                r.Html = html.Append("</body>\n</html>\n").ToString();
+            });
         }
 
+        /// <summary>An instance as a PDF: with xml, of those values (the form being filled in), else of the user's stored instance.</summary>
         public GetInstancePdfResponse GetInstancePdf(string referenceNumber, string user, string token, Guid consumerId, string xml, string workflowEndpointName)
         {
-            throw new NotImplementedException();
+            return Run<GetInstancePdfResponse>(r =>
+            {
+                string title;
+                var sections = Filled(referenceNumber, user, consumerId, xml, null, r, out title);
+                if (sections == null) return;
+                if (!string.IsNullOrEmpty(workflowEndpointName)) sections[0].Add("Behandlingssteg", workflowEndpointName);
+                r.ReferenceNumber = referenceNumber;
+                r.PdfBinary = PdfWriter.Write(title, sections);
+            });
+        }
+
+        /// <summary>
+        /// A filled-in instance by sections: its reference and date first, then each shown page with its shown fields
+        /// (a panel's or grid's rows one by one). Without xml only the user's own instance; null (r failed) otherwise.
+        /// </summary>
+        private List<PdfSection> Filled(string referenceNumber, string user, Guid consumerId, string xml, string culture, Response r, out string title)
+        {
+            title = null;
+            var instance = Store.Find(referenceNumber);
+            if (instance == null || (consumerId != Guid.Empty && instance.ConsumerID != consumerId) || (xml == null && (string.IsNullOrEmpty(user) || instance.UserId != user)))
+            {
+                r.Fail<Response>(InstanceNotFound, string.Format("Cannot find specified document [{0}]", referenceNumber));
+                return null;
+            }
+            var template = Catalog.FindTemplate(instance.ShortName);
+            var version = template == null ? null : template.Versions.FirstOrDefault(v => v.Number == instance.VersionNumber);
+            if (version == null)
+            {
+                r.Fail<Response>(TemplateNotFound, string.Format("Cannot find instance of schema with name {0} and version {1}.", instance.ShortName, instance.VersionNumber));
+                return null;
+            }
+            var model = eDocument.Core.Model.CoreModel.FromXml(xml != null ? XElement.Parse(xml) : Store.LoadData(referenceNumber) ?? new XElement("data"));
+            var document = eDocument.DOM.DefinitionReader.Read(eDocument.DOM.DefinitionReader.Load(Catalog.ReadDefinition(version)), culture ?? model.EffectiveUICulture);
+            title = document.Caption ?? instance.InstanceName;
+            var sections = new List<PdfSection> { new PdfSection(null).Add("Referansenummer", instance.ReferenceNumber)
+                .Add(instance.IsSubmitted ? "Innsendt" : "Lagret", instance.UpdatedOn.ToString("dd.MM.yyyy HH:mm")) };
+            foreach (var page in document.Sections.Where(s => s.EvaluateVisible(model)))
+            {
+                var section = new PdfSection(page.Caption);
+                Values(page.Fields, model, null, "", section);
+                sections.Add(section);
+            }
+            return sections;
+        }
+
+        private static void Values(IEnumerable<eDocument.Controls.Field> fields, eDocument.Core.Model.ICoreModel model, eDocument.Core.Model.IFieldIdentificator container, string prefix, PdfSection section)
+        {
+            foreach (var field in fields.Where(f => f is eDocument.Controls.IInput && !(f is eDocument.Controls.INonVisual) && f.EvaluateVisible(model, container, false)))
+            {
+                var label = prefix + (field.Caption ?? field.Name);
+                var panel = field as eDocument.Controls.Panel;
+                var grid = field as eDocument.Controls.DataGrid;
+                IEnumerable<eDocument.Core.Model.IFieldIdentificator> rows = null;
+                if (panel != null) rows = panel.GetPanelRowInstances(model).Where(row => !row.IsEmpty(model, null));
+                if (grid != null) rows = grid.GetRowInstances(model).Where(row => !row.IsEmpty(model, null));
+                if (rows == null) { section.Add(label, field.GetPresentationStringValue(model, container) ?? ""); continue; }
+                var n = 0;
+                foreach (var row in rows)
+                    Values(panel != null ? panel.GetFields() : grid.RowTemplate.RowColumns.Select(c => c.Field), model, row, label + " " + ++n + ": ", section);
+            }
         }
 
         private Instance[] InstancesOf(string user, bool submitted)
