@@ -142,10 +142,10 @@ namespace Garnoto.Components
             // Prepend declarations
             sb.Insert(0, leftSide);
             // When a previous-page value is not numeric and the calculation is delayed, the right
-            // side returned null, so the function only blanks the outputs and returns without the
-            // declarations.
+            // side returned null, so the function only declares and blanks the outputs and returns.
             if (_insertReturn)
             {
+                sb.Clear().Append(_jsDeclaration).Append(leftSide);
                 sb.Append("''\n");
                 sb.Append("return;\n");
             }
@@ -307,7 +307,7 @@ namespace Garnoto.Components
             }
             else
             {
-                string conditionFunction = "condition_" + number.SourceField.OuterGuid + "()";
+                string conditionFunction = "condition_" + (number.SourceField.ParentPanel == null || number.SourceField.ParentPanel.MaxRows > 1 ? source_field_outerguid : number.SourceField.OuterGuid) + "()";
                 if (number.SourceField is DateBox)
                     _jsVarAssign.Append("if(" + variable_field + " != null && " + conditionFunction + " && isDate(" + variable_field + ".value))\n");
                 else

@@ -168,7 +168,7 @@ namespace Garnoto.Components
 				if( _datagridCondition == true )
 		 			_javascriptBuilderRef.Append("\n\t\t hideTableColumnHeader(outputField);");
 			
-				_javascriptBuilderRef.Append("\n\t return false;");
+				_javascriptBuilderRef.Append("\n\t return true;");
 			}
 			else
 			{
@@ -218,7 +218,7 @@ namespace Garnoto.Components
 
 			javaScriptBuilder.Append(
 			"\n\n" +
-			"\t divConditionField = jquery('#"+ conditionField.InnerGuid +"');");
+			"\t divConditionField = jquery('#"+ conditionFieldId.Substring(0, conditionFieldId.Length - conditionField.OuterGuid.Length) + conditionField.InnerGuid +"');");
 			
 			//If the element containg the conditional field will be displayed as hidden we will assume that the condition cannot succeed.
 			javaScriptBuilder.Append("\n\n\t if(jquery(divConditionField).css('display') == 'none') ");
@@ -261,7 +261,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) != " + condition.ConditionValue.ToString().Trim() + ")" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.HasValue)
+				else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -274,7 +274,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) == '')" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
+				else if (condition.LogicalOperator == LogicalOperator.HasValue)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -287,7 +287,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) != '')" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.LessThan)
+				else if (condition.LogicalOperator == LogicalOperator.NotLessThan)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -296,15 +296,11 @@ namespace Garnoto.Components
 					}
 					else
 					{
-						// In any mode the inverted operators are used on purpose: the emitted test
-						// is the condition itself, so success shows the field, e.g. LessThan 5
-						// emits "value >= 5" here only in the All branch's negation form; keep the
-						// pairs in step when editing.
 						javaScriptBuilder.Append("\n" +
 							"\t if(jQuery.trim(conditionField.value) >= " + condition.ConditionValue.ToString().Trim() + ")" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.GreaterThan)
+				else if (condition.LogicalOperator == LogicalOperator.NotGreaterThan)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -317,7 +313,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) <= " + condition.ConditionValue.ToString().Trim() + ")" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.NotGreaterThan)
+				else if (condition.LogicalOperator == LogicalOperator.GreaterThan)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -330,7 +326,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) > " + condition.ConditionValue.ToString().Trim() + ")" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.NotLessThan)
+				else if (condition.LogicalOperator == LogicalOperator.LessThan)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -415,7 +411,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) != '" + condition.ConditionValue.ToString().Trim() + "')" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.HasValue)
+				else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -428,7 +424,7 @@ namespace Garnoto.Components
 							"\t if(jQuery.trim(conditionField.value) == '')" + GetIfBody(true));
 					}
 				}
-				else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
+				else if (condition.LogicalOperator == LogicalOperator.HasValue)
 				{
 					if (condition.ParentCollection.All)
 					{
@@ -627,7 +623,7 @@ namespace Garnoto.Components
 								 "\t if(!match)" + GetIfBody(true));
 						}
 					}
-					else if (condition.LogicalOperator == LogicalOperator.HasValue)
+					else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
 					{
 						if (condition.ParentCollection.All)
 						{
@@ -652,7 +648,7 @@ namespace Garnoto.Components
 								 "\t if(!match)" + GetIfBody(true));
 						}
 					}
-					else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
+					else if (condition.LogicalOperator == LogicalOperator.HasValue)
 					{
 						if (condition.ParentCollection.All)
 						{
@@ -727,7 +723,7 @@ namespace Garnoto.Components
 								 "\t if(!match)" + GetIfBody(true));
 						}
 					}
-					else if (condition.LogicalOperator == LogicalOperator.HasValue)
+					else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
 					{
 						if (condition.ParentCollection.All)
 						{
@@ -756,7 +752,7 @@ namespace Garnoto.Components
 								 "\t if(!match)" + GetIfBody(true));
 						}
 					}
-					else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
+					else if (condition.LogicalOperator == LogicalOperator.HasValue)
 					{						
 						if (condition.ParentCollection.All)
 						{		
@@ -830,7 +826,7 @@ namespace Garnoto.Components
 								 "\t if(selectedIndex != " + index.ToString() + ")" + GetIfBody(true));
 						}
 					}
-					else if (condition.LogicalOperator == LogicalOperator.HasValue)
+					else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
 					{
 						if (condition.ParentCollection.All)
 						{
@@ -843,7 +839,7 @@ namespace Garnoto.Components
 							else
 							{
 								// Without a blank item a selection always exists, so in All mode
-								// HasValue emits an unconditional block and the function returns
+								// HasNoValue emits an unconditional block and the function returns
 								// there.
 								javaScriptBuilder.Append(GetIfBody(false));
 							}
@@ -858,7 +854,7 @@ namespace Garnoto.Components
 							}
 						}
 					}
-					else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
+					else if (condition.LogicalOperator == LogicalOperator.HasValue)
 					{
 						if (condition.ParentCollection.All)
 						{
@@ -877,7 +873,7 @@ namespace Garnoto.Components
 							}
 							else
 							{
-								// Without a blank item HasNoValue can never hold, so in Any mode
+								// Without a blank item HasValue always holds, so in Any mode
 								// the block is unconditional.
 								javaScriptBuilder.Append(GetIfBody(true));
 							}

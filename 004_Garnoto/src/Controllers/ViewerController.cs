@@ -59,10 +59,11 @@ namespace Garnoto.Controllers
 		/// <summary>
 		/// Takes the values of the page shown, then: next (checks the page; the last page leads to the
 		/// summary page), previous, summary, page (go to a page: the document map and the summary's
-		/// links), save, submit or flowrule (submit through that workflow rule); location names the page
-		/// posted. A move ends in a redirect to Show; problems, a save and a refused submit are shown at once.
+		/// links), save, submit or flowrule (submit through that workflow rule), rows (add, delete or move a
+		/// row of a panel or grid: ViewerContext.ChangeRows); location names the page posted. A move ends in
+		/// a redirect to Show; problems, a save and a refused submit are shown at once.
 		/// </summary>
-		public void Post(string cmd, string page, string flowrule, string location)
+		public void Post(string cmd, string page, string flowrule, string location, string rows)
 		{
 			var viewer = ViewerContext;
 			if (!string.IsNullOrEmpty(location))
@@ -82,6 +83,7 @@ namespace Garnoto.Controllers
 			var anchor = string.Empty;
 			if (!string.IsNullOrEmpty(flowrule)) cmd = "submit";
 			else if (!string.IsNullOrEmpty(page)) cmd = "page";
+			else if (!string.IsNullOrEmpty(rows)) cmd = "rows";
 			switch ((cmd ?? string.Empty).ToLowerInvariant())
 			{
 				case "next":
@@ -98,6 +100,9 @@ namespace Garnoto.Controllers
 					break;
 				case "summary":
 					ViewerContext.IsShowingSummaryPage = true;
+					break;
+				case "rows":
+					anchor = "#" + viewer.ChangeRows(rows);
 					break;
 				case "page":
 					ViewerContext.IsShowingSummaryPage = false;

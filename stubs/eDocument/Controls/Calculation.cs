@@ -38,6 +38,30 @@ namespace eDocument.Controls.Calculation
         }
     }
 
+    [Serializable]
+    public class SubtractionOperator : Operator
+    {
+        public override string GetJavaScript() { return "-"; }
+
+        internal override decimal Apply(decimal left, decimal right) { return left - right; }
+    }
+
+    [Serializable]
+    public class MultiplicationOperator : Operator
+    {
+        public override string GetJavaScript() { return "*"; }
+
+        internal override decimal Apply(decimal left, decimal right) { return left * right; }
+    }
+
+    [Serializable]
+    public class DivisionOperator : Operator
+    {
+        public override string GetJavaScript() { return "/"; }
+
+        internal override decimal Apply(decimal left, decimal right) { return right == 0 ? 0 : left / right; }
+    }
+
     /// <summary>The value of a field (in a container) as an operand.</summary>
     [Serializable]
     public class Number : CalculationUnit
@@ -77,12 +101,13 @@ namespace eDocument.Controls.Calculation
             return Evaluate(model, container) != null;
         }
 
-        /// <summary>The number in the field; a date counts as milliseconds since 1970 (as the browser's Date.parse).</summary>
+        /// <summary>The number in the field; a date counts as milliseconds since 1970 (as the browser's Date.parse); none when its conditions hide it.</summary>
         internal decimal? Evaluate(ICoreModel model, IFieldIdentificator container)
         {
             var input = SourceField as InputField;
             if (input == null) return null;
-            var where = ContainerIdentificator ?? container;
+            var where = ContainerIdentificator ?? (SourceField.RowContainer != null ? container : null);
+            if (input.VisibleConditions != null && input.VisibleConditions.Count > 0 && !input.VisibleConditions.Evaluate(model, where)) return null;
             var date = input as DateBox;
             if (date != null)
             {
@@ -135,8 +160,8 @@ namespace eDocument.Controls.Calculation
             get { return OutputFields; }
         }
 
-        /// <summary>Decimals in the result.</summary>
-        public int Precision { get; set; }
+        /// <summary>Decimals in the result (2 unless set).</summary>
+        public int Precision { get; set; } = 2;
 
         /// <summary>Whether the result is made positive.</summary>
         public bool Absolute { get; set; }
@@ -166,31 +191,51 @@ namespace eDocument.Controls.Calculation
             Execute(context, model, null);
         }
 
-        /// <summary>Computes the value and writes it (rounded to Precision; empty when delayed and incomplete) into the output fields.</summary>
+        /// <summary>
+        /// Computes the value as the browser's script (CalculationScript) does and writes it into the output fields:
+        /// * and / before + and -, rounded half up to Precision decimals with a decimal comma; a date calculation
+        /// gives the days, rounded up; empty when delayed and an operand has no value. container names the row
+        /// of fields in a panel or a grid.
+        /// </summary>
         public void Execute(IExecutionContext context, ICoreModel model, IFieldIdentificator container)
         {
             var units = CalculationUnits.Count > 0 ? CalculationUnits : SourceFields.SelectMany(f => new CalculationUnit[] { new AdditionOperator(), new Number(f) }).Skip(1).ToList();
-            decimal? result = null;
+            var terms = new List<decimal>();
+            var operators = new List<Operator>();
             Operator pending = null;
             var incomplete = false;
             foreach (var unit in units)
             {
                 var number = unit as Number;
-                if (number == null) { pending = unit as Operator; continue; }
+                if (number == null) { pending = unit as Operator ?? pending; continue; }
                 var value = number.Evaluate(model, container);
-                if (value == null) incomplete = true;
-                result = result == null || pending == null ? (value ?? 0m) : pending.Apply(result.Value, value ?? 0m);
+                incomplete |= value == null;
+                if (terms.Count > 0 && (pending is MultiplicationOperator || pending is DivisionOperator))
+                    terms[terms.Count - 1] = pending.Apply(terms[terms.Count - 1], value ?? 0m);
+                else
+                {
+                    if (terms.Count > 0) operators.Add(pending ?? new AdditionOperator());
+                    terms.Add(value ?? 0m);
+                }
                 pending = null;
             }
 
             string text = null;
-            if (result != null && !(DelayCalculation && incomplete))
+            if (terms.Count > 0 && !(DelayCalculation && incomplete))
             {
-                var value = Math.Round(Absolute ? Math.Abs(result.Value) : result.Value, Math.Max(Precision, 0));
-                text = value.ToString("F" + Math.Max(Precision, 0), CultureInfo.InvariantCulture);
+                var result = terms[0];
+                for (var i = 1; i < terms.Count; i++) result = operators[i - 1].Apply(result, terms[i]);
+                if (GetCalculationType() == CalculationType.DateCalculation)
+                    result = Math.Ceiling(result / 86400000m);
+                else
+                {
+                    var scale = (decimal)Math.Pow(10, Math.Max(Precision, 0));
+                    result = Math.Floor((Absolute ? Math.Abs(result) : result) * scale + 0.5m) / scale;
+                }
+                text = result.ToString("0.##########", CultureInfo.InvariantCulture).Replace('.', ',');
             }
             foreach (var output in OutputFields.OfType<InputField>())
-                output.SetStringValue(text, model, output.ParentPanel != null || output.Parent is DataGrid ? container : null);
+                output.SetStringValue(text, model, output.RowContainer != null ? container : null);
         }
     }
 }

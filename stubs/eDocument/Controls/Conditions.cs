@@ -42,49 +42,57 @@ namespace eDocument.Controls
 
         public ConditionCollection ParentCollection { get; set; }
 
+        /// <summary>
+        /// Whether the condition holds, as the browser's test (ConditionScript) decides it: a field that is shown
+        /// by no condition of its own fails every test; text is compared as it is (case and all) after trimming;
+        /// a number field's value is a number, empty counting as 0 and other text as no number (no comparison
+        /// holds); a choice holds Equals when that option is chosen and HasValue when any is. container names
+        /// the row when the condition's field is in a panel or a grid.
+        /// </summary>
         public bool Evaluate(ICoreModel model, IFieldIdentificator container)
         {
             var input = ConditionField as InputField;
-            if (input == null) return false;
+            if (input == null || IsFieldHidden(model, container)) return false;
+            var where = input.RowContainer != null ? container : null;
             var choice = input as MultipleChoiceControl;
             var option = ConditionValue as IFieldOption;
-            var expected = option != null ? option.Name : Convert.ToString(ConditionValue, CultureInfo.InvariantCulture) ?? "";
-            var value = input.GetStringValue(model, container) ?? "";
+            var expected = (option != null ? option.Name : Convert.ToString(ConditionValue, CultureInfo.InvariantCulture) ?? "").Trim();
+            var value = (input.GetStringValue(model, where) ?? "").Trim();
+            var number = value.Length == 0 ? 0m : NumberBox.ParseNumber(value);
+            var limit = NumberBox.ParseNumber(expected);
+            var numeric = input is NumberBox && number != null && limit != null;
 
             switch (LogicalOperator)
             {
                 case LogicalOperator.None: return true;
-                case LogicalOperator.HasValue: return !input.IsEmpty(model, container);
-                case LogicalOperator.HasNoValue: return input.IsEmpty(model, container);
+                case LogicalOperator.HasValue: return !input.IsEmpty(model, where);
+                case LogicalOperator.HasNoValue: return input.IsEmpty(model, where);
                 case LogicalOperator.Equals:
                 case LogicalOperator.NotEquals:
-                    var equal = choice != null
-                        ? choice.GetSelectedNames(model, container).Contains(expected, StringComparer.OrdinalIgnoreCase)
-                        : Compare(value, expected) == 0;
+                    var equal = choice != null ? choice.GetSelectedNames(model, where).Contains(expected, StringComparer.OrdinalIgnoreCase)
+                        : input is NumberBox ? numeric && number == limit : value == expected;
                     return equal == (LogicalOperator == LogicalOperator.Equals);
-                case LogicalOperator.LessThan: return Compare(value, expected) < 0;
-                case LogicalOperator.GreaterThan: return Compare(value, expected) > 0;
-                case LogicalOperator.NotGreaterThan: return Compare(value, expected) <= 0;
-                case LogicalOperator.NotLessThan: return Compare(value, expected) >= 0;
-                case LogicalOperator.Contains: return value.IndexOf(expected, StringComparison.OrdinalIgnoreCase) >= 0;
-                case LogicalOperator.NotContains: return value.IndexOf(expected, StringComparison.OrdinalIgnoreCase) < 0;
-                case LogicalOperator.StartsWith: return value.StartsWith(expected, StringComparison.OrdinalIgnoreCase);
-                case LogicalOperator.NotStartsWith: return !value.StartsWith(expected, StringComparison.OrdinalIgnoreCase);
-                case LogicalOperator.EndsWith: return value.EndsWith(expected, StringComparison.OrdinalIgnoreCase);
-                case LogicalOperator.NotEndsWith: return !value.EndsWith(expected, StringComparison.OrdinalIgnoreCase);
+                case LogicalOperator.LessThan: return numeric && number < limit;
+                case LogicalOperator.GreaterThan: return numeric && number > limit;
+                case LogicalOperator.NotGreaterThan: return numeric && number <= limit;
+                case LogicalOperator.NotLessThan: return numeric && number >= limit;
+                case LogicalOperator.Contains: return value.IndexOf(expected, StringComparison.Ordinal) >= 0;
+                case LogicalOperator.NotContains: return value.IndexOf(expected, StringComparison.Ordinal) < 0;
+                case LogicalOperator.StartsWith: return value.StartsWith(expected, StringComparison.Ordinal);
+                case LogicalOperator.NotStartsWith: return !value.StartsWith(expected, StringComparison.Ordinal);
+                case LogicalOperator.EndsWith: return value.EndsWith(expected, StringComparison.Ordinal);
+                case LogicalOperator.NotEndsWith: return !value.EndsWith(expected, StringComparison.Ordinal);
                 case LogicalOperator.DoesMatchRegex: return Regex.IsMatch(value, expected);
                 case LogicalOperator.DoesNotMatchRegex: return !Regex.IsMatch(value, expected);
                 default: return false;
             }
         }
 
-        /// <summary>Numbers as numbers, anything else as text without regard to case.</summary>
-        private static int Compare(string value, string expected)
+        /// <summary>Whether the condition's field is hidden by its own conditions (in the row container names).</summary>
+        internal bool IsFieldHidden(ICoreModel model, IFieldIdentificator container)
         {
-            var a = NumberBox.ParseNumber(value);
-            var b = NumberBox.ParseNumber(expected);
-            if (a != null && b != null) return a.Value.CompareTo(b.Value);
-            return string.Compare(value, expected, StringComparison.OrdinalIgnoreCase);
+            var input = ConditionField as InputField;
+            return input != null && !input.IsHidden && !input.EvaluateVisible(model, input.RowContainer != null ? container : null, false);
         }
     }
 
@@ -109,10 +117,20 @@ namespace eDocument.Controls
             base.Add(condition);
         }
 
+        /// <summary>
+        /// As the browser's script decides: in order, a condition whose field is hidden fails the collection (in either mode),
+        /// else the first condition that fails (All) or holds (any) decides.
+        /// </summary>
         public bool Evaluate(ICoreModel model, IFieldIdentificator container)
         {
             if (Count == 0) return true;
-            return All ? Enumerable.All(this, c => c.Evaluate(model, container)) : Enumerable.Any(this, c => c.Evaluate(model, container));
+            foreach (var condition in this)
+            {
+                var holds = condition.Evaluate(model, container);
+                if (!holds && (All || condition.IsFieldHidden(model, container))) return false;
+                if (holds && !All) return true;
+            }
+            return All;
         }
     }
 }

@@ -19,6 +19,33 @@ namespace eDocument.Controls
             if (stored.Length > 0) return stored;
             return Enumerable.Range(1, Math.Max(minRows, 1)).Select(i => container.OuterGuid + "_" + i.ToString(CultureInfo.InvariantCulture)).ToArray();
         }
+
+        /// <summary>
+        /// Adds a row at the end ("add"; its id is the container's id and a number no row had), deletes the row
+        /// ("delete", its values too) or moves it one place ("up", "down"), within MinRows and MaxRows.
+        /// </summary>
+        public static void Change(InputField container, ICoreModel model, int minRows, int maxRows, IEnumerable<Field> fields, string command, string rowId)
+        {
+            var ids = Ids(container, model, minRows).ToList();
+            var at = ids.IndexOf(rowId);
+            if (command == "add" && ids.Count < maxRows)
+            {
+                var last = ids.Select(id => id.Substring(id.LastIndexOf('_') + 1)).Select(n => { int i; return int.TryParse(n, out i) ? i : 0; }).DefaultIfEmpty(0).Max();
+                ids.Add(container.OuterGuid + "_" + (last + 1).ToString(CultureInfo.InvariantCulture));
+            }
+            else if (command == "delete" && at >= 0 && ids.Count > minRows)
+            {
+                foreach (var input in fields.OfType<IInput>()) input.SetStringValue(null, model, new FieldIdentificator(rowId));
+                ids.RemoveAt(at);
+            }
+            else if ((command == "up" && at > 0) || (command == "down" && at >= 0 && at < ids.Count - 1))
+            {
+                var other = command == "up" ? at - 1 : at + 1;
+                ids[at] = ids[other];
+                ids[other] = rowId;
+            }
+            model.SetValue(container.OuterGuid, null, string.Join(";", ids));
+        }
     }
 
     [Serializable]
@@ -64,14 +91,22 @@ namespace eDocument.Controls
 
         public int SpaceBetweenRows { get; set; }
 
+        /// <summary>The rows; a panel of one row (MaxRows 1) has the panel's own id as its row's.</summary>
         public PanelRowInstance[] GetPanelRowInstances(ICoreModel model)
         {
+            if (MaxRows <= 1) return new[] { new PanelRowInstance(this, OuterGuid) };
             return Rows.Ids(this, model, MinRows).Select(id => new PanelRowInstance(this, id)).ToArray();
         }
 
         public int GetPanelRowInstanceCount(ICoreModel model)
         {
-            return Rows.Ids(this, model, MinRows).Length;
+            return GetPanelRowInstances(model).Length;
+        }
+
+        /// <summary>Adds, deletes or moves a row (Rows.Change).</summary>
+        public void ChangeRows(ICoreModel model, string command, string rowId)
+        {
+            Rows.Change(this, model, MinRows, MaxRows, GetFields(), command, rowId);
         }
 
         public bool ContainsData(ICoreModel model)
@@ -200,6 +235,12 @@ namespace eDocument.Controls
             return Rows.Ids(this, model, MinRows).Length;
         }
 
+        /// <summary>Adds, deletes or moves a row (Rows.Change).</summary>
+        public void ChangeRows(ICoreModel model, string command, string rowId)
+        {
+            Rows.Change(this, model, MinRows, MaxRows, RowTemplate.RowColumns.Select(c => c.Field), command, rowId);
+        }
+
         public RowInstance GetRow(string id, ICoreModel model)
         {
             return GetRowInstances(model).FirstOrDefault(r => r.RowInstanceID == id);
@@ -210,9 +251,10 @@ namespace eDocument.Controls
             return GetRowInstances(model).Count(r => !r.IsEmpty(model, null));
         }
 
+        /// <summary>Whether the grid has no rows (GetNumberOfRowsWithData tells whether any row has data).</summary>
         public override bool IsEmpty(ICoreModel model, IFieldIdentificator container = null)
         {
-            return GetNumberOfRowsWithData(model) == 0;
+            return GetRowInstanceCount(model) == 0;
         }
 
         public bool ContainsField<T>() where T : Field

@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Text;
 using eDocument.Core.Model;
 
@@ -86,16 +87,25 @@ namespace eDocument.Controls
 
         public bool UseRelativePositioning { get; set; }
 
-        /// <summary>The page, panel or grid the field sits in.</summary>
+        /// <summary>The page the field sits on (also for a field in a panel or a grid).</summary>
         public IFieldContainer Parent { get; set; }
 
         /// <summary>The panel the field repeats in, or null.</summary>
-        public Panel ParentPanel
+        public Panel ParentPanel { get; set; }
+
+        /// <summary>The grid the field is a column (or footer field) of, or null.</summary>
+        public DataGrid ParentGrid { get; set; }
+
+        /// <summary>The panel or grid whose rows the field repeats in, or null.</summary>
+        internal InputField RowContainer
         {
-            get { return Parent as Panel; }
+            get { return (InputField)ParentPanel ?? ParentGrid; }
         }
 
         public ConditionCollection VisibleConditions { get; set; }
+
+        /// <summary>The fields whose conditions read this field (DefinitionReader fills it).</summary>
+        internal List<Field> Dependents = new List<Field>();
 
         /// <summary>Where the field is: the ids from its page down to itself, comma-separated.</summary>
         public string Location
@@ -103,11 +113,9 @@ namespace eDocument.Controls
             get
             {
                 var parts = new List<string> { OuterGuid };
-                for (var parent = Parent; parent != null; parent = (parent as Field) != null ? ((Field)parent).Parent : null)
-                {
-                    var parentField = parent as Field;
-                    parts.Insert(0, parentField != null ? parentField.OuterGuid : Convert.ToString(((eDocument.DOM.Section)parent).SectionLocation));
-                }
+                if (RowContainer != null) parts.Insert(0, RowContainer.OuterGuid);
+                var section = Parent as eDocument.DOM.Section;
+                if (section != null) parts.Insert(0, Convert.ToString(section.SectionLocation));
                 return string.Join(",", parts);
             }
         }
@@ -117,7 +125,7 @@ namespace eDocument.Controls
         {
             if (IsHidden) return false;
             if (VisibleConditions != null && VisibleConditions.Count > 0 && !VisibleConditions.Evaluate(model, container)) return false;
-            return !includeParents || ParentPanel == null || ParentPanel.EvaluateVisible(model, null, true);
+            return !includeParents || RowContainer == null || RowContainer.EvaluateVisible(model, null, true);
         }
 
         /// <summary>The value as the summary page and receipts show it.</summary>
@@ -203,22 +211,33 @@ namespace eDocument.Controls
             if (locks != null) locks.SetLocked(OuterGuid, container, locked);
         }
 
-        /// <summary>The script the field's onclick runs; none for a plain field.</summary>
+        /// <summary>
+        /// The script the field's onchange runs: the condition functions (ConditionScript) of the fields whose
+        /// visibility depends on it, and on those, on the same page and in the same panel or grid (the row's
+        /// function, condition_&lt;row&gt;_&lt;field&gt;, when container names the row).
+        /// </summary>
         public virtual void GetOnClickValue(StringBuilder script, IFieldIdentificator container)
         {
+            var found = new List<Field>();
+            for (var i = -1; i < found.Count; i++)
+                foreach (var d in (i < 0 ? this : found[i]).Dependents)
+                    if (!found.Contains(d) && d.Parent == Parent && d.RowContainer == RowContainer) found.Add(d);
+            foreach (var d in found)
+                script.Append("condition_" + (container != null && RowContainer != null ? container.OuterGuid + "_" : "") + d.OuterGuid + "();");
         }
 
-        /// <summary>The calculations of the form that read this field.</summary>
+        /// <summary>The calculations on the field's page that read it, and for a grid column the footer sum under it.</summary>
         public List<Calculation.Calculation> Calculations(ICoreModel model)
         {
             var result = new List<Calculation.Calculation>();
-            var section = Parent as eDocument.DOM.Section ?? (ParentPanel != null ? ParentPanel.Parent as eDocument.DOM.Section : null);
+            var section = Parent as eDocument.DOM.Section;
             if (section == null) return result;
-            foreach (var field in section.Fields)
-            {
-                var calculation = field as Calculation.Calculation;
-                if (calculation != null && calculation.SourceFields.Contains(this)) result.Add(calculation);
-            }
+            foreach (var calculation in section.GetAllFields().OfType<Calculation.Calculation>())
+                if (calculation.SourceFields.Contains(this) || calculation.CalculationUnits.OfType<Calculation.Number>().Any(n => n.SourceField == this))
+                    result.Add(calculation);
+            if (ParentGrid != null && ParentGrid.FooterRow != null)
+                foreach (var column in ParentGrid.FooterRow.FooterColumns.Where(c => c.RowColumn != null && c.RowColumn.Field == this))
+                    result.Add(new Calculation.Calculation { OutputFields = { column.Field } });
             return result;
         }
     }
@@ -344,9 +363,26 @@ namespace eDocument.Controls
     [Serializable]
     public class Autocomplete : InputField, IValidationable
     {
+        private FieldOptionCollection _options = new FieldOptionCollection();
+
+        /// <summary>The suggestions: the text (Caption) and the item's id (Name).</summary>
+        public FieldOptionCollection Options
+        {
+            get { return _options; }
+            set { _options = value; }
+        }
+
         public string GetMeta(string key, ICoreModel model, IFieldIdentificator container)
         {
             return model.GetValue(OuterGuid + "." + key, container);
+        }
+
+        /// <summary>Also keeps the id of the suggestion with that text (meta "autocompleteId"; none for other text).</summary>
+        public override void SetStringValue(string value, ICoreModel model, IFieldIdentificator container = null)
+        {
+            base.SetStringValue(value, model, container);
+            var item = Options.FirstOrDefault(o => o.ToString() == (value ?? "").Trim());
+            model.SetValue(OuterGuid + ".autocompleteId", container, item != null ? item.Name : null);
         }
     }
 

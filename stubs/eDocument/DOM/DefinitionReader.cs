@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using eDocument.Controls;
+using eDocument.Controls.Calculation;
 
 namespace eDocument.DOM
 {
@@ -14,9 +15,13 @@ namespace eDocument.DOM
     /// The definition: &lt;form caption culture summaryHelp payment paymentField&gt; with &lt;readMore&gt;&lt;item url target&gt;text&lt;/item&gt;&lt;/readMore&gt;
     /// and &lt;page id caption mapCaption help explanation summaryCaption layout&gt; elements. A page holds fields:
     /// text, number, date, ssn, choice (type radio|dropdown|checkbox, with &lt;option name&gt;caption&lt;/option&gt;), file, hidden,
-    /// label and panel (min, max, holding fields). Every field has id (a JS-safe identifier) and may have name, caption, help,
+    /// label, panel (min, max, holding fields), grid (min, max, rownumbers; its fields are the columns, &lt;footer column id
+    /// caption/&gt; a label under a column summing it), autocomplete (with options: name the item's id, text the suggestion) and
+    /// calc (output: the ids of the fields it writes; units: field ids and + - * / between, e.g. "A * B", or sources: ids
+    /// summed; precision, default 2; delay; absolute). Every field has id (a JS-safe identifier) and may have name, caption, help,
     /// explanation, summaryCaption, required, hidden, enabled, x, y and query; &lt;if field op value/&gt; children (op a
-    /// LogicalOperator, default Equals; conditions="all" for all of them) decide when a field or page shows.
+    /// LogicalOperator, default Equals; conditions="all" for all of them) decide when a field or page shows. A date may have
+    /// calendar="true" and dayNames (Full, Short, FirstLetter, FirstTwoLetters, Shortest, or none) over the calendar.
     /// validator and prefill hold plug-ins (Controls/Plugins.cs). The form's cultures (space-separated, default its
     /// culture) are the languages it is offered in; a text attribute X has its translation in X.&lt;culture&gt; (e.g.
     /// caption.en), an option's in text.&lt;culture&gt;. receiptText and receiptEmail (a field's name) are for the receipt.
@@ -99,6 +104,8 @@ namespace eDocument.DOM
                     if (field == null) continue;
                     field.VisibleConditions = Conditions(f, document);
                     field.VisibleConditions.FieldCollection.Add(field);
+                    foreach (var condition in field.VisibleConditions) condition.ConditionField.Dependents.Add(field);
+                    if (field is Calculation) ReadCalculation((Calculation)field, f, document);
                     if (field is PluginField) ((PluginField)field).Configure(f, document);
                 }
             }
@@ -120,7 +127,9 @@ namespace eDocument.DOM
                 field.XPos = (int?)e.Attribute("x") ?? 0;
                 field.YPos = (int?)e.Attribute("y") ?? position;
                 field.RetrieveValueFromQueryStringParameter = (string)e.Attribute("query");
-                field.Parent = container;
+                field.Parent = section;
+                field.ParentPanel = container as Panel;
+                field.ParentGrid = container as DataGrid;
 
                 var input = field as InputField;
                 if (input != null)
@@ -133,10 +142,10 @@ namespace eDocument.DOM
                     input.ShowBuiltInCaption = true;
                 }
 
-                var choice = field as MultipleChoiceControl;
-                if (choice != null)
+                var options = field is MultipleChoiceControl ? ((MultipleChoiceControl)field).Options : field is Autocomplete ? ((Autocomplete)field).Options : null;
+                if (options != null)
                     foreach (var o in e.Elements("option"))
-                        choice.Options.Add(new FieldOption { Name = (string)o.Attribute("name") ?? o.Value, Caption = Text(o, "text") ?? o.Value });
+                        options.Add(new FieldOption { Name = (string)o.Attribute("name") ?? o.Value, Caption = Text(o, "text") ?? o.Value });
 
                 var panel = field as Panel;
                 if (panel != null)
@@ -147,6 +156,23 @@ namespace eDocument.DOM
                     ReadFields(e, panel, section, document);
                 }
 
+                var grid = field as DataGrid;
+                if (grid != null)
+                {
+                    grid.MinRows = (int?)e.Attribute("min") ?? 1;
+                    grid.MaxRows = (int?)e.Attribute("max") ?? 10;
+                    grid.EnableAdd = grid.EnableDelete = grid.MaxRows > grid.MinRows;
+                    grid.ShowRowNumber = (bool?)e.Attribute("rownumbers") ?? false;
+                    ReadFields(e, grid, section, document);
+                    grid.FooterRow = new FooterRow();
+                    foreach (var footer in e.Elements("footer"))
+                        grid.FooterRow.FooterColumns.Add(new FooterColumn
+                        {
+                            RowColumn = grid.RowTemplate.RowColumns.First(c => c.Field.OuterGuid == (string)footer.Attribute("column")),
+                            Field = new DataLabel { OuterGuid = (string)footer.Attribute("id"), Name = (string)footer.Attribute("id"), Caption = Text(footer, "caption"), SummaryPageCaption = Text(footer, "caption"), Parent = section, ParentGrid = grid }
+                        });
+                }
+
                 var ssn = field as SocialSecurityNumberBox;
                 if (ssn != null) ssn.Signer = (bool?)e.Attribute("signer") ?? false;
 
@@ -154,6 +180,7 @@ namespace eDocument.DOM
                 if (file != null) file.AllowedExtensions = (string)e.Attribute("extensions");
 
                 if (container is Panel) ((Panel)container).Fields.Add(field);
+                else if (container is DataGrid) ((DataGrid)container).RowTemplate.RowColumns.Add(new RowColumn { Field = field });
                 else section.Fields.Add(field);
             }
         }
@@ -164,12 +191,18 @@ namespace eDocument.DOM
             {
                 case "text": return new TextBox { MaxLength = (int?)e.Attribute("maxLength") ?? 0 };
                 case "number": return new NumberBox();
-                case "date": return (bool?)e.Attribute("calendar") == true ? new DateCalendarBox { ShowDayHeader = true } : new DateBox();
+                case "date":
+                    if ((bool?)e.Attribute("calendar") != true) return new DateBox();
+                    var days = (string)e.Attribute("dayNames") ?? "Full";
+                    return new DateCalendarBox { ShowDayHeader = days != "none", DayNameFormat = days == "none" ? 0 : (System.Web.UI.WebControls.DayNameFormat)Enum.Parse(typeof(System.Web.UI.WebControls.DayNameFormat), days, true) };
                 case "ssn": return new SocialSecurityNumberBox();
                 case "file": return new FileBox();
                 case "hidden": return new HiddenBox();
                 case "label": return new DataLabel();
                 case "panel": return new Panel();
+                case "grid": return new DataGrid();
+                case "autocomplete": return new Autocomplete();
+                case "calc": return new Calculation();
                 case "validator": return new ValidatorField();
                 case "prefill": return new PrefillField();
                 case "choice":
@@ -181,6 +214,21 @@ namespace eDocument.DOM
                     }
                 default: return null;
             }
+        }
+
+        private static void ReadCalculation(Calculation calculation, XElement e, Document document)
+        {
+            Func<string, InputField> field = id => document.GetAllFields().OfType<InputField>().FirstOrDefault(f => f.OuterGuid == id)
+                ?? throw new InvalidDataException("A calculation names a field the form does not have: " + id);
+            var split = new[] { ' ' };
+            calculation.Precision = (int?)e.Attribute("precision") ?? 2;
+            calculation.DelayCalculation = (bool?)e.Attribute("delay") ?? false;
+            calculation.Absolute = (bool?)e.Attribute("absolute") ?? false;
+            foreach (var id in ((string)e.Attribute("output") ?? "").Split(split, StringSplitOptions.RemoveEmptyEntries)) calculation.OutputFields.Add(field(id));
+            foreach (var id in ((string)e.Attribute("sources") ?? "").Split(split, StringSplitOptions.RemoveEmptyEntries)) calculation.SourceFields.Add(field(id));
+            foreach (var unit in ((string)e.Attribute("units") ?? "").Split(split, StringSplitOptions.RemoveEmptyEntries))
+                calculation.CalculationUnits.Add(unit == "+" ? new AdditionOperator() : unit == "-" ? new SubtractionOperator() : unit == "*" ? new MultiplicationOperator()
+                    : unit == "/" ? (CalculationUnit)new DivisionOperator() : new Number(field(unit)));
         }
 
         private static ConditionCollection Conditions(XElement e, Document document)

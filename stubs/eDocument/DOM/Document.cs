@@ -94,9 +94,24 @@ namespace eDocument.DOM
             return VisibleConditions == null || VisibleConditions.Evaluate(model, null);
         }
 
+        /// <summary>Whether the field is on the page, also in a panel or a grid of it.</summary>
         public bool ContainsField(Field field)
         {
-            return Fields.Contains(field);
+            return GetAllFields().Contains(field);
+        }
+
+        /// <summary>The page's fields, those in its panels and grids (columns and footer fields) included.</summary>
+        public IEnumerable<Field> GetAllFields()
+        {
+            foreach (var field in Fields)
+            {
+                yield return field;
+                var panel = field as Panel;
+                if (panel != null) foreach (var inner in panel.GetFields()) yield return inner;
+                var grid = field as DataGrid;
+                if (grid != null) foreach (var column in grid.RowTemplate.RowColumns) yield return column.Field;
+                if (grid != null && grid.FooterRow != null) foreach (var column in grid.FooterRow.FooterColumns) yield return column.Field;
+            }
         }
 
         /// <summary>Whether every shown field on the page has a valid value.</summary>
@@ -113,10 +128,13 @@ namespace eDocument.DOM
             {
                 if (!field.EvaluateVisible(model, null, false)) continue;
                 var panel = field as Panel;
-                if (panel != null)
+                var grid = field as DataGrid;
+                if (panel != null || grid != null)
                 {
-                    foreach (var row in panel.GetPanelRowInstances(model))
-                        foreach (var inner in panel.GetFields().OfType<InputField>().Where(f => f.EvaluateVisible(model, row, false)))
+                    var rows = panel != null ? panel.GetPanelRowInstances(model) : (IEnumerable<IFieldIdentificator>)grid.GetRowInstances(model);
+                    var inners = panel != null ? panel.GetFields() : grid.RowTemplate.RowColumns.Select(c => c.Field);
+                    foreach (var row in rows)
+                        foreach (var inner in inners.OfType<InputField>().Where(f => f.EvaluateVisible(model, row, false)))
                             Check(inner, model, row, results);
                 }
                 else
@@ -206,15 +224,7 @@ namespace eDocument.DOM
         /// <summary>Every field of the form, those in panels and grids included.</summary>
         public IEnumerable<Field> GetAllFields()
         {
-            foreach (var section in Sections)
-                foreach (var field in section.Fields)
-                {
-                    yield return field;
-                    var panel = field as Panel;
-                    if (panel != null) foreach (var inner in panel.GetFields()) yield return inner;
-                    var grid = field as DataGrid;
-                    if (grid != null) foreach (var column in grid.RowTemplate.RowColumns) yield return column.Field;
-                }
+            return Sections.SelectMany(s => s.GetAllFields());
         }
 
         public Field GetFirstFieldWithName(string name)

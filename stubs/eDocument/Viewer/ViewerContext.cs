@@ -10,6 +10,7 @@ using System.Linq;
 using System.Web;
 using System.Xml.Linq;
 using eDocument.Controls;
+using eDocument.Controls.Calculation;
 using eDocument.Core;
 using eDocument.Core.Model;
 using eDocument.Core.Services;
@@ -157,11 +158,62 @@ namespace eDocument.Viewer.Model.Context
             foreach (var field in Iterator.CurrentSection.Fields.OfType<InputField>())
             {
                 var panel = field as Panel;
-                if (panel == null) Post(field, null, form, files);
-                else foreach (var row in panel.GetPanelRowInstances(CoreModel))
-                    foreach (var inner in panel.GetFields().OfType<InputField>()) Post(inner, row, form, files);
+                var grid = field as DataGrid;
+                if (panel != null)
+                    foreach (var row in panel.GetPanelRowInstances(CoreModel))
+                        foreach (var inner in panel.GetFields().OfType<InputField>()) Post(inner, row, form, files);
+                else if (grid != null)
+                    foreach (var row in grid.GetRowInstances(CoreModel))
+                        foreach (var column in grid.RowTemplate.RowColumns.Select(c => c.Field).OfType<InputField>()) Post(column, row, form, files);
+                else Post(field, null, form, files);
             }
+            RunCalculations();
             RunExecutables();
+        }
+
+        /// <summary>Computes the calculations of the current page (per row in panels and grids) and the sums under grid columns.</summary>
+        private void RunCalculations()
+        {
+            foreach (var field in Iterator.CurrentSection.Fields)
+            {
+                var panel = field as Panel;
+                var grid = field as DataGrid;
+                if (field is Calculation) ((Calculation)field).Execute(ExecutionContext, CoreModel);
+                if (panel != null)
+                    foreach (var row in panel.GetPanelRowInstances(CoreModel))
+                        foreach (var calculation in panel.GetFields().OfType<Calculation>()) calculation.Execute(ExecutionContext, CoreModel, row);
+                if (grid == null) continue;
+                var rows = grid.GetRowInstances(CoreModel);
+                foreach (var row in rows)
+                    foreach (var calculation in grid.RowTemplate.RowColumns.Select(c => c.Field).OfType<Calculation>()) calculation.Execute(ExecutionContext, CoreModel, row);
+                foreach (var column in grid.FooterRow != null ? grid.FooterRow.FooterColumns : new List<FooterColumn>())
+                {
+                    var sum = new Calculation { OutputFields = { column.Field } };
+                    sum.CalculationUnits.AddRange(rows.Select(r => new Number((IInput)column.RowColumn.Field, new FieldIdentificator(r.RowInstanceID))));
+                    sum.UpdateOutputFields(CoreModel);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds a row to a panel or grid of the current page ("add:&lt;id&gt;"), or deletes or moves one
+        /// ("delete|up|down:&lt;row id&gt;"); gives the id of the element around that panel or grid.
+        /// </summary>
+        public string ChangeRows(string command)
+        {
+            var parts = (command ?? "").Split(':');
+            if (parts.Length != 2) return null;
+            foreach (var field in Iterator.CurrentSection.Fields)
+            {
+                var panel = field as Panel;
+                var grid = field as DataGrid;
+                var rows = panel != null ? panel.GetPanelRowInstances(CoreModel).Select(r => r.OuterGuid) : grid != null ? grid.GetRowInstances(CoreModel).Select(r => r.OuterGuid) : null;
+                if (rows == null || (parts[0] == "add" ? field.OuterGuid != parts[1] : !rows.Contains(parts[1]))) continue;
+                if (panel != null) panel.ChangeRows(CoreModel, parts[0], parts[1]);
+                else grid.ChangeRows(CoreModel, parts[0], parts[1]);
+                return field.InnerGuid;
+            }
+            return null;
         }
 
         private void Post(InputField field, IFieldIdentificator container, NameValueCollection form, HttpFileCollectionBase files)

@@ -343,7 +343,7 @@ namespace eDocument.Core.Services
 
         private static void BlankLines(IEnumerable<eDocument.Controls.Field> fields, string prefix, PdfSection section)
         {
-            foreach (var field in fields.Where(f => !(f is eDocument.Controls.HiddenBox)))
+            foreach (var field in fields.Where(f => !(f is eDocument.Controls.INonVisual)))
             {
                 var label = prefix + (field.Caption ?? field.Name);
                 var panel = field as eDocument.Controls.Panel;

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="SSP.MinID.Web.Handlers.LoginPage" %>
