@@ -143,7 +143,7 @@ namespace Garnoto.Controllers
                     string mac = DibsPaymentInfo.CalculateMac(macParams, dibsInfo.HmacKey);
                     macParams.Add("MAC", mac);
 
-                    var client = new RestClient("https://api.dibspayment.com/merchant/v1/JSON/Transaction");
+                    var client = new RestClient(System.Configuration.ConfigurationManager.AppSettings["Garnoto.Dibs.TransactionApiUrl"] ?? "https://api.dibspayment.com/merchant/v1/JSON/Transaction");
                     var request = new RestRequest("CancelTransaction", Method.POST).AddParameter("request", macParams.ToJson());
                     var result = client.Execute(request).Content.FromJson<Dictionary<string, string>>();
                     if (result["status"] == "ACCEPT")

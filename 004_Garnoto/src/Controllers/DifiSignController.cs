@@ -66,6 +66,7 @@ namespace Garnoto.Controllers
             switch (js)
             {
                 case JobStatus.JobStillProcessing:
+                default:
                     {
                         Response.RedirectToUrl(returnUrl);
                         break;

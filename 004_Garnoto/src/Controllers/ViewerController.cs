@@ -1,9 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Web;
 using System.Web.Security;
+using Brevity;
 using Castle.MonoRail.Framework;
+using Digipost.Signature.Api.Client.Core;
+using Digipost.Signature.Api.Client.Direct;
+using Digipost.Signature.Api.Client.Direct.Enums;
 using eDocument.Controls;
+using eDocument.Core.Services;
+using eDocument.Integration.Dibs;
 using eDocument.Viewer.Model.Context;
 using eDocument.Viewer.Util;
 using Garnoto.Exceptions;
@@ -19,7 +26,8 @@ namespace Garnoto.Controllers
 	/// <summary>
 	/// The form viewer: starts, resumes and previews forms. New, Resume and Preview show the form the
 	/// route names; every other action goes on with the form of the session (ViewerFilter): Show shows
-	/// its current page (or its summary page), Post takes the posted page and does what was clicked.
+	/// its current page (or its summary page, or goes on from the payment window: Paid), Post takes the
+	/// posted page and does what was clicked, Signed goes on from signing.
 	/// The filters run after the base chain: the session timeout first, the device, the login prompt,
 	/// then the viewer, which needs the consumer, the user and the prompt's outcome.
 	/// </summary>
@@ -45,6 +53,7 @@ namespace Garnoto.Controllers
 		/// </summary>
 		public void Show()
 		{
+			if (Context.Items["pay"] != null) { Paid(); return; }
 			PropertyBag["viewerUrl"] = ViewerUrl();
 			PropertyBag["preview"] = ViewerContext.ViewerMode == ViewerMode.Preview;
 			if (ViewerContext.IsShowingSummaryPage)
@@ -59,7 +68,7 @@ namespace Garnoto.Controllers
 		/// <summary>
 		/// Takes the values of the page shown, then: next (checks the page; the last page leads to the
 		/// summary page), previous, summary, page (go to a page: the document map and the summary's
-		/// links), save, submit or flowrule (submit through that workflow rule), rows (add, delete or move a
+		/// links), save, submit or flowrule (submit through that workflow rule), pay, sign, rows (add, delete or move a
 		/// row of a panel or grid: ViewerContext.ChangeRows); location names the page posted. A move ends in
 		/// a redirect to Show; problems, a save and a refused submit are shown at once.
 		/// </summary>
@@ -117,6 +126,12 @@ namespace Garnoto.Controllers
 				case "submit":
 					Submit(flowrule);
 					return;
+				case "pay":
+					Pay();
+					return;
+				case "sign":
+					Sign();
+					return;
 			}
 			RedirectToUrl(ViewerUrl() + "/show" + anchor);
 		}
@@ -146,9 +161,13 @@ namespace Garnoto.Controllers
 				return;
 			}
 			var form = (Form)PropertyBag["form"];
-			// Payment (DibsController) and signing (DifiSignController) come before submitting; their
-			// buttons (pay_/sign_ sections of ForwardButton) are not built yet.
-			if (form.IsToBePaid() || form.IsToBeSigned()) throw new KomException("err");
+			// A form to be paid or signed is submitted from Paid or Signed, once that is done.
+			if ((form.IsToBePaid() && viewer.Payment == null) || (form.IsToBeSigned() && viewer.SignedDocument == null))
+			{
+				ViewerContext.IsShowingSummaryPage = true;
+				Show();
+				return;
+			}
 
 			var refid = viewer.Submit(User, flowrule).ReferenceNumber;
 			var document = viewer.Iterator.Document;
@@ -161,6 +180,101 @@ namespace Garnoto.Controllers
 			ViewerFilter.RemoveSessionVariables();
 			SessionVariables.JustSubmitted = true;
 			RedirectToUrl(string.Format("{0}/{1}/kvittering/{2}", Context.ApplicationPath, ControllerContext.CustomActionParameters["consumer"], refid));
+		}
+
+		/// <summary>
+		/// Saves the form and sends the payer to the payment window (appSetting eDocument.Dibs.Url) with the form's
+		/// amount in øre, signed with the consumer's merchant key ("dibs" of its properties); the answer comes back
+		/// through DibsController to the saved form (ViewerFilter's "pay"), and so to Paid.
+		/// </summary>
+		private void Pay()
+		{
+			var viewer = ViewerContext;
+			ViewerContext.IsShowingSummaryPage = true;
+			if (viewer.ViewerMode == ViewerMode.Preview || !viewer.ValidateAll() || !((Form)PropertyBag["form"]).IsToBePaid()) { Show(); return; }
+			var refid = viewer.Save(User).ReferenceNumber;
+			var dibs = Consumer.PropertyBag.ToDictionary("=", "\n", "#")["dibs"].FromJson<Dictionary<string, string>>();
+			var window = new DibsPaymentInfo(true);
+			var site = GetFullSiteRoot(Context);
+			var fields = new Dictionary<string, object>
+			{
+				{ "merchant", dibs["MerchantId"].Trim() }, { "orderId", refid }, { "currency", window.Currency },
+				{ "amount", ((int)(PaymentInfo.GetAmount(viewer.Iterator.Document, viewer.CoreModel) * 100)).ToString() },
+				{ "acceptReturnUrl", site + "/dibs.ashx" }, { "cancelReturnUrl", site + "/dibs.ashx" },
+				{ "s_edoc_consumerUsername", Consumer.Username }, { "s_edoc_extrefid", refid },
+				{ "s_edoc_templateVersionId", viewer.Template.eDocumentTemplateVersionID.ToString() },
+				{ "s_edoc_viewerUrl", site + "/" + Consumer.Username + "/sak/" + refid }
+			};
+			if (window.IsTest) fields["test"] = "1";
+			fields["MAC"] = DibsPaymentInfo.CalculateMac(fields, dibs["HmacKey"].Trim());
+			ViewerFilter.RemoveSessionVariables();
+			PropertyBag["paymentUrl"] = window.Url;
+			PropertyBag["paymentFields"] = fields.ToList();
+			RenderView("pay");
+		}
+
+		/// <summary>
+		/// Back from the payment window: an accepted payment of the form's amount submits the form with it; a
+		/// payment of another amount is cancelled (DibsReturnHandler.CancelTransaction) and, like a declined or
+		/// cancelled one, told on the summary page.
+		/// </summary>
+		private void Paid()
+		{
+			var viewer = ViewerContext;
+			var payment = Session[Context.Items["pay"] + "_payment"] as DibsPaymentInfo;
+			Session.Remove(Context.Items["pay"] + "_payment");
+			Context.Items["pay"] = null;
+			ViewerContext.IsShowingSummaryPage = true;
+			PropertyBag["viewerMessage"] = Errors.err19;
+			if (payment != null && payment.Status == PaymentInfo.PaymentStatus.Success)
+			{
+				payment.AmountRequest = (int)(PaymentInfo.GetAmount(viewer.Iterator.Document, viewer.CoreModel) * 100);
+				if (payment.AmountResult == payment.AmountRequest)
+				{
+					viewer.Payment = payment;
+					Submit(null);
+					return;
+				}
+				PropertyBag["viewerMessage"] = DibsController.DibsReturnHandler.CancelTransaction(payment);
+			}
+			Show();
+		}
+
+		/// <summary>
+		/// Saves the form and sends its signer (the value of its signer field) to the signing service with the form
+		/// as a PDF; DifiSignController.HandleReturn (/difi/signering?refId=) gets the result and sends the user to Signed.
+		/// </summary>
+		private void Sign()
+		{
+			var viewer = ViewerContext;
+			ViewerContext.IsShowingSummaryPage = true;
+			var form = (Form)PropertyBag["form"];
+			if (viewer.ViewerMode == ViewerMode.Preview || !viewer.ValidateAll() || !form.IsToBeSigned()) { Show(); return; }
+			var refid = viewer.Save(User).ReferenceNumber;
+			var ssn = viewer.Iterator.Document.GetSigners(viewer.CoreModel).First().GetStringValue(viewer.CoreModel);
+			var pdf = CoreService.Default.GetInstancePdf(refid, User, null, Consumer.ConsumerID, null, null).PdfBinary;
+			var exit = new Uri(GetFullSiteRoot(Context) + "/difi/signering?refId=" + refid);
+			var job = new Job(new Document(Resource.DifiSignSubject, form.Name, Resource.DifiSignFileName, FileType.Pdf, pdf),
+				new Signer(new PersonalIdentificationNumber(ssn)), refid, new ExitUrls(exit, exit, exit));
+			var response = new DirectClient(Global.DifiSigneringClientConfiguration).Create(job).Result;
+			DifiSignController.PutData(Session, refid, response, ViewerUrl() + "/signed?refId=" + refid, ssn);
+			RedirectToUrl(response.ResponseUrls.GetSingleRedirectUrl().Url.ToString());
+		}
+
+		/// <summary>Back from signing: a signed form is submitted with its signed PDF; otherwise the summary page says so.</summary>
+		public void Signed(string refId)
+		{
+			var signed = DifiSignController.GetSignInfo(refId);
+			DifiSignController.RemoveSignInfo(refId);
+			ViewerContext.IsShowingSummaryPage = true;
+			if (signed != null && signed.JobStatus == JobStatus.Succeeded)
+			{
+				ViewerContext.SignedDocument = signed.Pades;
+				Submit(null);
+				return;
+			}
+			if (signed != null) PropertyBag["viewerMessage"] = Errors.err21;
+			Show();
 		}
 
 		/// <summary>The address of the form in the session: /consumer/shortname[/version], /consumer/sak/refid or /consumer/preview.</summary>

@@ -55,7 +55,9 @@ namespace Garnoto.Filters
             controllerContext.PropertyBag["customCss"] = _hasCustomCss;
 
             // Every request through this filter must carry a consumer route parameter; a missing
-            // or empty one throws.
+            // or empty one throws. The rescue of a route without one (/difi/signering, /<file>.aspx)
+            // shows its error page for the default consumer.
+            if (controller is RescueController && !context.CurrentControllerContext.CustomActionParameters.ContainsKey("consumer")) context.CurrentControllerContext.CustomActionParameters["consumer"] = CoreService.Default.GetConsumerContext().ConsumerContext.Consumer.Username;
             if (!context.CurrentControllerContext.CustomActionParameters.ContainsKey("consumer")) throw new KomException("err2");
 
             var ks = context.CurrentControllerContext.CustomActionParameters["consumer"] as string;

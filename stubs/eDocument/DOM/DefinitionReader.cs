@@ -21,7 +21,8 @@ namespace eDocument.DOM
     /// summed; precision, default 2; delay; absolute). Every field has id (a JS-safe identifier) and may have name, caption, help,
     /// explanation, summaryCaption, required, hidden, enabled, x, y and query; &lt;if field op value/&gt; children (op a
     /// LogicalOperator, default Equals; conditions="all" for all of them) decide when a field or page shows. A date may have
-    /// calendar="true" and dayNames (Full, Short, FirstLetter, FirstTwoLetters, Shortest, or none) over the calendar.
+    /// calendar="true" and dayNames (Full, Short, FirstLetter, FirstTwoLetters, Shortest, or none) over the calendar. An ssn may
+    /// have signer="true" and afterIdPorten (Editable, DisabledAndDisplay, Hidden: how it shows once an ID-porten login filled it).
     /// validator and prefill hold plug-ins (Controls/Plugins.cs). The form's cultures (space-separated, default its
     /// culture) are the languages it is offered in; a text attribute X has its translation in X.&lt;culture&gt; (e.g.
     /// caption.en), an option's in text.&lt;culture&gt;. receiptText and receiptEmail (a field's name) are for the receipt.
@@ -175,6 +176,7 @@ namespace eDocument.DOM
 
                 var ssn = field as SocialSecurityNumberBox;
                 if (ssn != null) ssn.Signer = (bool?)e.Attribute("signer") ?? false;
+                if (ssn != null && e.Attribute("afterIdPorten") != null) ssn.ViewModeAfterIdPortenPrefill = (SocialSecurityNumberBox.ViewModeAfterIdPortenPrefillTypes)Enum.Parse(typeof(SocialSecurityNumberBox.ViewModeAfterIdPortenPrefillTypes), (string)e.Attribute("afterIdPorten"));
 
                 var file = field as FileBox;
                 if (file != null) file.AllowedExtensions = (string)e.Attribute("extensions");

@@ -107,6 +107,12 @@ namespace eDocument.Viewer.Model.Context
         /// <summary>The languages the form is available in.</summary>
         public List<Resource> AvailableResources { get; set; }
 
+        /// <summary>The card payment made for the form; saving or submitting writes it to the instance's meta (payment={json}).</summary>
+        public eDocument.Integration.Dibs.DibsPaymentInfo Payment { get; set; }
+
+        /// <summary>The form as signed (PAdES); submitting keeps it in the store's attachments as &lt;reference&gt;.signed.pdf.</summary>
+        public byte[] SignedDocument { get; set; }
+
         public List<ValidateResult> ValidationErrors
         {
             get { return _validationErrors; }
@@ -328,8 +334,16 @@ namespace eDocument.Viewer.Model.Context
             instance.SubmittedByConsumerName = consumer.Name;
             instance.SubmittedByConsumerUsername = consumer.Username;
             instance.SavedWithSecurityLevel = SecurityLevel;
+            if (Payment != null)
+                instance.Meta = "payment=" + new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new Dictionary<string, string> { { "cardType", Payment.CardTypeName },
+                    { "cardNumberMasked", Payment.CardNumberMasked }, { "amount", Payment.AmountResult.ToString(CultureInfo.InvariantCulture) }, { "transactionId", Payment.TransactionId }, { "orderId", Payment.OrderId } });
             Instance = store.Save(instance, XElement.Parse(model.ExtractXml(true, false, true).OuterXml));
             model.SetMeta(ReferenceKey, Instance.ReferenceNumber);
+            if (submit && SignedDocument != null)
+            {
+                Directory.CreateDirectory(Path.Combine(store.Path, "attachments"));
+                File.WriteAllBytes(Path.Combine(store.Path, "attachments", Instance.ReferenceNumber + ".signed.pdf"), SignedDocument);
+            }
             return Instance;
         }
 
@@ -478,7 +492,8 @@ namespace eDocument.Viewer
                 iterator.MoveNext(model);
 
             var consumerContext = service.GetConsumerContext(consumerId).ConsumerContext;
-            var subscription = new SubscriptionContext();
+            var publication = service.Catalog.FindTemplate(template.ShortName) != null ? service.Catalog.FindTemplate(template.ShortName).PublicationFor(consumerUsername) : null;
+            var subscription = new SubscriptionContext { DifiSign = publication != null && publication.DifiSign };
             if (ConfigureRequest != null) ConfigureRequest(new ViewerRequest());
             var context = new ViewerContext
             {

@@ -226,7 +226,7 @@ namespace Enterprise.Tests.Portal
 			Assert.DoesNotContain("value=\"save\"", preview.Text);
 
 			var summary = Post("/demo/preview", "cmd", "summary");
-			Assert.Contains("<button disabled=\"disabled\">Send inn</button>", summary.Text);
+			Assert.Contains("<button disabled=\"disabled\">Betal</button>", summary.Text); // version 2 is paid for
 			Assert.Equal(200, browser.Post("/demo/preview/post", Form("cmd", "submit")).Status);
 		}
 

@@ -16,6 +16,8 @@ namespace eDocument.Core.Services
         public string Consumer;
         public DateTime? From;
         public DateTime? To;
+        /// <summary>Whether the consumer has the form signed before it is submitted (difiSign="true").</summary>
+        public bool DifiSign;
 
         /// <summary>Whether today is within the publication's dates (both days included).</summary>
         public bool IsCurrent(DateTime now)
@@ -118,7 +120,7 @@ namespace eDocument.Core.Services
                     CategoryCodes = Split((string)e.Attribute("categories"), ' ')
                 };
                 foreach (var p in e.Elements("publish"))
-                    template.Publications.Add(new TemplatePublication { Consumer = (string)p.Attribute("consumer"), From = Date(p, "from"), To = Date(p, "to") });
+                    template.Publications.Add(new TemplatePublication { Consumer = (string)p.Attribute("consumer"), From = Date(p, "from"), To = Date(p, "to"), DifiSign = (bool?)p.Attribute("difiSign") ?? false });
                 foreach (var v in e.Elements("version"))
                     template.Versions.Add(new TemplateVersion { Number = (int)v.Attribute("number"), Id = (Guid)v.Attribute("id"), File = (string)v.Attribute("file"), Blocked = (bool?)v.Attribute("blocked") ?? false });
                 var flow = e.Element("flow");
