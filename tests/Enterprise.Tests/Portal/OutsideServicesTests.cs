@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 using eDocument.Integration.Dibs;
 using Enterprise.Tests.Ums;
 using Xunit;
+using static Enterprise.Tests.Portal.PortalClient;
 
 namespace Enterprise.Tests.Portal
 {
@@ -22,11 +23,6 @@ namespace Enterprise.Tests.Portal
 		const string Person = "01018010018";
 
 		readonly PortalClient browser = new PortalClient();
-
-		static Dictionary<string, string> Form(params string[] pairs)
-		{
-			return Enumerable.Range(0, pairs.Length / 2).ToDictionary(i => pairs[2 * i], i => pairs[2 * i + 1]);
-		}
 
 		/// <summary>The hidden fields of a page (the payment's, the answer's).</summary>
 		static Dictionary<string, string> Hidden(string html)

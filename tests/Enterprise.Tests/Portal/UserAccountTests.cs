@@ -7,6 +7,7 @@ using eDocument.Core.Services;
 using eDocument.Core.Services.Service;
 using Enterprise.Tests.Ums;
 using Xunit;
+using static Enterprise.Tests.Portal.PortalClient;
 
 namespace Enterprise.Tests.Portal
 {
@@ -29,13 +30,6 @@ namespace Enterprise.Tests.Portal
 				.ToDictionary(m => m.Groups[1].Value, m => Regex.Unescape(m.Groups[2].Value));
 		}
 
-		static Dictionary<string, string> Form(params string[] pairs)
-		{
-			var form = new Dictionary<string, string>();
-			for (int i = 0; i < pairs.Length; i += 2)
-				form[pairs[i]] = pairs[i + 1];
-			return form;
-		}
 
 		Dictionary<string, string> NewUser(PortalClient client, string address, string password, string repeat, string query = "")
 		{

@@ -7,6 +7,7 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Enterprise.Tests.Ums;
 using Xunit;
+using static Enterprise.Tests.Portal.PortalClient;
 
 namespace Enterprise.Tests.Portal
 {
@@ -17,17 +18,8 @@ namespace Enterprise.Tests.Portal
 	/// </summary>
 	public class ViewerTests
 	{
-		static readonly string Instances = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(UmsTestEnvironment.MailFolder)), "004_Garnoto", "App_Data", "eDocument", "instances");
-
 		readonly PortalClient browser = new PortalClient();
 
-		static Dictionary<string, string> Form(params string[] pairs)
-		{
-			var form = new Dictionary<string, string>();
-			for (int i = 0; i < pairs.Length; i += 2)
-				form[pairs[i]] = pairs[i + 1];
-			return form;
-		}
 
 		/// <summary>Accepts the terms on the prompt page, then opens the form.</summary>
 		PortalResponse Start(string form)
