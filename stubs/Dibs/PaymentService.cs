@@ -1,8 +1,9 @@
 // Stand-in for the card payment service the portal sends a payer to (DibsController, eDocument.Integration.Dibs): the
 // payment window, a plain page where the payer pays or cancels and whose answer goes back through the browser to the
 // return url, and the merchant API's CancelTransaction. Each merchant's HMAC key is in appSetting "Dibs.Merchants"
-// ("merchant=hexkey;..."). A payment made on the page is declined: only a test's own call (action "accept", which the
-// page never offers) is accepted.
+// ("merchant=hexkey;..."). A payment made on the page is declined or cancelled, whatever is posted: a payment is accepted
+// only for a test's own call, which posts dibs_action "accept" and dibs_proof, the MAC (under the merchant's key, which
+// no browser gets) of the request's fields (but MAC) and dibs_action=accept.
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -103,7 +104,8 @@ namespace Dibs
                 context.Response.Write(html.Append("</body></html>").ToString());
                 return;
             }
-            var status = action == "cancel" ? "CANCELLED" : action == "accept" ? "ACCEPTED" : "DECLINED";
+            var proof = new Dictionary<string, string>(fields) { { "dibs_action", "accept" } };
+            var status = action == "cancel" ? "CANCELLED" : action == "accept" && form["dibs_proof"] == PaymentService.Mac(proof, key) ? "ACCEPTED" : "DECLINED";
             fields["status"] = status;
             fields["transaction"] = PaymentService.Add(merchant, status);
             if (status != "CANCELLED")

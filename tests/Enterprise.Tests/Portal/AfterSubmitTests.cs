@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Xml.Linq;
 using Enterprise.Tests.Ums;
 using Xunit;
 using static Enterprise.Tests.Portal.PortalClient;
@@ -57,7 +56,7 @@ namespace Enterprise.Tests.Portal
 		}
 
 		[Fact]
-		public void TheReceiptShowsTheSubmittedFormWithItsPaymentAndPrints()
+		public void TheReceiptShowsTheSubmittedFormAndPrints()
 		{
 			var refid = Vannmaler();
 			var receipt = browser.Get("/demo/kvittering/" + refid);
@@ -72,17 +71,6 @@ namespace Enterprise.Tests.Portal
 			Assert.Contains("<td>" + refid + "</td>", print.Text);
 			Assert.Contains("window.print()", print.Text);
 			Assert.DoesNotContain("<nav>", print.Text);
-
-			// Payment data in the instance's meta (as a payment would leave it) shows on the receipt.
-			var file = Path.Combine(Instances, refid + ".xml");
-			var instance = XDocument.Load(file);
-			instance.Root.Element("meta").Value = "payment={\"cardType\":\"Visa\",\"cardNumberMasked\":\"4711XXXXXXXX0000\",\"amount\":\"125000\",\"transactionId\":\"T-17\"}";
-			instance.Save(file);
-			var paid = browser.Get("/demo/kvittering/" + refid).Text;
-			Assert.Contains("Betalingen er registrert.", paid);
-			Assert.Contains("Visa 4711XXXXXXXX0000", paid);
-			Assert.Contains("250,00", paid);
-			Assert.Contains("T-17", paid);
 		}
 
 		[Fact]

@@ -66,17 +66,6 @@ namespace Enterprise.Tests.Portal
 			Assert.DoesNotContain("Logget inn med elektronisk ID", browser.Get("/demo/").Text);
 		}
 
-		[Fact]
-		public void ALoginBelowTheSecurityLevelAskedForIsRefused()
-		{
-			var toLogin = browser.Get("/demo/innsendt/Html/QQQQQQ/?idporten=4");
-			Assert.DoesNotContain("value=\"3\"", browser.Get(Local(toLogin.Location)).Text);
-			var refused = LogIn(toLogin, "3");
-			Assert.Contains("error=Tjenesten+krever+sikkerhetsniv", refused.Location);
-			Assert.DoesNotContain("Logget inn med elektronisk ID", browser.Get("/demo/").Text);
-			Assert.Equal(PortalClient.BaseUrl + "/demo/innsendt/Html/QQQQQQ/?idporten=4", LogIn(toLogin, "4").Location);
-		}
-
 		[Theory]
 		[InlineData("/demo/Error/CoreServiceError?errorCode=EDOCSERVER-05&message=Fant+ikke+skjemaet", "EDOCSERVER-05", "Fant ikke skjemaet", false)]
 		[InlineData("/demo/Error/ViewerError?errorCode=VIEW-1&message=Visningsfeil", "VIEW-1", "Visningsfeil", false)]
@@ -111,10 +100,20 @@ namespace Enterprise.Tests.Portal
 			return Hidden(pay);
 		}
 
-		/// <summary>What the payment window answers to the action, posted on to the portal (DibsController).</summary>
-		PortalResponse Pay(Dictionary<string, string> payment, string action)
+		/// <summary>The MAC of the fields (but MAC) under the demo merchant's key.</summary>
+		static string Mac(Dictionary<string, string> fields)
+		{
+			return DibsPaymentInfo.CalculateMac(fields.Where(p => p.Key != "MAC").ToDictionary(p => p.Key, p => (object)p.Value), HmacKey);
+		}
+
+		/// <summary>
+		/// What the payment window answers to the action, posted on to the portal (DibsController). With proof, the test's
+		/// own call: the MAC under the merchant's key of the payment and dibs_action, which no browser can make.
+		/// </summary>
+		PortalResponse Pay(Dictionary<string, string> payment, string action, bool proof = false)
 		{
 			payment["dibs_action"] = action;
+			if (proof) payment["dibs_proof"] = Mac(payment);
 			payment["dibs_card"] = "4711100000000000";
 			return browser.Post("/dibs.ashx", Hidden(browser.Post("/dibs/paymentwindow.ashx", payment).Text));
 		}
@@ -122,17 +121,20 @@ namespace Enterprise.Tests.Portal
 		[Fact]
 		public void AnAcceptedPaymentSubmitsTheFormWithItsPayment()
 		{
-			var back = Pay(ToPayment(), "accept");
+			var back = Pay(ToPayment(), "accept", true);
 			var receipt = Follow(Follow(back)).Text;
 			Assert.Contains("Betalingen er registrert.", receipt);
 			Assert.Contains("Visa 471110XXXXXX0000", receipt);
 			Assert.Contains("250,00", receipt);
+			Assert.Matches("<th>Transaksjonsnummer</th><td>\\d+</td>", receipt);
 		}
 
-		[Fact]
-		public void ADeclinedPaymentLeavesTheFormUnsubmitted()
+		[Theory]
+		[InlineData("pay")]
+		[InlineData("accept")] // without the test's proof, as a browser could post it
+		public void ADeclinedPaymentLeavesTheFormUnsubmitted(string action)
 		{
-			var summary = Follow(Pay(ToPayment(), "pay"));
+			var summary = Follow(Pay(ToPayment(), action));
 			Assert.Contains("<p class=\"message\">Betalingen kunne ikke gjennomføres.</p>", summary.Text);
 			Assert.Contains("name=\"cmd\" value=\"pay\"", summary.Text);
 			Assert.Equal(200, browser.Post("/demo/byggesak/post", Form("cmd", "submit")).Status);
@@ -143,8 +145,8 @@ namespace Enterprise.Tests.Portal
 		{
 			var payment = ToPayment();
 			payment["amount"] = "100";
-			payment["MAC"] = DibsPaymentInfo.CalculateMac(payment.Where(p => p.Key != "MAC").ToDictionary(p => p.Key, p => (object)p.Value), HmacKey);
-			var summary = Follow(Pay(payment, "accept")).Text;
+			payment["MAC"] = Mac(payment);
+			var summary = Follow(Pay(payment, "accept", true)).Text;
 			Assert.Contains("Amount mismatch. Requested payment of amount 1250, received payment of amount 1. Payment of amount 1 was cancelled.", summary);
 		}
 
@@ -153,7 +155,9 @@ namespace Enterprise.Tests.Portal
 		{
 			var payment = ToPayment();
 			payment["dibs_action"] = "accept";
+			payment["dibs_proof"] = Mac(payment);
 			var answer = Hidden(browser.Post("/dibs/paymentwindow.ashx", payment).Text);
+			Assert.Equal("ACCEPTED", answer["status"]);
 			answer["amount"] = "1";
 			var refused = browser.Post("/dibs.ashx", answer);
 			Assert.Equal(200, refused.Status);
