@@ -74,6 +74,21 @@ function pickDate(id, date) {
 	showCalendar(id);
 }
 
+// The viewer's page once its session has ended: when the session's timeout (minutes, SessionTimeOutFilter) has
+// passed without a request, the form gives way to the session timeout message, asked for by AJAX.
+function sessionTimeout(minutes, messageUrl, formUrl) {
+	var timer, ended = false;
+	function restart() {
+		clearTimeout(timer);
+		timer = setTimeout(function () {
+			ended = true;
+			jquery.get(messageUrl, { url: formUrl }, function (html) { jquery('div.viewer').replaceWith(html); });
+		}, minutes * 60000);
+	}
+	jquery(document).on('ajaxSend', function () { if (!ended) restart(); });
+	restart();
+}
+
 // Once the page is there, every field shows as its conditions say with the values the browser has.
 jQuery(function () {
 	for (var name in window)

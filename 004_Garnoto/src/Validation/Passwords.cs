@@ -3,7 +3,7 @@ using Garnoto.Resources;
 
 namespace Garnoto.Validation {
     /// <summary>
-    /// OrigPassword is checked only on insert runs; Password must be 8 to 50 characters and
+    /// OrigPassword is checked only on update runs (a change of a known password); Password must be 8 to 50 characters and
     /// RepeatPassword must equal it.
     /// </summary>
     public class Passwords {
@@ -16,10 +16,10 @@ namespace Garnoto.Validation {
         public string RepeatPassword { get; set; }
 
         /// <summary>
-        /// On insert the old password is required and must differ from the new one.
+        /// On update the old password is required and must differ from the new one.
         /// </summary>
-        [ValidateNonEmpty(ErrorMessageKey = "OrigPasswordMissing", ResourceType = typeof (Resource), RunWhen = RunWhen.Insert)]
-        [ValidateNotSameAs("Password", ErrorMessageKey = "OrigPasswordSameAsNewPassword", ResourceType = typeof (Resource), RunWhen = RunWhen.Insert)]
+        [ValidateNonEmpty(ErrorMessageKey = "OrigPasswordMissing", ResourceType = typeof (Resource), RunWhen = RunWhen.Update)]
+        [ValidateNotSameAs("Password", ErrorMessageKey = "OrigPasswordSameAsNewPassword", ResourceType = typeof (Resource), RunWhen = RunWhen.Update)]
         public string OrigPassword { get; set; }
 
     }

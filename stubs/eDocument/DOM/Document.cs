@@ -256,11 +256,13 @@ namespace eDocument.DOM
         {
             var element = new XmlSchemaElement { Name = XmlConvert.EncodeLocalName(field.Name ?? field.OuterGuid), MinOccurs = field.Required ? 1 : 0 };
             var panel = field as Panel;
-            if (panel != null)
+            var grid = field as DataGrid;
+            if (panel != null || grid != null)
             {
                 var inner = new XmlSchemaSequence();
-                foreach (var f in panel.GetFields().OfType<InputField>()) inner.Items.Add(ElementOf(f));
-                element.MaxOccursString = panel.MaxRows > 0 ? panel.MaxRows.ToString() : "unbounded";
+                foreach (var f in (panel != null ? panel.GetFields() : grid.RowTemplate.RowColumns.Select(c => c.Field)).OfType<InputField>()) inner.Items.Add(ElementOf(f));
+                var maxRows = panel != null ? panel.MaxRows : grid.MaxRows;
+                element.MaxOccursString = maxRows > 0 ? maxRows.ToString() : "unbounded";
                 element.SchemaType = new XmlSchemaComplexType { Particle = inner };
                 return element;
             }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -17,7 +19,7 @@ namespace Enterprise.Tests.Portal
 		{
 			var page = new PortalClient().Get("/demo/");
 			Assert.Equal(200, page.Status);
-			Assert.Contains("<h1><a href=\"/demo/\">Demo kommune</a></h1>", page.Text);
+			Assert.Contains("<h1><a href=\"/demo/\"><img src=\"/Content/Img/kommune.gif\" alt=\"\"> Demo kommune</a></h1>", page.Text);
 			Assert.Contains("<a href=\"/demo/kategori/helse\"", page.Text);
 			Assert.Contains("<a href=\"/demo/byggesak\">Søknad om tiltak uten ansvarsrett</a> <a href=\"/demo/byggesak/pdf\">", page.Text);
 			Assert.Contains("<a href=\"https://grovavfall.example/bestill\">", page.Text);
@@ -97,26 +99,32 @@ namespace Enterprise.Tests.Portal
 		[Fact]
 		public void XsdHoldsTheFormsFields()
 		{
-			var page = new PortalClient().Get("/demo/byggesak.xsd");
+			var page = new PortalClient().Get("/demo/dugnad.xsd");
 			Assert.Equal("text/xml", page.ContentType);
 			var schema = XmlSchema.Read(new MemoryStream(page.Bytes), null);
-			var fields = ((XmlSchemaSequence)((XmlSchemaComplexType)((XmlSchemaElement)schema.Items[0]).SchemaType).Particle).Items.Cast<XmlSchemaElement>().ToList();
-			Assert.Equal("byggesak", ((XmlSchemaElement)schema.Items[0]).Name);
-			Assert.Equal("decimal", fields.Single(f => f.Name == "AREAL").SchemaTypeName.Name);
-			Assert.Contains(fields, f => f.Name == "SITUASJONSPLAN");
+			Func<XmlSchemaElement, List<XmlSchemaElement>> fieldsOf = e => ((XmlSchemaSequence)((XmlSchemaComplexType)e.SchemaType).Particle).Items.Cast<XmlSchemaElement>().ToList();
+			var fields = fieldsOf((XmlSchemaElement)schema.Items[0]);
+			Assert.Equal("dugnad", ((XmlSchemaElement)schema.Items[0]).Name);
+			Assert.Equal("date", fields.Single(f => f.Name == "DATO").SchemaTypeName.Name);
+			var grid = fields.Single(f => f.Name == "UTLEGG");
+			Assert.Equal("8", grid.MaxOccursString);
+			Assert.Equal(new[] { "BESKRIVELSE", "KATEGORI", "BELOP", "MERKNAD" }, fieldsOf(grid).Select(f => f.Name));
+			Assert.Equal("decimal", fieldsOf(grid).Single(f => f.Name == "BELOP").SchemaTypeName.Name);
+			Assert.Equal("5", fields.Single(f => f.Name == "DELTAKERE").MaxOccursString);
 		}
 
 		[Fact]
 		public void PdfIsTheBlankFormWithItsFields()
 		{
-			var page = new PortalClient().Get("/demo/byggesak/pdf");
+			var page = new PortalClient().Get("/demo/dugnad/pdf");
 			Assert.Equal("application/pdf", page.ContentType);
 			var text = Encoding.GetEncoding("iso-8859-1").GetString(page.Bytes);
 			Assert.StartsWith("%PDF-1.4", text);
 			Assert.EndsWith("%%EOF\n", text);
-			Assert.Contains("(Tiltakshaver) Tj", text);
-			Assert.Contains("(Bruksareal \\(m²\\)) Tj", text);
-			Assert.Contains("([ ] Garasje eller uthus [ ] Tilbygg [ ] Annet) Tj", text);
+			Assert.Contains("(Deltakere: Navn) Tj", text);
+			Assert.Contains("([ ] Voksen [ ] Barn) Tj", text);
+			foreach (var column in new[] { "Beskrivelse", "Kategori", "Beløp \\(kr\\)", "Merknad" })
+				Assert.Contains("(Utlegg: " + column + ") Tj", text);
 		}
 
 		[Fact]
@@ -135,6 +143,14 @@ namespace Enterprise.Tests.Portal
 			var page = new PortalClient().Get(path);
 			Assert.Equal(302, page.Status);
 			Assert.Equal("/finnesikke/ukjent", page.Location);
+		}
+
+		[Fact]
+		public void AnUnavailableMunicipalityIsSentToItsUnavailablePage()
+		{
+			var page = new PortalClient().Get("/sorby/");
+			Assert.Equal(302, page.Status);
+			Assert.Equal("/sorby/utilgjengelig", page.Location);
 		}
 
 		[Fact]

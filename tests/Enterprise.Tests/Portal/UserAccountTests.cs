@@ -184,6 +184,8 @@ namespace Enterprise.Tests.Portal
 			Register();
 			string wrong = browser.Post(Bruker + "/endreprofil/ChangePassword", Form("origPassword", "FeilPassord", "password", "NyttPassord1", "repeatPassword", "NyttPassord1")).Text;
 			Assert.Contains("Nåværende passord er feil.", wrong);
+			string empty = browser.Post(Bruker + "/endreprofil/ChangePassword", Form("origPassword", "", "password", "NyttPassord1", "repeatPassword", "NyttPassord1")).Text;
+			Assert.Contains("Nåværende passord må fylles ut.", empty);
 			string done = browser.Post(Bruker + "/endreprofil/ChangePassword", Form("origPassword", Password, "password", "NyttPassord1", "repeatPassword", "NyttPassord1")).Text;
 			Assert.Contains("Passordet er endret.", done);
 

@@ -248,5 +248,23 @@ namespace Enterprise.Tests.Portal
 				Assert.Equal("/demo/SessionTimeout?url=%2fdemo%2fvannmaler", Local(response.Headers.Location.OriginalString));
 			}
 		}
+
+		[Fact]
+		public void TheFormGivesWayToTheTimeoutMessageWhenItsSessionEnds()
+		{
+			Assert.Contains("<script>sessionTimeout(20, \"/demo/SessionTimeout\", \"/demo/vannmaler\");</script>", Start("/demo/vannmaler").Text);
+
+			// What the page's script asks for by AJAX: the message alone.
+			using (var http = new HttpClient())
+			{
+				var request = new HttpRequestMessage(HttpMethod.Get, PortalClient.BaseUrl + "/demo/SessionTimeout?url=%2Fdemo%2Fvannmaler");
+				request.Headers.Add("X-Requested-With", "XMLHttpRequest");
+				var message = http.SendAsync(request).Result.Content.ReadAsStringAsync().Result;
+				Assert.Contains("<div class=\"grid_6\">", message);
+				Assert.DoesNotContain("<html", message);
+				Assert.Contains("<p>Økten din er avsluttet fordi du ikke har gjort noe på en stund.</p>", message);
+				Assert.Contains("<a href=\"/demo/vannmaler\">", message);
+			}
+		}
 	}
 }

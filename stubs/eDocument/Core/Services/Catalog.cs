@@ -86,6 +86,7 @@ namespace eDocument.Core.Services
                     Name = (string)e.Attribute("name"),
                     OrgNo = (string)e.Attribute("orgNo"),
                     Vpn = (string)e.Attribute("logo"),
+                    Unavailable = (bool?)e.Attribute("unavailable") ?? false,
                     OperationModel = (int?)e.Attribute("operationModel") ?? 0,
                     AdditionalModules = (string)e.Attribute("modules"),
                     AvailableCultures = Split((string)e.Attribute("cultures"), ' '),

@@ -107,6 +107,7 @@ namespace eDocument.Core.Services
             {
                 var consumer = Catalog.FindConsumer(consumerUsername);
                 if (consumer == null) r.Fail<Response>(ConsumerNotFound, string.Format("Cannot find Consumer with username '{0}'.", consumerUsername));
+                else if (consumer.Unavailable) r.Fail<Response>(ServerError, string.Format("Consumer '{0}' is unavailable.", consumerUsername));
                 else r.ConsumerContext = new ConsumerContext { Consumer = consumer.Clone() };
             });
         }
@@ -347,8 +348,10 @@ namespace eDocument.Core.Services
             {
                 var label = prefix + (field.Caption ?? field.Name);
                 var panel = field as eDocument.Controls.Panel;
+                var grid = field as eDocument.Controls.DataGrid;
                 var choice = field as eDocument.Controls.MultipleChoiceControl;
                 if (panel != null) BlankLines(panel.GetFields(), label + ": ", section);
+                else if (grid != null) BlankLines(grid.RowTemplate.RowColumns.Select(c => c.Field), label + ": ", section);
                 else if (choice != null) section.Add(label, string.Join(" ", choice.Options.Select(o => "[ ] " + o.Caption)));
                 else section.Add(label, field is eDocument.Controls.DataLabel ? "" : null);
             }

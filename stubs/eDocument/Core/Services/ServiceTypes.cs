@@ -65,6 +65,9 @@ namespace eDocument.Core.Services.Service
 
         public List<string> AvailableCultures { get; set; }
 
+        /// <summary>The consumer's server is down (consumers.xml: unavailable="true"): GetConsumerContext fails.</summary>
+        internal bool Unavailable { get; set; }
+
         internal Consumer Clone()
         {
             var copy = (Consumer)MemberwiseClone();
