@@ -71,29 +71,10 @@ namespace eDocument.Viewer.Events
 
 namespace eDocument.Viewer.Services
 {
-    /// <summary>An answer of the viewer's own services: an error code with a message, or success.</summary>
+    /// <summary>An answer of the viewer's own services: an error code with a message, or success, as the core server's.</summary>
     [Serializable]
-    public class Response
+    public class Response : eDocument.Core.Services.Service.Response
     {
-        private string _errorReference;
-
-        public string ErrorCode { get; set; }
-
-        public string Message { get; set; }
-
-        public bool IsSuccess
-        {
-            get { return string.IsNullOrEmpty(ErrorCode); }
-        }
-
-        public string ErrorReference
-        {
-            get
-            {
-                if (_errorReference == null && !IsSuccess) _errorReference = Guid.NewGuid().ToString();
-                return _errorReference;
-            }
-        }
     }
 
     /// <summary>A language a form is available in.</summary>

@@ -137,6 +137,7 @@ namespace Enterprise.Tests.Portal
 			PortalResponse refused = browser.Post(Bruker + "/tilskjema?retur=%2Fdemo%2Fskjema", Form());
 			Assert.Equal(200, refused.Status);
 			Assert.Contains("Du må godta personvernerklæringen.", refused.Text);
+			Assert.Contains("name=\"securityLevel\" value=\"\"", refused.Text); // the ID-porten login's default level
 
 			PortalResponse accepted = browser.Post(Bruker + "/tilskjema?retur=%2Fdemo%2Fskjema", Form("acceptPrivacy_gotoform", "true"));
 			Assert.Equal(302, accepted.Status);
