@@ -135,9 +135,7 @@ namespace Garnoto
 			}
 			catch (Exception ex)
 			{
-				// The exception message itself is used as the format string and the exception as
-				// the only argument, so the logged text is just the message.
-				Log.FatalFormat(ex.Message, ex);
+				Log.Fatal(ex.Message, ex);
 			}
 		}
 

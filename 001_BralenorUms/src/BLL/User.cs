@@ -252,6 +252,8 @@ namespace Bralenor.Ums.BLL
 			else
 			{
 				UmsDataSet.UserRow userrow = GetUser(userID);
+				if(userrow == null)
+					throw new UmsException("No such user.");
 				userrow.PWD = newPassword.Trim();
 				userrow.LastModified = System.DateTime.Now;
 

@@ -459,6 +459,7 @@ namespace Bralenor.Ums.DAL {
             catch (System.Exception ex)
             {
                 System.Diagnostics.Debug.WriteLine(ex.Message);
+                throw;
             }
             finally
             {
@@ -552,7 +553,7 @@ namespace Bralenor.Ums.DAL {
                     throw new Common.UmsException("Failed to " + e.StatementType.ToString() + " user : User's work email cannot be null or empty.");
                 }
                 bool isEmail = System.Text.RegularExpressions.Regex.IsMatch(user.Email_Work,
-                    @"\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
+                    @"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
                 if (!isEmail)
                 {
                     throw new Common.UmsException("Failed to " + e.StatementType.ToString() + " user : User's work email (" + user.Email_Work + ") is not valid.");

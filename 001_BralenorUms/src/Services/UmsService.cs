@@ -219,12 +219,13 @@ namespace Bralenor.Ums.Services
         /// <returns>Suksess</returns>
         public bool DeleteUser(int umsUserID, bool sendMail, string mailSubject, string mailBody)
         {
-            // The session user id is cleared before deleting, whichever user is being deleted, so
-            // an admin deleting someone else is also logged out.
-            LogOut();
-
             BLL.User userBLL = new BLL.User();
-            return userBLL.DeleteUser(umsUserID, sendMail, mailSubject, mailBody);
+            bool removed = userBLL.DeleteUser(umsUserID, sendMail, mailSubject, mailBody);
+
+            // The session user id is cleared only when the logged-in user's own account is deleted.
+            if (removed && umsUserID == GetCurrentLoggedInUserID())
+                LogOut();
+            return removed;
         }
 
         /// <summary>

@@ -22,6 +22,7 @@ namespace Garnoto.Components
         }
 
         public Categories2Component(ICoreService service)
+            : base(service)
         {
             _service = service;
             
@@ -35,10 +36,9 @@ namespace Garnoto.Components
             {
                 foreach (eDocumentTemplateCategory category in categories)
                 {
-                    // A CategoryNames entry keyed by Code replaces even a caption set from
-                    // CustomCategoryNames by SetCategories, so the two resource files resolve in a
-                    // different order here.
-                    category.Caption = _categoryResourceManager.Get(category.Code) ?? category.Caption;
+                    // SetCategories has already given the caption from CustomCategoryNames, then
+                    // CategoryNames (by Code, or the ID without one); this one is used only without it.
+                    category.Caption = category.Caption ?? _categoryResourceManager.Get(category.Code);
                 }
 
                 // Sorting comes after localisation so the order follows the displayed names.

@@ -3,6 +3,7 @@ namespace Garnoto.Components
 	using System;
 	using System.Text;
 	using System.Globalization;
+	using System.Web;
 
 	using Castle.MonoRail.Framework;
 
@@ -19,10 +20,10 @@ namespace Garnoto.Components
 	public class ConditionScriptComponent : ViewerComponent
 	{
 		/// <summary>
-		/// Static, so it is shared by every instance and request; GetIfBody reads it while the
-		/// current script is being built, so it must be set before any condition body is generated.
+		/// Set for the script this component builds; GetIfBody reads it while the script is being
+		/// built, so it must be set before any condition body is generated.
 		/// </summary>
-		static bool _datagridCondition = false;
+		bool _datagridCondition = false;
 		
 		[ViewComponentParam("outputField", Required = true)]
 		public eDocument.Controls.Field OutputField { get; set; }
@@ -221,10 +222,12 @@ namespace Garnoto.Components
 			"\t divConditionField = jquery('#"+ conditionFieldId.Substring(0, conditionFieldId.Length - conditionField.OuterGuid.Length) + conditionField.InnerGuid +"');");
 			
 			//If the element containg the conditional field will be displayed as hidden we will assume that the condition cannot succeed.
-			javaScriptBuilder.Append("\n\n\t if(jquery(divConditionField).css('display') == 'none') ");
-			// A hidden condition field is treated as failing: it hides the output field regardless
-			// of All mode.
-			javaScriptBuilder.Append( GetIfBody(false) );
+			// In All mode that hides the output field at once; otherwise only this condition's test is
+			// skipped, and the later conditions are still tested.
+			if (condition.ParentCollection.All)
+				javaScriptBuilder.Append("\n\n\t if(jquery(divConditionField).css('display') == 'none') " + GetIfBody(false));
+			else
+				javaScriptBuilder.Append("\n\n\t if(jquery(divConditionField).css('display') != 'none') {");
 			
 			// NumberBox
 			if (conditionField is NumberBox)
@@ -383,19 +386,20 @@ namespace Garnoto.Components
 				javaScriptBuilder.Append(
 				"\n\n" +
 				"\t conditionField = document.getElementById('" + conditionFieldId +"');");
+				// Text values are written as quoted script strings, so quotes in them are escaped.
+				string textValue = HttpUtility.JavaScriptStringEncode(Convert.ToString(condition.ConditionValue).Trim());
 
 				if (condition.LogicalOperator == LogicalOperator.Equals)
 				{
 					if (condition.ParentCollection.All)
 					{
-						// Text values are wrapped in single quotes without escaping.
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value) != '" + condition.ConditionValue.ToString().Trim() + "')" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value) != '" + textValue + "')" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value) == '" + condition.ConditionValue.ToString().Trim() + "')" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value) == '" + textValue + "')" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.NotEquals)
@@ -403,12 +407,12 @@ namespace Garnoto.Components
 					if (condition.ParentCollection.All)
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value) == '" + condition.ConditionValue.ToString().Trim() + "')" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value) == '" + textValue + "')" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value) != '" + condition.ConditionValue.ToString().Trim() + "')" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value) != '" + textValue + "')" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.HasNoValue)
@@ -442,12 +446,12 @@ namespace Garnoto.Components
 					if (condition.ParentCollection.All)
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') == -1 )" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') == -1 )" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') != -1 )" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') != -1 )" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.NotContains)
@@ -455,12 +459,12 @@ namespace Garnoto.Components
 					if (condition.ParentCollection.All)
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') != -1 )" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') != -1 )" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') == -1 )" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') == -1 )" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.StartsWith)
@@ -468,12 +472,12 @@ namespace Garnoto.Components
 					if (condition.ParentCollection.All)
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') != 0 )" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') != 0 )" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') == 0 )" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') == 0 )" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.NotStartsWith)
@@ -481,12 +485,12 @@ namespace Garnoto.Components
 					if (condition.ParentCollection.All)
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') == 0 )" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') == 0 )" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "') != 0 )" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "') != 0 )" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.EndsWith)
@@ -496,12 +500,12 @@ namespace Garnoto.Components
 						// EndsWith searches from length minus the suffix length; e.g. value
 						// "abcdef" with suffix "def" searches from index 3 and finds it there.
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") == -1 )" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") == -1 )" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") != -1 )" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") != -1 )" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.NotEndsWith)
@@ -509,12 +513,12 @@ namespace Garnoto.Components
 					if (condition.ParentCollection.All)
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") != -1 )" + GetIfBody(false));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") != -1 )" + GetIfBody(false));
 					}
 					else
 					{
 						javaScriptBuilder.Append("\n" +
-							"\t if(jQuery.trim(conditionField.value).indexOf('" + condition.ConditionValue.ToString().Trim() + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") == -1 )" + GetIfBody(true));
+							"\t if(jQuery.trim(conditionField.value).indexOf('" + textValue + "', jQuery.trim(conditionField.value).length - " + condition.ConditionValue.ToString().Trim().Length.ToString() + ") == -1 )" + GetIfBody(true));
 					}
 				}
 				else if (condition.LogicalOperator == LogicalOperator.DoesMatchRegex )
@@ -887,6 +891,9 @@ namespace Garnoto.Components
 				throw new Exception("unknown condition field");
 			}
 
+			if (!condition.ParentCollection.All)
+				javaScriptBuilder.Append("\n\t }");
+
 			return javaScriptBuilder.ToString();
 		}
 			
@@ -894,7 +901,7 @@ namespace Garnoto.Components
 		/// Builds the braced early-return block; the returned value is lower-case "true" or "false"
 		/// so it is valid JavaScript.
 		/// </summary>
-		private static string GetIfBody(bool visible)
+		private string GetIfBody(bool visible)
 		{
 			string html = "\n" +
 				 "\t {\n" +
@@ -925,11 +932,9 @@ namespace Garnoto.Components
 			{
 				if (condition.ConditionField != null)
 				{
-					object conditionFieldParent = condition.ConditionField.Parent;
-					
-					// Reference comparison: only conditions whose field sits directly on the
-					// current section count as on this page.
-					if (conditionFieldParent == (object)currentPage)
+					// Conditions whose field is on the current section, also in a panel of it, count as
+					// on this page.
+					if (currentPage.ContainsField(condition.ConditionField))
 						result.Add(condition);
 				}
 
@@ -947,11 +952,9 @@ namespace Garnoto.Components
 			{
 				if (condition.ConditionField != null)
 				{
-					object conditionFieldParent = condition.ConditionField.Parent;
-
-					// Any other parent counts as a previous page, including fields nested in a
-					// panel on the current section.
-					if (conditionFieldParent != (object)currentPage)
+					// Fields elsewhere than on the current section or in its panels count as on a
+					// previous page.
+					if (!currentPage.ContainsField(condition.ConditionField))
 					{
 						result.Add(condition);
 					}

@@ -32,7 +32,7 @@ namespace Garnoto.Components
 
                 // we need to set some properties for the child fields in order
                 // for them to be rendered correctly
-                foreach (RowColumn column in Grid.RowTemplate.RowColumns) {
+                foreach (RowColumn column in Grid.RowTemplate.RowColumns ?? Enumerable.Empty<RowColumn>()) {
                     // Child fields are laid out inside table cells, so they switch to relative
                     // positioning and drop their own caption, which the header supplies.
                     if (column.Field != null) {

@@ -47,13 +47,13 @@ namespace Garnoto.Components
             {
                 foreach (ValidateResult error in ViewerContext.ValidationErrors)
                 {
+                    // The id names the field's element: the container and field guids joined
+                    // by an underscore, or the field guid alone; it is empty when there is no
+                    // field.
+                    PropertyBag["id"] = error.Field != null ? (error.Container != null ? error.Container.OuterGuid + "_" : string.Empty) + error.Field.OuterGuid : string.Empty;
                     if (!string.IsNullOrEmpty(error.ErrorMessage))
                     {
                         PropertyBag["text"] = error.ErrorMessage;
-                        // The id names the field's element: the container and field guids joined
-                        // by an underscore, or the field guid alone; it is empty when there is no
-                        // field.
-                        PropertyBag["id"] = error.Field != null ? (error.Container != null ? error.Container.OuterGuid + "_" : string.Empty) + error.Field.OuterGuid : string.Empty;
                     }
                     else
                         PropertyBag["text"] = "NO MESSAGE FOR FIELD " + (error.Field != null ? error.Field.Caption : "NO FIELD");

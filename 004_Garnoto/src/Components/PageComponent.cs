@@ -59,9 +59,9 @@ namespace Garnoto.Components
 		#region Static
 
 		/// <summary>
-		/// Shared by every request because it is static. Render resets it and RenderField reads it,
-		/// so concurrent renders can see each other's value.
+		/// One per thread, so each render has its own: Render resets it and RenderField reads it.
 		/// </summary>
+		[ThreadStatic]
 		static IExecutable lastPageConditionExecutable;
 
 		private static readonly ILog Log = LogManager.GetLogger(typeof (PageComponent).FullName);
@@ -124,9 +124,10 @@ namespace Garnoto.Components
 		#region Instance
 
 		/// <summary>
-		/// Static and shared across requests. Render resets it to 0 and each RenderField increments
-		/// it, so tab indexes are only consistent within one render on one thread.
+		/// One per thread, so each render counts its own: Render resets it to 0 and each RenderField
+		/// increments it.
 		/// </summary>
+		[field: ThreadStatic]
 		internal static int HighestTabIndex { get; set; }
 
 		/// <summary>
@@ -291,8 +292,8 @@ namespace Garnoto.Components
 				var executable = field as IExecutable;
 
 				// The executable's own string value holds the signature of the inputs it last ran
-				// with. Only executables with an empty value reach this block.
-				if(executable != null && ViewerContext.ExecutionContext != null && string.IsNullOrEmpty(executable.GetStringValue(ViewerContext.CoreModel)))
+				// with; it runs again below when that differs from the current inputs.
+				if(executable != null && ViewerContext.ExecutionContext != null)
 				{
 					var prefillIntegration = executable as IPrefillIntegration;
 					ViewerContext.ExecutionContext.SecurityLevel = ViewerContext.SecurityLevel;
@@ -380,9 +381,11 @@ namespace Garnoto.Components
 				using (var bag = new ScopedPropertyBag(PropertyBag))
 				{
 					// populate the list of fields in a table
-					var table = new Table(ViewerContext.Iterator.CurrentSection, ViewerContext.CoreModel, out setFocus);
-					// Table also picks the focus field, which replaces any focus chosen from
-					// validation errors.
+					IFocusable tableFocus;
+					var table = new Table(ViewerContext.Iterator.CurrentSection, ViewerContext.CoreModel, out tableFocus);
+					// Table also picks the first focusable field, the focus when no validation
+					// error chose one.
+					setFocus = setFocus ?? tableFocus;
 					bag.Set("rows", table.Rows);
 					bag.Set("TablePaddingLeft", table.LeftPadding);
 

@@ -26,10 +26,14 @@ namespace Garnoto.Components
             var colspan = 1 + (Panel.EnableDelete ? 1 : 0);
             PropertyBag["colspan"] = colspan;
 
+            var currentPanelCount = Panel.GetPanelRowInstanceCount(ViewerContext.CoreModel);
+
+            // Set for this panel before its sections render, and kept in the bag for its rows:
+            // deleting is offered only while more rows exist than MinRows.
+            PropertyBag["canDelete"] = currentPanelCount > Panel.MinRows;
+
             if (SupportsSection("header"))
                 RenderSection("header");
-
-            var currentPanelCount = Panel.GetPanelRowInstanceCount(ViewerContext.CoreModel);
 
             if (SupportsSection("footer") && Panel.EnableAdd)
             {
@@ -40,11 +44,6 @@ namespace Garnoto.Components
 
                 RenderSection("footer");
             }
-
-            // Set after the footer has rendered, so it is not read by the footer but stays in the
-            // bag for later views.
-            if (currentPanelCount > Panel.MinRows)
-                PropertyBag["canDelete"] = true;
 
             // "panel" and "canAdd" are removed; "canDelete", "fields", "panelRows" and "colspan"
             // stay in the bag.

@@ -124,10 +124,8 @@ namespace Garnoto.Components
                         Set("caption", iter.CurrentSection.SummaryPageCaption);
                         Set("location", iter.SectionLocation.ToString());
 
-                        // The stacked-layout check reads the viewer's current section, not the one
-                        // being iterated.
-                        if (ViewerContext.Iterator.CurrentSection.Layout == Layout.Stacked)
-                            ViewerContext.Iterator.CurrentSection.Fields.Sort();
+                        if (iter.CurrentSection.Layout == Layout.Stacked)
+                            iter.CurrentSection.Fields.Sort();
 
                         foreach (Field field in iter.CurrentSection.Fields)
                         {
@@ -249,11 +247,11 @@ namespace Garnoto.Components
         private void CreateDataGridItems(Field field)
         {
             var dataGrid = field as DataGrid;
-            _currentContainer = dataGrid;
             if (dataGrid != null && dataGrid.RowTemplate != null && dataGrid.RowTemplate.RowColumns != null)
             {
                 if (!dataGrid.EvaluateVisible(ViewerContext.CoreModel, null, true))
                     return;
+                _currentContainer = dataGrid;
 
                 var input = field as IInput;
 
@@ -313,8 +311,6 @@ namespace Garnoto.Components
                 }
             }
 
-            // Not reached when the grid is invisible; the early return leaves _currentContainer
-            // set until the next grid or panel.
             _currentContainer = null;
         }
 
@@ -325,10 +321,10 @@ namespace Garnoto.Components
             if (panel == null)
                 return;
 
-            _currentContainer = panel;
-
             if (!field.EvaluateVisible(ViewerContext.CoreModel, null, true))
                 return;
+
+            _currentContainer = panel;
 
             var containsData = panel.ContainsData(this.ViewerContext.CoreModel);
             if (panel.Fields != null && panel.Fields.Count != 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Web;
 using Castle.MonoRail.Framework;
 using Garnoto.Filters;
@@ -78,6 +79,25 @@ namespace Garnoto.Controllers
         internal static string GetFullSiteRoot(IEngineContext context, bool includeApplicationPath = true)
         {
             return context.Request.Uri.Scheme + "://" + context.Request.Uri.Host + (context.Request.Uri.IsDefaultPort ? string.Empty : ":" + context.Request.Uri.Port) + (includeApplicationPath ? context.ApplicationPath : null);
+        }
+
+        /// <summary>
+        /// The "retur" query parameter when it points into this site (a local path or this host), else null
+        /// </summary>
+        protected string GetLocalReturnUrl()
+        {
+            var url = Request.QueryString["retur"];
+            if (string.IsNullOrEmpty(url))
+                return url;
+            Uri absolute;
+            if (!url.StartsWith("/") && Uri.TryCreate(url, UriKind.Absolute, out absolute)) // Mono takes "/path" for an absolute file: URI
+            {
+                var isWebScheme = absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps;
+                return isWebScheme && string.Equals(absolute.Host, Request.Uri.Host, StringComparison.OrdinalIgnoreCase) ? url : null;
+            }
+            if (url.StartsWith("//") || url.StartsWith("\\") || url.StartsWith("/\\") || url.Any(char.IsControl))
+                return null;
+            return url;
         }
 
         private static readonly ILog Log = LogManager.GetLogger(typeof(Controller).FullName);

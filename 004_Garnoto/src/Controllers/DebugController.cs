@@ -78,10 +78,10 @@ namespace Garnoto.Controllers
                         }
                         else
                         {
-                            var version = assembly.GetCustomAttribute<AssemblyVersionAttribute>();
+                            var version = assembly.GetName().Version;
                             if (version != null)
                             {
-                                RenderText("<td>{0} (assemblyVersion)</td>", version.Version);
+                                RenderText("<td>{0} (assemblyVersion)</td>", version);
                             }
                             else
                             {

@@ -78,7 +78,7 @@ namespace Garnoto.Controllers
                         var paes = paesTask.Result;
                         signInfo.Pades = paes.ToBinary();
 
-                        client.Confirm(response.References.Confirmation);
+                        client.Confirm(response.References.Confirmation).Wait();
                         Response.RedirectToUrl(returnUrl);
                         break;
                     }

@@ -184,7 +184,7 @@ namespace Garnoto.Controllers
             {
                 // If an action has been passed dynamically through the url (by controller), as we do at the frontpage
                 // select the matching category and render templates.
-                Service.eDocumentTemplateCategory cat = getCategoriesResponse.Categories.FirstOrDefault(k => k.Code.ToLower() == ControllerContext.CustomActionParameters["category"].ToString().ToLower());
+                Service.eDocumentTemplateCategory cat = getCategoriesResponse.Categories?.FirstOrDefault(k => k.Code.ToLower() == ControllerContext.CustomActionParameters["category"].ToString().ToLower());
 
                 if (cat != null) 
                     SelectedCategoryId = cat.eDocumentTemplateCategoryID;

@@ -75,7 +75,7 @@ namespace Garnoto.Controllers
             if (_savedList.Count > 0)
                 RenderView("index");
             else
-                RedirectToUrl(Request.QueryString["retur"]);
+                RedirectToUrl(GetLocalReturnUrl() ?? Context.ApplicationPath + "/" + Consumer.Username);
         }
 
         private void GetInstances(string resumeShortName = null)

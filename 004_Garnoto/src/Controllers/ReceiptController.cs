@@ -87,8 +87,6 @@ namespace Garnoto.Controllers
         [return: ViewerController.DictionaryJsonReturnBinder]
         public Dictionary<string, string> SendEmail(string refId, string emailAddress)
         {
-            Receipt(refId);
-
             Dictionary<string, string> result = new Dictionary<string, string>();
 
             if (string.IsNullOrEmpty(refId))
@@ -102,13 +100,15 @@ namespace Garnoto.Controllers
                 return result;
             }
 
-            MailMessage mailMsg = new MailMessage();
+            Receipt(refId);
+
+            using MailMessage mailMsg = new MailMessage();
             string[] mailAddresses = emailAddress.Split(';');
             foreach (string mail in mailAddresses)
             {
                 if (string.IsNullOrEmpty(mail))
                     continue;
-                bool isValid = Regex.IsMatch(mail, @"\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*");
+                bool isValid = Regex.IsMatch(mail, @"^\w+([-+.]\w+)*@\w+([-.]\w+)*\.\w+([-.]\w+)*$");
                 if (!isValid)
                 {
                     result["errorMessage"] = Resources.Resource.EmailAddressNotValid;

@@ -4,6 +4,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
+using System.Web;
 
 using eDocument.Core.Model;
 using eDocument.Core.Services;
@@ -145,8 +146,8 @@ public class RoutingController : SmartDispatcherController
 	}
 
 	/// <summary>
-	/// Copies the request query except the four IDs already folded into the path; values are
-	/// appended without URL encoding, and the Hashtable gives no fixed key order.
+	/// Copies the request query except the four IDs already folded into the path; names and values
+	/// are URL encoded again, and the Hashtable gives no fixed key order.
 	/// </summary>
 	private void CreateQueryString()
 	{
@@ -167,7 +168,7 @@ public class RoutingController : SmartDispatcherController
 		{
 			this._redirectParameters.Append("?");
 			foreach (string id in hash.Keys)
-				_redirectParameters.Append(id + "=" + hash[id] + "&");
+				_redirectParameters.Append(HttpUtility.UrlEncode(id) + "=" + HttpUtility.UrlEncode((string)hash[id]) + "&");
 
 			// Drops the trailing '&' left after the last pair.
 			if (_redirectParameters.Length != 0)

@@ -155,22 +155,6 @@ namespace Garnoto.Controllers
 		
 		private static readonly ILog Log = LogManager.GetLogger(typeof(UserManagementController).FullName);
 
-		private string GetLocalReturnUrl()
-		{
-			var url = Request.QueryString["retur"];
-			if (string.IsNullOrEmpty(url))
-				return url;
-			Uri absolute;
-			if (!url.StartsWith("/") && Uri.TryCreate(url, UriKind.Absolute, out absolute)) // Mono takes "/path" for an absolute file: URI
-			{
-				var isWebScheme = absolute.Scheme == Uri.UriSchemeHttp || absolute.Scheme == Uri.UriSchemeHttps;
-				return isWebScheme && string.Equals(absolute.Host, Request.Uri.Host, StringComparison.OrdinalIgnoreCase) ? url : null;
-			}
-			if (url.StartsWith("//") || url.StartsWith("\\") || url.StartsWith("/\\") || url.Any(char.IsControl))
-				return null;
-			return url;
-		}
-
 		public void LogInMinID(int securityLevel = 3)
 		{
 		    var host = Context.Request.Uri.Host;
@@ -408,7 +392,7 @@ namespace Garnoto.Controllers
 						    user.SetDisabledDateNull();
 							_umsService.UpdateUser(user);
 
-						    var dict = LogIn(user.Email_Work, passwords.Password, true, true);
+						    var dict = LogIn(user.Email_Work, passwords.Password.Trim(), true, true);
                             if (dict.ContainsKey("errorMessage"))
                             {
                                 _errors.RegisterErrorMessage("", dict["errorMessage"]);

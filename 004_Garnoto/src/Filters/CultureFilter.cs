@@ -49,8 +49,11 @@ namespace Garnoto.Filters
                 HttpContext.Current.Response.SetCookie(cookie);
             }
 
+            // An unknown culture name (from the query, the form, the cookie or the browser) keeps
+            // the current culture.
             if (!string.IsNullOrEmpty(ui))
-                Thread.CurrentThread.CurrentUICulture = CultureInfo.CreateSpecificCulture(ui);
+                try { Thread.CurrentThread.CurrentUICulture = CultureInfo.CreateSpecificCulture(ui); }
+                catch (CultureNotFoundException) { }
 
             var uiculture = Thread.CurrentThread.CurrentUICulture;
             // The bag receives the neutral parent, e.g. "nb" for "nb-NO".

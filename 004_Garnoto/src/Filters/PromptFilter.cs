@@ -65,8 +65,8 @@ namespace Garnoto.Filters {
 
 				var requiredSecurityLevel = templateResult.RequiredSecurityLevel;
 				Log.DebugFormat ( "requiredSecurityLevel: {0}", requiredSecurityLevel );
-				if ( !isLoggedIn || !LoggedInWithRequiredSecurityLevel ( requiredSecurityLevel ) ) {
-					Log.DebugFormat ( "isUserLoggedIn: {0}. LoggedInWithRequiredSecurityLevel: false", isLoggedIn );
+				if ( !isLoggedIn || !LoggedInWithRequiredSecurityLevel ( requiredSecurityLevel ) || !LoggedInWithAppropriateSecurityLevel ( appropriateSecurityLevel ) ) {
+					Log.DebugFormat ( "isUserLoggedIn: {0}. LoggedInWithRequiredSecurityLevel or LoggedInWithAppropriateSecurityLevel: false", isLoggedIn );
 					ResumeRedirect ( context, controllerContext, appropriateSecurityLevel );
 					return false;
 				}

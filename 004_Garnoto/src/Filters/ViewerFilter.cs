@@ -132,7 +132,7 @@ namespace Garnoto.Filters
 					}
 					else if (fodselsnrField.ViewModeAfterIdPortenPrefill != null && fodselsnrField.ViewModeAfterIdPortenPrefill == SocialSecurityNumberBox.ViewModeAfterIdPortenPrefillTypes.Hidden)
 					{
-						fodselsnrField.IsHidden = false;
+						fodselsnrField.IsHidden = true;
 						Log.DebugFormat("NoLock on UTFYLLER_FNR field {0}", fodselsnrField.Name);
 					}
 
@@ -240,7 +240,7 @@ namespace Garnoto.Filters
 
 			RemoveSessionVariables();
 
-			var url = "{0}/{1}/bruker?securitylevel={2}&retur={3}".FormatWith(context.ApplicationPath, consumer, requiresHigherSecurityLevelArgs.RequiredSecurityLevel, context.Request.Url);
+			var url = "{0}/{1}/bruker?securitylevel={2}&retur={3}".FormatWith(context.ApplicationPath, consumer, requiresHigherSecurityLevelArgs.RequiredSecurityLevel, HttpUtility.UrlEncode(context.Request.Url));
 
 			if (context.CurrentControllerContext.CustomActionParameters.ContainsKey("shortname"))
 				url += "&shortname={0}".FormatWith(context.CurrentControllerContext.CustomActionParameters["shortname"]);

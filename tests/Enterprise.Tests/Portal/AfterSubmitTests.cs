@@ -126,6 +126,7 @@ namespace Enterprise.Tests.Portal
 			Assert.Contains("href=\"/demo/sak/" + draft + "\"", resume);
 			Assert.Contains("<a href=\"/demo/tilbakemelding\">Nytt skjema</a>", resume);
 			Assert.Equal("/demo/vannmaler", browser.Get("/demo/velgtype?shortname=vannmaler&retur=%2Fdemo%2Fvannmaler").Location);
+			Assert.Equal("/demo", browser.Get("/demo/velgtype?shortname=vannmaler&retur=https%3A%2F%2Fexample.org%2F").Location);
 
 			var saved = browser.Get("/demo/saker/DeleteSaved?refid=" + draft).Text;
 			Assert.Contains("Du har ingen lagrede skjemaer.", saved);

@@ -163,6 +163,8 @@ namespace Enterprise.Tests.Portal
 			Assert.Contains(">Application for a kindergarten place</a>", text);
 			Assert.Contains(">Health and care</a>", text);
 			Assert.Contains(">Søknad om barnehageplass</a>", client.Get("/demo/?culture=nb-NO").Text);
+			Assert.Contains(">Søknad om barnehageplass</a>", client.Get("/demo/?culture=zz-ZZ").Text);
+			Assert.Contains(">Søknad om barnehageplass</a>", client.Get("/demo/").Text);
 		}
 
 		[Fact]

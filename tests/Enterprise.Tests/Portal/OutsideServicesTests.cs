@@ -58,13 +58,28 @@ namespace Enterprise.Tests.Portal
 			Assert.Contains("Logget inn med elektronisk ID", browser.Get("/demo/").Text);
 			browser.Get("/demo/barnehage");
 			var page = Follow(browser.Post("/demo/barnehage/post", Form("location", "barnet", "cmd", "next", "BARN_NAVN", "Per", "BARN_FNR", "01018010360", "ONSKET_OPPSTART", "01.08.2027"))).Text;
-			// The tab index is left out: the page component counts it in one counter for all requests.
-			Assert.Matches("name=\"UTFYLLER_FNR\" value=\"" + Person + "\" tabindex=\"\\d+\" disabled=\"disabled\"", page);
+			Assert.Contains("name=\"UTFYLLER_FNR\" value=\"" + Person + "\" tabindex=\"2\" disabled=\"disabled\"", page);
 
 			var slo = browser.Get("/demo/bruker/loggut");
 			Assert.Contains("/minid/slo.ashx?RelayState=", slo.Location);
 			Assert.Equal("/demo", Local(browser.Get(Local(slo.Location)).Location));
 			Assert.DoesNotContain("Logget inn med elektronisk ID", browser.Get("/demo/").Text);
+		}
+
+		[Fact]
+		public void ADraftSavedAtAHigherLevelIsResumedOnlyAtThatLevel()
+		{
+			LogIn(browser.Get("/demo/bruker/logginnminid?securityLevel=4&retur=%2Fdemo%2Ftilbakemelding"), "4");
+			browser.Get("/demo/tilbakemelding");
+			var saved = browser.Post("/demo/tilbakemelding/post", Form("cmd", "save", "TYPE", "Ros", "MELDING", "Hei"));
+			var refid = Regex.Match(saved.Text, "href=\"/demo/sak/([A-Z]{6})\"").Groups[1].Value;
+			Assert.NotEqual("", refid);
+
+			LogIn(browser.Get("/demo/bruker/logginnminid?securityLevel=3&retur=%2Fdemo%2F"), "3");
+			var prompt = browser.Get("/demo/sak/" + refid);
+			Assert.Equal(302, prompt.Status);
+			Assert.Contains("/demo/bruker?gotoform=false&hidenewuser=true&retur=", prompt.Location);
+			Assert.EndsWith("&securitylevel=4", prompt.Location);
 		}
 
 		[Theory]

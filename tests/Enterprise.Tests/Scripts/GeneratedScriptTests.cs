@@ -142,6 +142,21 @@ global.jQuery = function (s) {
 		}
 
 		[Fact]
+		public void InAnyModeAHiddenConditionFieldFailsOnlyItsOwnConditionAndTextValuesMayHoldQuotes()
+		{
+			var hidden = Add(new TextBox(), "H");
+			var text = Add(new TextBox(), "T");
+			var output = Add(new TextBox(), "O");
+			Shows(output, false, hidden, LogicalOperator.HasValue);
+			output.VisibleConditions.Add(new Condition { ConditionField = text, LogicalOperator = LogicalOperator.Equals, ConditionValue = "Ola's" });
+
+			var hide = "set('H', 'value', 'x'); el('H_outer').style.display = 'none';";
+			Assert.Equal(new[] { "true,inline", "false,none" }, Node(Render(new ConditionScriptComponent(), "outputField", output), new[] {
+				hide + Dom(text, "Ola's") + "return condition_O() + ',' + show('O_outer');",
+				hide + Dom(text, "Ola") + "return condition_O() + ',' + show('O_outer');" }));
+		}
+
+		[Fact]
 		public void CalculationsRoundByPrecisionAndCountDaysAsTheServerDoes()
 		{
 			model.SetValue("X", null, "abc");
@@ -208,7 +223,7 @@ global.jQuery = function (s) {
 			Assert.Equal("9,5", model.GetValue("GS", null));
 		}
 
-		private sealed class Context : IViewComponentContext
+		internal sealed class Context : IViewComponentContext
 		{
 			public TextWriter Writer { get; } = new StringWriter();
 			public IDictionary ContextVars { get; } = new Hashtable();
