@@ -159,7 +159,7 @@ namespace Enterprise.Tests.Portal
 			Assert.Contains("name=\"passwords.RepeatPassword\"", page);
 
 			string changed = other.Post(link.Replace("/bruker?", "/bruker/endreglemtpassord?"),
-				Form("passwords.Password", "NyttPassord1 ", "passwords.RepeatPassword", "NyttPassord1 ")).Text;
+				Form("passwords.Password", "NyttPassord1", "passwords.RepeatPassword", "NyttPassord1")).Text;
 			Assert.Contains("Passordet er endret.", changed);
 			Assert.Contains("href=\"/demo/skjema\"", changed);
 			Assert.Equal(200, other.Get(Bruker + "/endreprofil").Status);

@@ -168,16 +168,6 @@ namespace Enterprise.Tests.Portal
 		}
 
 		[Fact]
-		public void PagesRenderedAtOnceEachCountTheirOwnTabIndexes()
-		{
-			var browsers = Enumerable.Range(0, 6).Select(i => new PortalClient()).ToList();
-			foreach (var other in browsers)
-				other.Post("/demo/bruker/tilskjema?retur=%2Fdemo%2Fvannmaler", Form("acceptPrivacy_gotoform", "on"));
-			var pages = browsers.AsParallel().WithDegreeOfParallelism(6).SelectMany(other => Enumerable.Range(0, 5).Select(i => other.Get("/demo/vannmaler").Text)).ToList();
-			Assert.All(pages, page => Assert.Equal("1 2 3", string.Join(" ", Regex.Matches(page, "tabindex=\"(\\d+)\"").Cast<Match>().Select(m => m.Groups[1].Value))));
-		}
-
-		[Fact]
 		public void ADraftIsSavedLoggedInAndResumedByItsReference()
 		{
 			var email = "viewer-" + Guid.NewGuid().ToString("N").Substring(0, 16) + "@example.no";

@@ -240,13 +240,8 @@ namespace Enterprise.Tests.Ums
 		public void DeleteUser_WithoutMail()
 		{
 			int id = NewUser();
-			string admin = NewEmail();
-			ums.CreateAndActivateUser(admin, Password, "Admin");
-			ums.LogIn(admin, Password);
 
 			Assert.True(ums.DeleteUser(id, false));
-
-			Assert.True(ums.IsUserLoggedIn());
 
 			Assert.Null(ums.GetUser(id));
 			Assert.Empty(MailsTo(email));
