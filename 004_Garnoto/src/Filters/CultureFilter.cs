@@ -50,7 +50,7 @@ namespace Garnoto.Filters
             }
 
             // An unknown culture name (from the query, the form, the cookie or the browser) keeps
-            // the current culture.
+            // the culture the request started with, the site's default (web.config).
             if (!string.IsNullOrEmpty(ui))
                 try { Thread.CurrentThread.CurrentUICulture = CultureInfo.CreateSpecificCulture(ui); }
                 catch (CultureNotFoundException) { }
