@@ -34,9 +34,9 @@ namespace Bralenor.Ums.DAL {
         
         private global::System.Data.SqlClient.SqlCommand authenticateUserCommand;
 
-        private global::System.Data.SqlClient.SqlCommand sqlSelectCommand1;
+        private global::System.Data.SqlClient.SqlCommand getUserByUmsUserIDCommand;
 
-        private global::System.Data.SqlClient.SqlConnection sqlConnection1;
+        private global::System.Data.SqlClient.SqlConnection adapterConnection;
 
         private global::System.Data.SqlClient.SqlDataAdapter getUserByUmsUserIDAdapter;
         
@@ -53,14 +53,14 @@ namespace Bralenor.Ums.DAL {
             container.Add(this);
             this.InitializeComponent();
             this.umsConnection.ConnectionString = Common.ConfigurationSettings.Instance.ConnectionString;
-            this.sqlConnection1.ConnectionString = Common.ConfigurationSettings.Instance.ConnectionString;
+            this.adapterConnection.ConnectionString = Common.ConfigurationSettings.Instance.ConnectionString;
         }
         
         [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
         public User() {
             this.InitializeComponent();
             this.umsConnection.ConnectionString = Common.ConfigurationSettings.Instance.ConnectionString;
-            this.sqlConnection1.ConnectionString = Common.ConfigurationSettings.Instance.ConnectionString;
+            this.adapterConnection.ConnectionString = Common.ConfigurationSettings.Instance.ConnectionString;
         }
         
         [global::System.Diagnostics.DebuggerStepThroughAttribute()]
@@ -68,7 +68,7 @@ namespace Bralenor.Ums.DAL {
             this.umsConnection = new global::System.Data.SqlClient.SqlConnection();
             this.userUpdateAdapter = new global::System.Data.SqlClient.SqlDataAdapter();
             this.deleteUserCommand = new global::System.Data.SqlClient.SqlCommand();
-            this.sqlConnection1 = new global::System.Data.SqlClient.SqlConnection();
+            this.adapterConnection = new global::System.Data.SqlClient.SqlConnection();
             this.insertUserCommand = new global::System.Data.SqlClient.SqlCommand();
             this.selectSingleUserCommand = new global::System.Data.SqlClient.SqlCommand();
             this.updateUserCommand = new global::System.Data.SqlClient.SqlCommand();
@@ -76,7 +76,7 @@ namespace Bralenor.Ums.DAL {
             this.getUserIdFromResetCodeCommand = new global::System.Data.SqlClient.SqlCommand();
             this.authenticateUserCommand = new global::System.Data.SqlClient.SqlCommand();
             this.getUserByUmsUserIDAdapter = new global::System.Data.SqlClient.SqlDataAdapter();
-            this.sqlSelectCommand1 = new global::System.Data.SqlClient.SqlCommand();
+            this.getUserByUmsUserIDCommand = new global::System.Data.SqlClient.SqlCommand();
             // 
             // umsConnection
             // 
@@ -128,7 +128,7 @@ namespace Bralenor.Ums.DAL {
             // 
             this.deleteUserCommand.CommandText = "dbo.User_Delete";
             this.deleteUserCommand.CommandType = global::System.Data.CommandType.StoredProcedure;
-            this.deleteUserCommand.Connection = this.sqlConnection1;
+            this.deleteUserCommand.Connection = this.adapterConnection;
             this.deleteUserCommand.Parameters.AddRange(new global::System.Data.SqlClient.SqlParameter[] {
                         new global::System.Data.SqlClient.SqlParameter("@RETURN_VALUE", global::System.Data.SqlDbType.Int, 4, global::System.Data.ParameterDirection.ReturnValue, false, 0, 0, "", global::System.Data.DataRowVersion.Current, null),
                         new global::System.Data.SqlClient.SqlParameter("@Original_UMSUserID", global::System.Data.SqlDbType.Int, 4, global::System.Data.ParameterDirection.Input, false, 0, 0, "UMSUserID", global::System.Data.DataRowVersion.Original, null),
@@ -181,16 +181,16 @@ namespace Bralenor.Ums.DAL {
                         new global::System.Data.SqlClient.SqlParameter("@Original_ResetCode", global::System.Data.SqlDbType.NVarChar, 50, global::System.Data.ParameterDirection.Input, false, 0, 0, "ResetCode", global::System.Data.DataRowVersion.Original, null),
                         new global::System.Data.SqlClient.SqlParameter("@Original_IsPasswordHashed", global::System.Data.SqlDbType.Bit, 1, global::System.Data.ParameterDirection.Input, false, 0, 0, "IsPasswordHashed", global::System.Data.DataRowVersion.Original, null)});
             // 
-            // sqlConnection1
+            // adapterConnection
             // 
-            this.sqlConnection1.ConnectionString = "Data Source=sqlhost.example\\SQLEXPRESS;Initial Catalog=Ums;Integrated Security=True";
-            this.sqlConnection1.FireInfoMessageEventOnUserErrors = false;
+            this.adapterConnection.ConnectionString = "Data Source=sqlhost.example\\SQLEXPRESS;Initial Catalog=Ums;Integrated Security=True";
+            this.adapterConnection.FireInfoMessageEventOnUserErrors = false;
             // 
             // insertUserCommand
             // 
             this.insertUserCommand.CommandText = "dbo.User_Insert";
             this.insertUserCommand.CommandType = global::System.Data.CommandType.StoredProcedure;
-            this.insertUserCommand.Connection = this.sqlConnection1;
+            this.insertUserCommand.Connection = this.adapterConnection;
             this.insertUserCommand.Parameters.AddRange(new global::System.Data.SqlClient.SqlParameter[] {
                         new global::System.Data.SqlClient.SqlParameter("@RETURN_VALUE", global::System.Data.SqlDbType.Int, 4, global::System.Data.ParameterDirection.ReturnValue, false, 0, 0, "", global::System.Data.DataRowVersion.Current, null),
                         new global::System.Data.SqlClient.SqlParameter("@UniqueIdentifier", global::System.Data.SqlDbType.UniqueIdentifier, 16, "UniqueIdentifier"),
@@ -226,7 +226,7 @@ namespace Bralenor.Ums.DAL {
             // 
             this.selectSingleUserCommand.CommandText = "dbo.User_Select";
             this.selectSingleUserCommand.CommandType = global::System.Data.CommandType.StoredProcedure;
-            this.selectSingleUserCommand.Connection = this.sqlConnection1;
+            this.selectSingleUserCommand.Connection = this.adapterConnection;
             this.selectSingleUserCommand.Parameters.AddRange(new global::System.Data.SqlClient.SqlParameter[] {
                         new global::System.Data.SqlClient.SqlParameter("@RETURN_VALUE", global::System.Data.SqlDbType.Int, 4, global::System.Data.ParameterDirection.ReturnValue, false, 0, 0, "", global::System.Data.DataRowVersion.Current, null)});
             // 
@@ -234,7 +234,7 @@ namespace Bralenor.Ums.DAL {
             // 
             this.updateUserCommand.CommandText = "dbo.User_Update";
             this.updateUserCommand.CommandType = global::System.Data.CommandType.StoredProcedure;
-            this.updateUserCommand.Connection = this.sqlConnection1;
+            this.updateUserCommand.Connection = this.adapterConnection;
             this.updateUserCommand.Parameters.AddRange(new global::System.Data.SqlClient.SqlParameter[] {
                         new global::System.Data.SqlClient.SqlParameter("@RETURN_VALUE", global::System.Data.SqlDbType.Int, 4, global::System.Data.ParameterDirection.ReturnValue, false, 0, 0, "", global::System.Data.DataRowVersion.Current, null),
                         new global::System.Data.SqlClient.SqlParameter("@UniqueIdentifier", global::System.Data.SqlDbType.UniqueIdentifier, 16, "UniqueIdentifier"),
@@ -355,7 +355,7 @@ namespace Bralenor.Ums.DAL {
             // 
             // getUserByUmsUserIDAdapter
             // 
-            this.getUserByUmsUserIDAdapter.SelectCommand = this.sqlSelectCommand1;
+            this.getUserByUmsUserIDAdapter.SelectCommand = this.getUserByUmsUserIDCommand;
             this.getUserByUmsUserIDAdapter.TableMappings.AddRange(new global::System.Data.Common.DataTableMapping[] {
                         new global::System.Data.Common.DataTableMapping("Table", "User", new global::System.Data.Common.DataColumnMapping[] {
                                 new global::System.Data.Common.DataColumnMapping("UMSUserID", "UMSUserID"),
@@ -388,12 +388,12 @@ namespace Bralenor.Ums.DAL {
                                 new global::System.Data.Common.DataColumnMapping("Disabled", "Disabled"),
                                 new global::System.Data.Common.DataColumnMapping("DisabledDate", "DisabledDate")})});
             // 
-            // sqlSelectCommand1
+            // getUserByUmsUserIDCommand
             // 
-            this.sqlSelectCommand1.CommandText = "dbo.User_GetByUmsUserID";
-            this.sqlSelectCommand1.CommandType = global::System.Data.CommandType.StoredProcedure;
-            this.sqlSelectCommand1.Connection = this.sqlConnection1;
-            this.sqlSelectCommand1.Parameters.AddRange(new global::System.Data.SqlClient.SqlParameter[] {
+            this.getUserByUmsUserIDCommand.CommandText = "dbo.User_GetByUmsUserID";
+            this.getUserByUmsUserIDCommand.CommandType = global::System.Data.CommandType.StoredProcedure;
+            this.getUserByUmsUserIDCommand.Connection = this.adapterConnection;
+            this.getUserByUmsUserIDCommand.Parameters.AddRange(new global::System.Data.SqlClient.SqlParameter[] {
                         new global::System.Data.SqlClient.SqlParameter("@RETURN_VALUE", global::System.Data.SqlDbType.Int, 4, global::System.Data.ParameterDirection.ReturnValue, false, 0, 0, "", global::System.Data.DataRowVersion.Current, null),
                         new global::System.Data.SqlClient.SqlParameter("@umsUserID", global::System.Data.SqlDbType.Int, 4)});
         }
@@ -542,8 +542,7 @@ namespace Bralenor.Ums.DAL {
         
         private void userUpdateAdapter_RowUpdating(System.Object sender, global::System.Data.SqlClient.SqlRowUpdatingEventArgs e) 
         {
-            galneLin.Ums.Entities.UmsDataSet.UserRow user = (galneLin.Ums.Entities.UmsDataSet.UserRow)
-                ((object)e.Row);
+            galneLin.Ums.Entities.UmsDataSet.UserRow user = (galneLin.Ums.Entities.UmsDataSet.UserRow)e.Row;
 
             if (e.StatementType == System.Data.StatementType.Insert ||
                 e.StatementType == System.Data.StatementType.Update)
