@@ -44,7 +44,7 @@ namespace Bralenor.Ums.BLL
 
 			DateTime now = DateTime.Now;
 
-			galneLin.Ums.Entities.UmsDataSet dataSet = new UmsDataSet();
+			UmsDataSet dataSet = new UmsDataSet();
 			dataSet.EnforceConstraints = false;
 			UmsDataSet.UserRow insertRow = dataSet.User.NewUserRow();
 
@@ -64,8 +64,8 @@ namespace Bralenor.Ums.BLL
 
 			try
 			{
-				Bralenor.Ums.DAL.User userBLL = new Bralenor.Ums.DAL.User();
-				userBLL.Update(dataSet);
+				Bralenor.Ums.DAL.User userDAL = new Bralenor.Ums.DAL.User();
+				userDAL.Update(dataSet);
 				userID = insertRow.UMSUserID;
 				return userID;
 			}
@@ -245,7 +245,7 @@ namespace Bralenor.Ums.BLL
 
 		public void ResetPassword(int userID, string newPassword, string query)
 		{
-			if(newPassword == null || newPassword != null && newPassword.Trim().Length==0) 
+			if(newPassword == null || newPassword.Trim().Length==0) 
 			{
 				throw new ArgumentException("New password cannot be empty.");
 			}
@@ -384,14 +384,12 @@ namespace Bralenor.Ums.BLL
 		}
 		private void SendMail(UmsDataSet.UserRow user, string query, string emailSubject, string emailMessage, string newPasswordUrl)
 		{
-			string body = emailMessage;
-			
 			StringBuilder sbUrl = new StringBuilder();
 			sbUrl.Append(newPasswordUrl);
 			sbUrl.Append("?ResetCode=" + user.ResetCode	);
 			sbUrl.Append("&"+query);
 
-			string url = body.Replace("{url}", sbUrl.ToString());
+			string body = emailMessage.Replace("{url}", sbUrl.ToString());
 			
 			Bralenor.Ums.Common.Mail.Send(
 				Bralenor.Ums.Common.ConfigurationSettings.Instance.SmtpServer,
@@ -400,7 +398,7 @@ namespace Bralenor.Ums.BLL
 				"",
 				"",
 				emailSubject,
-				url,
+				body,
 				Bralenor.Ums.Common.ConfigurationSettings.Instance.PasswordMailPriority,
 				Bralenor.Ums.Common.ConfigurationSettings.Instance.PasswordMailFormat
 				);
