@@ -146,7 +146,7 @@ namespace Bralenor.Ums.Common
 			get 
 			{
 				string emailAddress = null;
-				object adminEmailConfig = System.Configuration.ConfigurationSettings.AppSettings[Constants.CONFIGKEY_UMS_EMAIL_ADDRES];
+				object adminEmailConfig = System.Configuration.ConfigurationSettings.AppSettings[Constants.CONFIGKEY_UMS_EMAIL_ADDRESS];
 				if(adminEmailConfig!=null)
 				{
 					emailAddress = (string)adminEmailConfig;

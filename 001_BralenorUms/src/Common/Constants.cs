@@ -8,7 +8,7 @@ namespace Bralenor.Ums.Common
 		public static readonly string CONFIGKEY_URL_TO_USER_ACTIVATION="Ums.UrlToUsersActivation";
 
 		public static readonly string CONFIGKEY_SMTPSERVER="Ums.SMTPServer";
-		public static readonly string CONFIGKEY_UMS_EMAIL_ADDRES="Ums.EmailAddress";
+		public static readonly string CONFIGKEY_UMS_EMAIL_ADDRESS="Ums.EmailAddress";
 		public static readonly string CONFIGKEY_ACTIVATION_MAIL_FORMAT="Ums.ActivationMail.Format";
 		public static readonly string CONFIGKEY_ACTIVATION_MAIL_PATH="Ums.ActivationMail.Path";
 		public static readonly string CONFIGKEY_ACTIVATION_MAIL_SUBJECT="Ums.ActivationMail.Subject";

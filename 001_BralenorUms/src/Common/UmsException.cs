@@ -3,7 +3,7 @@ using System;
 namespace Bralenor.Ums.Common
 {
 	/// <summary>
-	/// UMS 異常.
+	/// UMS exception.
 	/// </summary>
 	internal sealed class UmsException : Exception
 	{
