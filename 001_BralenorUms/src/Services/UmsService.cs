@@ -17,15 +17,13 @@ namespace Bralenor.Ums.Services
         }
 
         /// <summary>
-        /// Only the BLL result is returned; this method does not write the session key that LogOut
-        /// and GetCurrentLoggedInUserID read.
+        /// On success the BLL keeps the user id in the session, under the key that LogOut and
+        /// GetCurrentLoggedInUserID use.
         /// </summary>
         public AuthenticateValues LogIn(string emailwork, string password)
         {
             BLL.User user = new BLL.User();
-            AuthenticateValues authenticateValues = user.LogIn(emailwork, password);
-
-            return authenticateValues;
+            return user.LogIn(emailwork, password);
         }
 
         /// <summary>
@@ -55,7 +53,7 @@ namespace Bralenor.Ums.Services
                 catch
                 {
                 }
-            };
+            }
             return currentloggedinuser;
         }
 
@@ -72,35 +70,26 @@ namespace Bralenor.Ums.Services
         // </summary>
         public int CreateAndActivateUser(string username, string password, string fullname)
         {
-            int Userid;
-
             BLL.User user = new BLL.User();
 
-            Userid = user.CreateAndActivateUser(username, password, fullname);
-            return Userid;
+            return user.CreateAndActivateUser(username, password, fullname);
         }
 
         public UmsDataSet.UserRow GetCurrentLoggedInUser()
         {
-            // With no logged-in user this asks the BLL for user 0; what comes back then depends on
-            // GetUser.
+            // With no logged-in user this asks the BLL for user 0, which has no row: null.
             int userID = GetCurrentLoggedInUserID();
 
             BLL.User userBLL = new BLL.User();
 
-            UmsDataSet.UserRow userRow = userBLL.GetUser(userID);
-
-
-            return userRow;
+            return userBLL.GetUser(userID);
         }
 
         public UmsDataSet.UserRow GetUser(int userID)
         {
             BLL.User userBLL = new BLL.User();
 
-            UmsDataSet.UserRow userRow = userBLL.GetUser(userID);
-
-            return userRow;
+            return userBLL.GetUser(userID);
         }
 
         /// <summary>
@@ -111,27 +100,21 @@ namespace Bralenor.Ums.Services
         {
             BLL.User userBLL = new BLL.User();
 
-            UmsDataSet usersDataSet = userBLL.GetUsers();
-
-            return usersDataSet;
+            return userBLL.GetUsers();
         }
 
         public int GetUserIdFromEmailWork(string emailWork)
         {
             Bralenor.Ums.DAL.User userDAL = new Bralenor.Ums.DAL.User();
 
-            int userID = userDAL.GetUserIdFromEmailWork(emailWork);
-
-            return userID;
+            return userDAL.GetUserIdFromEmailWork(emailWork);
         }
 
         public int GetUserIdFromResetCode(Guid resetCode)
         {
             Bralenor.Ums.DAL.User userDAL = new Bralenor.Ums.DAL.User();
 
-            int userID = userDAL.GetUserIdFromResetCode(resetCode);
-
-            return userID;
+            return userDAL.GetUserIdFromResetCode(resetCode);
         }
 
         public void UpdateUser(UmsDataSet.UserRow user)
@@ -153,8 +136,6 @@ namespace Bralenor.Ums.Services
             }
             catch (Exception ex)
             {
-                // The rethrow keeps only the message text, not the original exception, so its type
-                // and stack trace are lost to callers.
                 throw new Exception("An error occured in galneLin.Ums.Services.UmsService.UpdateUser(...): " + ex.Message);
             }
         }
@@ -173,7 +154,6 @@ namespace Bralenor.Ums.Services
             }
             catch (Exception ex)
             {
-                // The message names UpdateUser although this is UpdateUsers; search logs for both.
                 throw new Exception("An error occured in galneLin.Ums.Services.UmsService.UpdateUser(...): " + ex.Message);
             }
         }
@@ -205,7 +185,6 @@ namespace Bralenor.Ums.Services
         /// <returns>Suksess</returns>
         public bool DeleteUser(int umsUserID, bool sendMail)
         {
-            // Null subject and body are passed on to the BLL when only sendMail is given.
             return DeleteUser(umsUserID, sendMail, null, null);
         }
 
@@ -231,12 +210,10 @@ namespace Bralenor.Ums.Services
         /// <summary>
         /// Nothing is hashed here: each row whose IsPasswordHashed is false only gets
         /// LastPasswordChange set to now, so the row is modified and goes through the BLL update in
-        /// one batch, where hashing of plain-text passwords is expected to happen on save.
+        /// one batch.
         /// </summary>
         public void HashAllUnhashedPasswords()
         {
-            // A new service instance is used, though it holds no state, so this behaves like
-            // calling GetUsers and UpdateUsers directly.
             UmsService umsUserWs = new UmsService();
             UmsDataSet users = umsUserWs.GetUsers();
 
@@ -247,11 +224,9 @@ namespace Bralenor.Ums.Services
                     if (users.User[i].IsPasswordHashed == false)
                     {
                         users.User[i].LastPasswordChange = DateTime.Now;
-                    };
+                    }
                 }
 
-                // One call saves the whole DataSet, so a failure surfaces as one exception,
-                // wrapped with the original as inner exception.
                 umsUserWs.UpdateUsers(users);
 
             }
