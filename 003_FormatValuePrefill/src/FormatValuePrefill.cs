@@ -1,8 +1,6 @@
 using System;
-using System.Drawing.Design;
 using eDocument.Controls;
 using eDocument.Integration.Prefill;
-using eDocument.Core.Security;
 
 namespace FormatValuePrefill
 {

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing.Design;
 using eDocument.Controls;
 using eDocument.Integration.Prefill;
-using eDocument.Core.Security;
 
 namespace FormatValuePrefill
 {
