@@ -9,7 +9,7 @@ using CoreService = eDocument.Core.Services;
 namespace Garnoto.Controllers
 {
     /// <summary>
-    /// Loads ContactInformation from the submitted consumer PropertyBag
+    /// Shows the contact information of the consumer the URL names (PropertyBag "SubmittedConsumer")
     /// </summary>
     [Helper(typeof(DeviceHelper))]
     [Filter(ExecuteWhen.BeforeAction | ExecuteWhen.AfterAction, typeof(DeviceDetectFilter), ExecutionOrder = 100)]

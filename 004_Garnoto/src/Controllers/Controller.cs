@@ -42,10 +42,8 @@ namespace Garnoto.Controllers
             // Tell the MessageController which message to show
             context.Flash["message"] = message;
 
-            // Determine redirect URL
             string redirectUrl = string.Format("{0}/{1}/Message", context.ApplicationPath, context.CurrentControllerContext.CustomActionParameters["consumer"]);
 
-            // Do redirect
             context.Response.RedirectToUrl(redirectUrl);
         }
 

@@ -47,7 +47,7 @@ namespace Garnoto.Controllers
                 {
                     if (komException.CreateJiraIssue) komException.ErrorReference = CreateJiraIssue(komException);
 
-                    // Redirect to a "friendly" error page
+                    // Show a "friendly" error page
                     if (komException.HttpStatusCode.HasValue) Response.StatusCode = (int)komException.HttpStatusCode;
                     SetErrorProperties(komException);
                     RenderView("/Rescues/Error");
@@ -118,15 +118,8 @@ namespace Garnoto.Controllers
         }
 
         /// <summary>
-        /// Logs a message to log4net.
+        /// Logs a message to log4net under the current controller's type (RescueController when there is none).
         /// </summary>        
-        /// <remarks>
-        /// If exception filter ((Controller.ErrorFilter) encapsulates our controllers with another class (Controller.ErrorFilter.OrthogonalActionWrapper)
-        /// which results in log4net categorizing log entries from ErrorFilter as ErrorFilter.OrthogonalActionWrapper,
-        /// we explicitly check for context information and log the message with the controller's type.
-        ///   
-        /// If exception filter is disabled, the desired behaviour is already "naturally" achieved.
-        /// </remarks>                                   
         internal static void LogMessage(string message, Exception exception)
         {
             Type exceptionType = typeof(RescueController);

@@ -40,8 +40,8 @@ public class ResponseItemController : Controller
 
 	public void Pdf(string refid)
 	{
-		// An in-progress form kept in session under this refid takes priority, so a PDF can be
-		// made from its current XML even without a signed-in user.
+		// A form submitted in this session keeps its model here under its refid; that takes priority,
+		// so its PDF can be made from that XML even without a signed-in user.
 		var model = Session["model_" + refid] as CoreModel;
 
 		Service.GetInstancePdfResponse response;
@@ -57,11 +57,8 @@ public class ResponseItemController : Controller
 
 		CancelView();
 		CancelLayout();
-		// Clears anything already buffered so the body holds only the PDF bytes.
 		Response.Clear();
 		Response.ContentType = "application/pdf";
-		// The file is named by the case reference number, e.g. a reference 2024-17 downloads as
-		// 2024-17.PDF.
 		Response.AppendHeader("content-disposition", string.Format("attachment;filename={0}.PDF", response.ReferenceNumber));
 		Response.BinaryWrite(response.PdfBinary);
 	}

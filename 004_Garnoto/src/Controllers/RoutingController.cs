@@ -36,8 +36,6 @@ public class RoutingController : SmartDispatcherController
 	{
 		if (filename == null)
 		{
-			// With no filename there is nothing to translate, so the user is sent to the info page
-			// in production or to /9998 elsewhere.
 			if (Global.IsProd(Request))
 				((IRedirectSupport)this.Response).RedirectToUrl(Resource.InfoPageUrl);
 			else
@@ -48,7 +46,6 @@ public class RoutingController : SmartDispatcherController
 			Log.WarnFormat("URL has old format: {0}, Request.UrlReferrer: {1}", this.Request.Url, this.Request.UrlReferrer);
 
 			if (string.IsNullOrEmpty(subscriberConsumerID)) { throw new KomException("err7"); }
-			// Throws FormatException when the value is not a GUID.
 			this._consumerID = new Guid(subscriberConsumerID);
 
 			var consumerUsername = this.GetConsumerUsername();
@@ -59,8 +56,6 @@ public class RoutingController : SmartDispatcherController
 			if (!String.IsNullOrEmpty(eDocumentTemplateID)) this._templateID = new Guid(eDocumentTemplateID);
 			if (!String.IsNullOrEmpty(eDocumentInstanceID)) this._instanceID = new Guid(eDocumentInstanceID);
 
-			// Both lookups must run before the branches below, which read _shortname and the
-			// reference number; a failed service call throws instead of returning.
 			this.GetTemplateProperties();
 			var referenceNumber = this.GetReferenceNumber();
 
@@ -79,8 +74,6 @@ public class RoutingController : SmartDispatcherController
 					}
 					if (filename.ToLower() == "kommune24-7blankett")
 					{
-						// The culture gets its leading slash only when present, so a missing
-						// culture adds nothing to the path.
 						if (!string.IsNullOrEmpty(culture))
 							culture = "/" + culture;
 						_redirectUrl.Append("/" + consumerUsername + "/" + _shortname + "/pdf" + culture);
@@ -146,8 +139,8 @@ public class RoutingController : SmartDispatcherController
 	}
 
 	/// <summary>
-	/// Copies the request query except the four IDs already folded into the path; names and values
-	/// are URL encoded again, and the Hashtable gives no fixed key order.
+	/// Copies the request query except subscriberConsumerID, eDocumentTemplateID, eDocumentInstanceID and
+	/// culture; names and values are URL encoded again, and the Hashtable gives no fixed key order.
 	/// </summary>
 	private void CreateQueryString()
 	{

@@ -13,7 +13,7 @@ using Resources;
 using eDocument.Core.Services;
 
 /// <summary>
-/// CultureFilter runs first so the resource texts are shown in the request's culture.
+/// CultureFilter sets the request's culture, so the resource texts are shown in it.
 /// </summary>
 [Helper(typeof(ResHelper))]
 [Resource("res", "Garnoto.Resources.Resource")]
