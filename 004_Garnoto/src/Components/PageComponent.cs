@@ -562,7 +562,7 @@ namespace Garnoto.Components
 				UpdateTabIndex(field);
 
 				bag.Set("field", field);
-				bag.Set("fieldTypeName", ((object)field).GetType().Name);
+				bag.Set("fieldTypeName", field.GetType().Name);
 				bag.Set("EvaluateVisible", field.EvaluateVisible(viewerContext.CoreModel, container, true));
 
 				bool relativePositioning = viewerContext.Iterator.CurrentSection.Layout == Layout.table || viewerContext.Iterator.CurrentSection.Layout == Layout.basic;
@@ -623,7 +623,7 @@ namespace Garnoto.Components
 						if (calcOutput == null)
 							break;
 
-						var footerRow = (FooterRow) null;
+						FooterRow footerRow = null;
 						if (calculationGrid != null && calculationGrid.FooterRow != null)
 							footerRow = calculationGrid.FooterRow;
 						if (footerRow != null && footerRow.FooterColumns != null && footerRow.FooterColumns.Count > 0)
@@ -659,7 +659,7 @@ namespace Garnoto.Components
 					bag.Set("calculationFunctionList", functionStmts);
 				}
 
-				Type fieldType = ((object) field).GetType();
+				Type fieldType = field.GetType();
 				Log.DebugFormat("FieldType: {0}", fieldType);
 
 				// Every field type must have an entry here, built by InitProperties. False
@@ -731,13 +731,13 @@ namespace Garnoto.Components
 
 					if (containerGrid != null)
 					{
-						Func<bool> gridDisabled = () => ((InputField) containerGrid).EvaluateEnabled(viewerContext.CoreModel, container);
+						Func<bool> gridDisabled = () => containerGrid.EvaluateEnabled(viewerContext.CoreModel, container);
 
 						bag.Set("enabled", gridDisabled() && disabled());
 					}
 					else if(containerPanel != null)
 					{
-						Func<bool> panelDisabled = () => ((InputField) containerPanel).EvaluateEnabled(viewerContext.CoreModel, container);
+						Func<bool> panelDisabled = () => containerPanel.EvaluateEnabled(viewerContext.CoreModel, container);
 						bag.Set("enabled", panelDisabled() && disabled());
 					}
 					else
