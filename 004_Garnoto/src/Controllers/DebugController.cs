@@ -62,10 +62,10 @@ namespace Garnoto.Controllers
 	            }
 	        }
 
-	        Action<List<Assembly>> printDetail = delegate(List<Assembly> _assemblies)
+	        Action<List<Assembly>> printDetail = delegate(List<Assembly> assemblyList)
 	        {
                 RenderText("<table>");
-                foreach (var assembly in _assemblies.OrderBy(_ => _.FullName))
+                foreach (var assembly in assemblyList.OrderBy(_ => _.FullName))
                 {
                     RenderText("<tr>");
                     RenderText("<td>{0}</td>", assembly.GetName().Name);

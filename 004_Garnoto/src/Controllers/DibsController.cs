@@ -81,15 +81,15 @@ namespace Garnoto.Controllers
 
                 var macParams = new Dictionary<string, object>();
                 string mac = null;
-                foreach (string rp in context.Request.Form)
+                foreach (string formKey in context.Request.Form)
                 {
-                    if (rp == "MAC")
+                    if (formKey == "MAC")
                     {
-                        mac = context.Request.Form[rp];
+                        mac = context.Request.Form[formKey];
                         Log.DebugFormat("Found MAC in request: {0}", mac);
                     }
                     else
-                        macParams.Add(rp, context.Request.Form[rp]);
+                        macParams.Add(formKey, context.Request.Form[formKey]);
                 }
 
                 if (string.IsNullOrEmpty(mac))
@@ -177,11 +177,11 @@ namespace Garnoto.Controllers
                 response.Write("<br/>");
                 response.Write("<hr/>");
 
-                var avf = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>();
+                var infoVersion = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>();
                 var version = "0.0.0.0";
-                if (avf != null)
+                if (infoVersion != null)
                 {
-                    version = avf.InformationalVersion;
+                    version = infoVersion.InformationalVersion;
                 }
                 response.Write("Version = " + version);
                 response.Write("<br/>");

@@ -42,28 +42,28 @@ namespace Garnoto.Controllers
             var client = new DirectClient(Global.DifiSigneringClientConfiguration);
             var jobId = Session[SESSIONKEY_JOBID + "_" + refId] as long?;
             var redirUrl = Session[SESSIONKEY_REDIR_URL + "_" + refId] as string;
-            var statusUrl = Session[SESSIONKEY_BASE_URL + "_" + refId] as Uri;
+            var statusBaseUrl = Session[SESSIONKEY_BASE_URL + "_" + refId] as Uri;
             var ssno = Session[SESSIONKEY_SIGNSSNO + "_" + refId] as string;
 
             if (!jobId.HasValue) throw new Exception("jobId not found in session for refId " + refId);
 
-            ResponseUrls urls = new ResponseUrls(new List<RedirectReference>{new RedirectReference(new Uri(redirUrl), new PersonalIdentificationNumber(ssno))}, statusUrl);
+            ResponseUrls urls = new ResponseUrls(new List<RedirectReference>{new RedirectReference(new Uri(redirUrl), new PersonalIdentificationNumber(ssno))}, statusBaseUrl);
 
             var directJobResponse = new JobResponse(jobId.Value, urls);
             string max = status_query_token;
 
-            var _statusUrl = directJobResponse.ResponseUrls.Status(max);
+            var statusUrl = directJobResponse.ResponseUrls.Status(max);
 
-            var response = client.GetStatus(_statusUrl).Result;
-            JobStatus js = response.Status;
+            var response = client.GetStatus(statusUrl).Result;
+            JobStatus jobStatus = response.Status;
 
             var signInfo = new DifiSignInfo();
-            signInfo.JobStatus = js;
+            signInfo.JobStatus = jobStatus;
             PutSignInfo(refId, signInfo);
 
             var returnUrl = (string)Session[SESSIONKEY_SIGNRETURNURL + "_" + refId];
 
-            switch (js)
+            switch (jobStatus)
             {
                 case JobStatus.JobStillProcessing:
                 default:
@@ -74,9 +74,9 @@ namespace Garnoto.Controllers
 
                 case JobStatus.Succeeded:
                     {
-                        var paesTask = client.GetPades(response.References.Pades);
-                        var paes = paesTask.Result;
-                        signInfo.Pades = paes.ToBinary();
+                        var padesTask = client.GetPades(response.References.Pades);
+                        var pades = padesTask.Result;
+                        signInfo.Pades = pades.ToBinary();
 
                         client.Confirm(response.References.Confirmation).Wait();
                         Response.RedirectToUrl(returnUrl);

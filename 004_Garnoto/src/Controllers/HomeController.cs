@@ -18,7 +18,7 @@ namespace Garnoto.Controllers
     {
         private readonly ICoreService _service;
         private readonly ResourceManager _templateResourceManager;
-        private readonly ResourceManager _customtemplateResourceManager;
+        private readonly ResourceManager _customTemplateResourceManager;
 
         private Guid SelectedCategoryId
         {
@@ -38,7 +38,7 @@ namespace Garnoto.Controllers
         {
             _service = service;
             _templateResourceManager = new ResourceManager("TemplateNames");
-            _customtemplateResourceManager = new ResourceManager("CustomTemplateNames");
+            _customTemplateResourceManager = new ResourceManager("CustomTemplateNames");
         }
 
         public void Index()
@@ -132,7 +132,7 @@ namespace Garnoto.Controllers
             {
                 if (!string.IsNullOrEmpty(template.FormID))
                 {
-                    var customTemplateName = _customtemplateResourceManager.Get(template.ShortName, template.FormID);
+                    var customTemplateName = _customTemplateResourceManager.Get(template.ShortName, template.FormID);
                     if (string.IsNullOrEmpty(customTemplateName))
                         customTemplateName = _templateResourceManager.Get(template.ShortName, template.FormID);
 
@@ -146,19 +146,19 @@ namespace Garnoto.Controllers
                         group l.Name by l.Name
                         into g
                         where g.Count() > 1
-                        select new { OcurredTwoTimes = g.Key };
+                        select new { Name = g.Key };
 
-            var doublelist = query.ToList();
+            var duplicateNames = query.ToList();
 
             // If the current list are containing any duplicate (X times), we need to add the short typename for each
-            if (doublelist.Count > 0)
+            if (duplicateNames.Count > 0)
             {
                 foreach (var template in templatesResponse.Templates)
                 {
                     //Add the short typename in there as NAME (ShortName) only if the name NAME are a duplicate (where there are more than 1)
 
                     var name = template.Name;  // Making a "static value" here for use in lambda expression below
-                    if (doublelist.Any(t => t.OcurredTwoTimes == name))
+                    if (duplicateNames.Any(t => t.Name == name))
                         template.Name = $"{name} ({template.ShortName})";
                 }
             }

@@ -122,14 +122,14 @@ namespace Garnoto.Controllers
         /// </summary>        
         internal static void LogMessage(string message, Exception exception)
         {
-            Type exceptionType = typeof(RescueController);
+            Type callerType = typeof(RescueController);
             IEngineContext context = Castle.MonoRail.Framework.EngineContextLocator.Instance.LocateCurrentContext();
             if (context != null && context.CurrentController != null)
             {
-                exceptionType = context.CurrentController.GetType();
+                callerType = context.CurrentController.GetType();
             }
             // Have to call log4net Log wrapper logger object, otherwise the namespace of this class would be misleading in the log.
-            Log.Logger.Log(exceptionType, Level.Error, message, exception);
+            Log.Logger.Log(callerType, Level.Error, message, exception);
         }
 
         private void SetErrorProperties(KomException komException)

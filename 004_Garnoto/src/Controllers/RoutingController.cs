@@ -144,24 +144,24 @@ public class RoutingController : SmartDispatcherController
 	/// </summary>
 	private void CreateQueryString()
 	{
-		var hash = new Hashtable();
-		foreach (string s in Request.QueryString.Keys)
+		var parameters = new Hashtable();
+		foreach (string key in Request.QueryString.Keys)
 		{
-			if (!string.IsNullOrEmpty(s))
+			if (!string.IsNullOrEmpty(key))
 			{
-				if (s.ToLower() != "subscriberconsumerid" && s.ToLower() != "edocumenttemplateid" &&
-					s.ToLower() != "edocumentinstanceid" && s.ToLower() != "culture")
+				if (key.ToLower() != "subscriberconsumerid" && key.ToLower() != "edocumenttemplateid" &&
+					key.ToLower() != "edocumentinstanceid" && key.ToLower() != "culture")
 				{
-					if (!hash.ContainsKey(s)) hash.Add(s, Request.QueryString.Get(s));
+					if (!parameters.ContainsKey(key)) parameters.Add(key, Request.QueryString.Get(key));
 				}
 			}
 		}
 
-		if (hash.Keys.Count > 0)
+		if (parameters.Keys.Count > 0)
 		{
 			this._redirectParameters.Append("?");
-			foreach (string id in hash.Keys)
-				_redirectParameters.Append(HttpUtility.UrlEncode(id) + "=" + HttpUtility.UrlEncode((string)hash[id]) + "&");
+			foreach (string key in parameters.Keys)
+				_redirectParameters.Append(HttpUtility.UrlEncode(key) + "=" + HttpUtility.UrlEncode((string)parameters[key]) + "&");
 
 			// Drops the trailing '&' left after the last pair.
 			if (_redirectParameters.Length != 0)

@@ -266,8 +266,8 @@ namespace Garnoto.Controllers
 					}
 					else
 					{
-						var suId = _umsService.CreateAndActivateUser(user.Email.Trim(), user.Password.Trim(), null);
-						if (suId != -1) // New user created
+						var newUserId = _umsService.CreateAndActivateUser(user.Email.Trim(), user.Password.Trim(), null);
+						if (newUserId != -1) // New user created
 						{
 							// logg inn brukeren
 							dict = LogIn(user.Email.Trim(), user.Password.Trim(), acceptPrivacy);
