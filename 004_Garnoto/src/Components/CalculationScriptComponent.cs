@@ -67,8 +67,7 @@ namespace Garnoto.Components
 
         public override void Render()
         {
-            string script = GenerateJavaScriptFunction();
-            RenderText(script);
+            RenderText(GenerateJavaScriptFunction());
         }
 
         /// <summary>
@@ -254,8 +253,7 @@ namespace Garnoto.Components
                 }
                 else
                 {
-                    string tempString = calculationUnit.GetJavaScript();
-                    sb.Append(" " + tempString + " ");
+                    sb.Append(" " + calculationUnit.GetJavaScript() + " ");
                 }
             }
 
@@ -269,7 +267,6 @@ namespace Garnoto.Components
         /// </summary>
         private string GenerateNumberJavaScript(Number number, string leftside)
         {
-            var sb = new StringBuilder();
             IFieldIdentificator container = null;
             // Container takes precedence over the panel row, then the field's own parent panel,
             // then the number's container; the element id must use the same prefix as the rendered
@@ -287,13 +284,12 @@ namespace Garnoto.Components
             string source_field_outerguid =
                     (container != null ? container.OuterGuid + "_" : string.Empty) +
                     number.SourceField.OuterGuid.ToString();
-            string input_field_outerguid = source_field_outerguid;
 
             // Javascript variables
             string variable_field = "field_" + source_field_outerguid;
             string variable_fieldvalue = "fieldValue_" + source_field_outerguid;
 
-            _jsDeclaration.Append("var " + variable_field + " = document.getElementById('" + input_field_outerguid + "');\n");
+            _jsDeclaration.Append("var " + variable_field + " = document.getElementById('" + source_field_outerguid + "');\n");
 
             _jsVarInit.Append("var " + variable_fieldvalue + " = 0;\n");
 
@@ -333,9 +329,7 @@ namespace Garnoto.Components
                 _jsVarAssign.Append("}\n");
             }
 
-            sb.Append(variable_fieldvalue);
-
-            return sb.ToString();
+            return variable_fieldvalue;
         }
 
         private string GenerateRightSideCalculationFromSourceFields(string leftside, ICoreModel model)

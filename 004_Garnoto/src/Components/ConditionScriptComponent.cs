@@ -39,9 +39,7 @@ namespace Garnoto.Components
 		/// </summary>
 		public override void Render()
 		{
-			string functionScript  = GenerateJavaScriptFunction();
- 
-			RenderText(functionScript);
+			RenderText(GenerateJavaScriptFunction());
 		}
 		
 		/// <summary>
@@ -67,9 +65,7 @@ namespace Garnoto.Components
 			ConditionCollection conditionsOnPreviousPages = GetConditionsOnPreviousPages(OutputField.VisibleConditions, ViewerContext.Iterator.CurrentSection);
 			conditionsOnPreviousPages.All = OutputField.VisibleConditions.All;
 
-			string result = JavaScriptHelper(conditionsOnThisPage, conditionsOnPreviousPages);
-
-			return result;
+			return JavaScriptHelper(conditionsOnThisPage, conditionsOnPreviousPages);
 		}
 
 		/// <summary>

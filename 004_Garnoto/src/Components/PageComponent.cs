@@ -500,8 +500,7 @@ namespace Garnoto.Components
 						InputField inputField = rowColumn.Field as InputField;
 						if (inputField != null && inputField.EvaluateVisible(ViewerContext.CoreModel, null, true))
 						{
-							IFocusable innerFocusable = inputField;
-							result = GetFocusId(innerFocusable);
+							result = GetFocusId(inputField);
 							result = string.Format("{0}_{1}", row.OuterGuid, result);
 							break;
 						}
@@ -681,8 +680,7 @@ namespace Garnoto.Components
 					}
 					else
 					{
-						Object o = uiProperty.PropertyInfo.GetValue(field, null);
-						bag.Set(uiProperty.Name, o);
+						bag.Set(uiProperty.Name, uiProperty.PropertyInfo.GetValue(field, null));
 					}
 				}
 
@@ -993,19 +991,16 @@ namespace Garnoto.Components
 				// Sorting by exact position fixes the column order left to right and the row order
 				// top to bottom; the cell grid is built from these sorted lists.
 				_xpos = _xpos.OrderBy(i => i).ToList();
-				List<Range> sorted = _xpos;
-
 				_ypos = _ypos.OrderBy(i => i).ToList();
-				List<Range> sorted2 = _ypos;
 
 				_cells = new TableCell[_ypos.Count, _xpos.Count];
 
-				for (int rowIndex = 0; rowIndex < sorted2.Count(); rowIndex++)
+				for (int rowIndex = 0; rowIndex < _ypos.Count; rowIndex++)
 				{
 					var row = new TableRow();
 					Rows.Add(row);
 
-					for (int colIndex = 0; colIndex < sorted.Count(); colIndex++)
+					for (int colIndex = 0; colIndex < _xpos.Count; colIndex++)
 					{
 						var cell = new TableCell();
 						_cells[rowIndex, colIndex] = cell;
