@@ -36,9 +36,9 @@ namespace Garnoto.Components
                 // GenerateJavaScriptFunction reads Field and resets its own buffers, so setting
                 // Field before each call is what selects the footer calculation to emit.
                 this.Field = field;
-                string tmp = GenerateJavaScriptFunction();
-                if (!string.IsNullOrEmpty(tmp))
-                    sb.Append(tmp);
+                string script = GenerateJavaScriptFunction();
+                if (!string.IsNullOrEmpty(script))
+                    sb.Append(script);
             }
             RenderText(sb.ToString());
         }
@@ -373,15 +373,15 @@ namespace Garnoto.Components
             var sb = new StringBuilder();
             foreach (Field outputField in _calculation.OutputFields)
             {
-                string panelOuterGuid = string.Empty;
+                string idPrefix = string.Empty;
                 if (Container != null)
-                    panelOuterGuid = Container.OuterGuid + "_";
+                    idPrefix = Container.OuterGuid + "_";
                 else if (PanelRowContainer != null)
-                    panelOuterGuid = PanelRowContainer.OuterGuid + "_";
+                    idPrefix = PanelRowContainer.OuterGuid + "_";
                 else if (outputField.ParentPanel != null)
-                    panelOuterGuid = outputField.ParentPanel.OuterGuid + "_";
+                    idPrefix = outputField.ParentPanel.OuterGuid + "_";
 
-                string outputOuterGuid = string.Format("{0}{1}", panelOuterGuid, outputField.OuterGuid);
+                string outputOuterGuid = string.Format("{0}{1}", idPrefix, outputField.OuterGuid);
 
                 // The variable name omits the panel prefix while the element id includes it.
                 _jsDeclaration.Append("var field_" + outputField.OuterGuid + " = document.getElementById('" + outputOuterGuid + "');\n");

@@ -73,9 +73,9 @@ namespace Garnoto.Components
 		/// the final fallthrough shows it; otherwise each emits an early exit that shows the field
 		/// when it succeeds, and the fallthrough hides it.
 		/// </summary>
-		private string JavaScriptHelper(ConditionCollection conditionCollection, ConditionCollection conditionsOnPreviousPages)
+		private string JavaScriptHelper(ConditionCollection conditionsOnThisPage, ConditionCollection conditionsOnPreviousPages)
 		{
-			StringBuilder _javascriptBuilderRef = new StringBuilder();
+			StringBuilder scriptBuilder = new StringBuilder();
 
 			string conditionsOnPreviousPagesJavaScript = "";
 
@@ -141,7 +141,7 @@ namespace Garnoto.Components
 				outputFieldInnerID = OutputField.ParentPanel.OuterGuid + "_" + outputFieldInnerID;
 			}
 			
-			_javascriptBuilderRef.Append(
+			scriptBuilder.Append(
 				"\n" +
 				"function condition_" + outputFieldID + "()\n" +
 				"{\n" +
@@ -150,35 +150,35 @@ namespace Garnoto.Components
 
 			// Goes directly after the variable declarations so a decided server result returns
 			// before any browser-side test runs.
-			_javascriptBuilderRef.Append(conditionsOnPreviousPagesJavaScript);
+			scriptBuilder.Append(conditionsOnPreviousPagesJavaScript);
 
-			foreach( Condition condition in conditionCollection )
+			foreach( Condition condition in conditionsOnThisPage )
 			{
-				_javascriptBuilderRef.Append(this.ConditionGenerateJavaScript(condition));
+				scriptBuilder.Append(this.ConditionGenerateJavaScript(condition));
 			}
 
 			// Reached only when no early exit fired: in All mode every test passed, otherwise none
 			// succeeded.
 			if (OutputField.VisibleConditions.All)
 			{
-				_javascriptBuilderRef.Append("\n\n\t jquery(outputField).css('display', 'inline');");
+				scriptBuilder.Append("\n\n\t jquery(outputField).css('display', 'inline');");
 				if( _datagridCondition == true )
-		 			_javascriptBuilderRef.Append("\n\t\t hideTableColumnHeader(outputField);");
+		 			scriptBuilder.Append("\n\t\t hideTableColumnHeader(outputField);");
 			
-				_javascriptBuilderRef.Append("\n\t return true;");
+				scriptBuilder.Append("\n\t return true;");
 			}
 			else
 			{
-				_javascriptBuilderRef.Append("\n\n\t jquery(outputField).css('display', 'none');");				
+				scriptBuilder.Append("\n\n\t jquery(outputField).css('display', 'none');");				
 				if( _datagridCondition == true )
-		 			_javascriptBuilderRef.Append("\n\t\t hideTableColumnHeader(outputField);");
+		 			scriptBuilder.Append("\n\t\t hideTableColumnHeader(outputField);");
 				
-				_javascriptBuilderRef.Append("\n\t return false;");
+				scriptBuilder.Append("\n\t return false;");
 			}
 
-			_javascriptBuilderRef.Append("\n}\n");
+			scriptBuilder.Append("\n}\n");
 
-			return _javascriptBuilderRef.ToString();
+			return scriptBuilder.ToString();
 		}
 
 		#region Condition's javascript methods
@@ -899,17 +899,17 @@ namespace Garnoto.Components
 		/// </summary>
 		private string GetIfBody(bool visible)
 		{
-			string html = "\n" +
+			string ifBody = "\n" +
 				 "\t {\n" +
 				 "\t\t jquery(outputField).css('display', '" + (visible? "inline" : "none") + "');";
 
 			if (_datagridCondition)
-				html += "\n\t\t hideTableColumnHeader(outputField);";
+				ifBody += "\n\t\t hideTableColumnHeader(outputField);";
 			
-			html += "\n"+
+			ifBody += "\n"+
 				 "\t\t return " + visible.ToString(CultureInfo.InvariantCulture).ToLower() + ";\n" +
 				 "\t }";
-			return html;
+			return ifBody;
 		}
 		
 		#endregion

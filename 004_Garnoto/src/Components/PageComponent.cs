@@ -160,13 +160,13 @@ namespace Garnoto.Components
 
 						_properties[type] = new List<UiProperty>();
 
-						foreach (PropertyInfo PropertyInfo in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
+						foreach (PropertyInfo propertyInfo in type.GetProperties(BindingFlags.Public | BindingFlags.Instance))
 						{
-							var attrs = PropertyInfo.GetCustomAttributes(typeof (UiAttribute), true);
+							var attrs = propertyInfo.GetCustomAttributes(typeof (UiAttribute), true);
 							if (attrs.Length == 0) continue;
 
-							_properties[type].Add(new UiProperty { PropertyInfo = PropertyInfo, UiAttribute = (UiAttribute)attrs[0] });
-							Log.DebugFormat("\t\t{0}", PropertyInfo.Name);
+							_properties[type].Add(new UiProperty { PropertyInfo = propertyInfo, UiAttribute = (UiAttribute)attrs[0] });
+							Log.DebugFormat("\t\t{0}", propertyInfo.Name);
 						}
 
 						// search for view
@@ -204,7 +204,7 @@ namespace Garnoto.Components
 
 					if (exp.LoaderExceptions != null)
 					{
-						foreach (Exception e2 in exp.LoaderExceptions) sb.AppendLine("* " + e2.Message);
+						foreach (Exception loaderException in exp.LoaderExceptions) sb.AppendLine("* " + loaderException.Message);
 					}
 
 					RescueController.LogMessage(sb.ToString(), exp);
@@ -577,31 +577,31 @@ namespace Garnoto.Components
 				var inputField = field as InputField;
 				if (inputField != null)
 				{
-					var strb = new StringBuilder();
-					IFieldIdentificator iD = null;
+					var onClickScript = new StringBuilder();
+					IFieldIdentificator onClickContainer = null;
 					// Click conditions get the row container only inside a repeating panel or a
 					// grid; fields on a single-row panel use plain ids.
 					if (inputField.ParentPanel != null && inputField.ParentPanel.MaxRows > 1)
-						iD = container;
+						onClickContainer = container;
 					else if(inputField.ParentPanel == null && container != null)
-						iD = container;
+						onClickContainer = container;
 
-					inputField.GetOnClickValue(strb, iD);
-					if (!string.IsNullOrEmpty(strb.ToString()))
-						strb.Append("setSkjemaContainerHeight();");
+					inputField.GetOnClickValue(onClickScript, onClickContainer);
+					if (!string.IsNullOrEmpty(onClickScript.ToString()))
+						onClickScript.Append("setSkjemaContainerHeight();");
 
-					if (!string.IsNullOrEmpty(strb.ToString()) && propertyBag["iframeurl"] != null)
+					if (!string.IsNullOrEmpty(onClickScript.ToString()) && propertyBag["iframeurl"] != null)
 					{
-						var queryString = propertyBag["iframeurl"].ToString();
-						var urlStr = HttpUtility.UrlDecode(queryString);
+						var iframeUrl = propertyBag["iframeurl"].ToString();
+						var urlStr = HttpUtility.UrlDecode(iframeUrl);
 						// Quotes are rejected because the url is placed inside a single-quoted
 						// JavaScript string.
 						if (urlStr.Contains("'") || urlStr.Contains("\""))
 							throw new Exception("Invalid 'iframeurl'");
-						strb.Append("iframeResizePipe('" + urlStr + "');");
+						onClickScript.Append("iframeResizePipe('" + urlStr + "');");
 					}
 
-					bag.Set("conditionOnClick", strb.ToString());
+					bag.Set("conditionOnClick", onClickScript.ToString());
 				}
 
 				if(inputField != null && inputField.Calculations(viewerContext.CoreModel).Count > 0)
@@ -725,22 +725,22 @@ namespace Garnoto.Components
 
 					// Inside a grid or panel the field is enabled only when both the container and
 					// the field evaluate as enabled.
-					Func<bool> disabled = () => disableable.EvaluateEnabled(viewerContext.CoreModel, container);
+					Func<bool> fieldEnabled = () => disableable.EvaluateEnabled(viewerContext.CoreModel, container);
 
 					if (containerGrid != null)
 					{
-						Func<bool> gridDisabled = () => containerGrid.EvaluateEnabled(viewerContext.CoreModel, container);
+						Func<bool> gridEnabled = () => containerGrid.EvaluateEnabled(viewerContext.CoreModel, container);
 
-						bag.Set("enabled", gridDisabled() && disabled());
+						bag.Set("enabled", gridEnabled() && fieldEnabled());
 					}
 					else if(containerPanel != null)
 					{
-						Func<bool> panelDisabled = () => containerPanel.EvaluateEnabled(viewerContext.CoreModel, container);
-						bag.Set("enabled", panelDisabled() && disabled());
+						Func<bool> panelEnabled = () => containerPanel.EvaluateEnabled(viewerContext.CoreModel, container);
+						bag.Set("enabled", panelEnabled() && fieldEnabled());
 					}
 					else
 					{
-						bag.Set("enabled", disabled());
+						bag.Set("enabled", fieldEnabled());
 					}
 				}
 
@@ -833,8 +833,8 @@ namespace Garnoto.Components
 					rendered = true;
 				}
 
-				var cmp = field as IValidator;
-				if (cmp != null) rendered = true;
+				var validator = field as IValidator;
+				if (validator != null) rendered = true;
 
 				// type not supported?
 				if(!rendered && !field.IsHidden)
@@ -938,14 +938,14 @@ namespace Garnoto.Components
 			if (textbox != null && !textbox.Enabled)
 				return;
 
-			var helpField = field as IInput;
-			if (helpField == null)
+			var input = field as IInput;
+			if (input == null)
 				return;
 
 			// Container fields take no tab index; their inner fields get indexes when they are
 			// rendered.
 			if (!(field is IFieldContainer))
-				helpField.TabIndex = ++HighestTabIndex;
+				input.TabIndex = ++HighestTabIndex;
 		}
 
 		internal sealed class Table
