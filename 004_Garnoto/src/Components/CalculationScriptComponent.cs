@@ -241,7 +241,7 @@ namespace Garnoto.Components
                             {
                                 _insertReturn = true;
                                 // Returning null stops generation; the caller sees _insertReturn
-                                // and emits only the blanking body.
+                                // and emits only the declarations and the blanking body.
                                 return null;
                             }
                         }

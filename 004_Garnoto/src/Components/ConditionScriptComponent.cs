@@ -372,7 +372,6 @@ namespace Garnoto.Components
 				}
 				else
 				{
-					// Operators not listed for number boxes stop rendering with an exception.
 					throw new Exception("Unknown logical operator for numberbox");
 				}
 			}
@@ -550,8 +549,6 @@ namespace Garnoto.Components
 				}
 				else
 				{
-					// Operators not listed for text or file boxes stop rendering with an
-					// exception.
 					throw new Exception("Unknown logical operator for textbox or filebox");
 				}
 			}

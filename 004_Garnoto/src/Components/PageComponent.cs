@@ -225,7 +225,7 @@ namespace Garnoto.Components
 			// cancelled.
 			CancelView();
 
-			// Store the current index and use that as base line
+			// Tab indexes count from 0 again for each render
 			HighestTabIndex = 0;
 
 			IFocusable setFocus = null;
@@ -245,7 +245,7 @@ namespace Garnoto.Components
 				}
 			}
 
-			/// Before anything else is rendered, set the values of the questions that have 'RetrieveValueFromQueryStringParameter' property set.
+			// Before anything else is rendered, set the values of the questions that have 'RetrieveValueFromQueryStringParameter' property set.
 			foreach (Field field in ViewerContext.Iterator.CurrentSection.Fields)
 			{
 				var input = field as IInput;
@@ -376,8 +376,8 @@ namespace Garnoto.Components
 			// force table layout?
 			if (ViewerContext.Iterator.CurrentSection.Layout == Layout.table)
 			{
-				// The scoped bag limits the table values to this view; presumably they are removed
-				// again on dispose.
+				// The scoped bag limits the table values to this view: on dispose it removes them and
+				// restores the earlier values.
 				using (var bag = new ScopedPropertyBag(PropertyBag))
 				{
 					// populate the list of fields in a table
@@ -761,8 +761,8 @@ namespace Garnoto.Components
 				if (errors != null && errors.Count > 0)
 					bag.Set("errors", errors);
 
-				// Hidden fields get no view. A device-specific view such as a name with the device
-				// name added is used when that file exists.
+				// Hidden fields get no view. A device-specific view (the view name followed by the
+				// device name) is used when that file exists.
 				if(!field.IsHidden && _views.ContainsKey(fieldType))
 				{
 					var viewName = _views[fieldType];
