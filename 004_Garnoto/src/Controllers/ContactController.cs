@@ -17,8 +17,7 @@ namespace Garnoto.Controllers
     {
         public void Index(string consumer)
         {
-            string consumerUsername = consumer;
-            var consumerContextResponse = CoreService.CoreService.Default.GetConsumerContext(consumerUsername);
+            var consumerContextResponse = CoreService.CoreService.Default.GetConsumerContext(consumer);
             PropertyBag["SubmittedConsumer"] = consumerContextResponse.ConsumerContext.Consumer;
             RenderView("/Shared/contactinfo");
         }

@@ -54,7 +54,7 @@ namespace Garnoto.Controllers
 
             var iframe = "";
             if (context.Request.QueryString["iframe"] == "1")
-                iframe = string.Format("iframe=1&");
+                iframe = "iframe=1&";
 
             string redirectUrl = string.Format("{0}/{1}/SessionTimeout?{2}url={3}{4}", context.ApplicationPath, context.CurrentControllerContext.CustomActionParameters["consumer"], iframe, HttpUtility.UrlEncode(context.Request.ReadCookie("UserHasActiveForm")), device);
 

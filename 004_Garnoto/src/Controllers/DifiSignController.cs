@@ -50,9 +50,8 @@ namespace Garnoto.Controllers
             ResponseUrls urls = new ResponseUrls(new List<RedirectReference>{new RedirectReference(new Uri(redirUrl), new PersonalIdentificationNumber(ssno))}, statusBaseUrl);
 
             var directJobResponse = new JobResponse(jobId.Value, urls);
-            string max = status_query_token;
 
-            var statusUrl = directJobResponse.ResponseUrls.Status(max);
+            var statusUrl = directJobResponse.ResponseUrls.Status(status_query_token);
 
             var response = client.GetStatus(statusUrl).Result;
             JobStatus jobStatus = response.Status;

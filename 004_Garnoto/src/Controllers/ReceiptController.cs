@@ -128,9 +128,8 @@ namespace Garnoto.Controllers
                 CancelView();
                 InPlaceRenderView(sw, "/Receipt/ReceiptText.vm");
                 sw.Flush();
-                string mailBody = sw.ToString();
 
-                mailMsg.Body = mailBody;
+                mailMsg.Body = sw.ToString();
                 mailMsg.IsBodyHtml = true;
 
                 using (var smtpClient = new SmtpClient())
