@@ -88,9 +88,9 @@ namespace Garnoto.Controllers
 		}
 
 		[return: ViewerController.DictionaryJsonReturnBinder]
-		public Dictionary<string, string> LogIn(string userEmail, string userPassword, bool acceptPrivacy, bool skipCancelLayput = false)
+		public Dictionary<string, string> LogIn(string userEmail, string userPassword, bool acceptPrivacy, bool skipCancelLayout = false)
 		{
-			if(!skipCancelLayput)
+			if(!skipCancelLayout)
 				CancelLayout();
 
 			var dict = new Dictionary<string, string>();
