@@ -6,8 +6,6 @@ using eDocument.Controls.FunctionTree.Condition;
 
 using eDocument.Core;
 using eDocument.Core.Model;
-using eDocument.Core.Services.Service;
-using eDocument.Controls;
 using eDocument.Controls.Calculation;
 using Garnoto.Common;
 
