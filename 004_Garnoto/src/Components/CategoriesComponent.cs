@@ -12,7 +12,7 @@ namespace Garnoto.Components
     public class CategoriesComponent : ViewerComponent
     {
         private readonly ResourceManager _categoryResourceManager;
-        private readonly ResourceManager _CustomCategoryResourceManager;
+        private readonly ResourceManager _customCategoryResourceManager;
         private readonly ICoreService _service;
 
         public CategoriesComponent()
@@ -25,7 +25,7 @@ namespace Garnoto.Components
             _service = service;
 
             _categoryResourceManager = new ResourceManager("CategoryNames");
-            _CustomCategoryResourceManager = new ResourceManager("CustomCategoryNames");
+            _customCategoryResourceManager = new ResourceManager("CustomCategoryNames");
         }
 
         public override void Render()
@@ -57,7 +57,7 @@ namespace Garnoto.Components
                 if (string.IsNullOrEmpty(categoryCode))
                     categoryCode = category.eDocumentTemplateCategoryID.ToString();
 
-                string nameCaption = _CustomCategoryResourceManager.Get(categoryCode);
+                string nameCaption = _customCategoryResourceManager.Get(categoryCode);
                 // Check if there is customized names before using the original resource file
                 if (string.IsNullOrEmpty(nameCaption))
                 {

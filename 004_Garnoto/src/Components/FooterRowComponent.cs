@@ -27,7 +27,7 @@ namespace Garnoto.Components
         public static List<Field> GenerateFooterFields(DataGrid grid, ViewerContext viewerContext)
         {
             List<Field> footerFields = new List<Field>();
-            var grd = grid.FooterRow;
+            var footerRow = grid.FooterRow;
             for (int i = 0; i < grid.RowTemplate.RowColumns.Count; i++)
             {
                 bool foundFooterField = false;
@@ -40,44 +40,44 @@ namespace Garnoto.Components
                 if (field == null)
                     continue;
 
-                foreach (FooterColumn fc in grd.FooterColumns)
+                foreach (FooterColumn footerColumn in footerRow.FooterColumns)
                 {
 
-                    if (fc == null || fc.Field == null || fc.RowColumn == null || fc.RowColumn.Field == null)
+                    if (footerColumn == null || footerColumn.Field == null || footerColumn.RowColumn == null || footerColumn.RowColumn.Field == null)
                         continue;
 
-                    if (fc.RowColumn.Field == column.Field)
+                    if (footerColumn.RowColumn.Field == column.Field)
                     {
                         // The footer field is laid out in the table cell like the row fields, so
                         // it is positioned relatively and shows no built-in caption.
-                        var ff = fc.Field;
-                        ff.UseRelativePositioning = true;
-                        var ffield = ff as InputField;
-                        if (ffield == null)
+                        var footerField = footerColumn.Field;
+                        footerField.UseRelativePositioning = true;
+                        var footerInputField = footerField as InputField;
+                        if (footerInputField == null)
                         {
                             continue;
                         }
 
-                        ffield.ShowBuiltInCaption = false;
-                        footerFields.Add(fc.Field);
+                        footerInputField.ShowBuiltInCaption = false;
+                        footerFields.Add(footerColumn.Field);
                         foundFooterField = true;
 
                         // An empty grid still shows the footer field but gets no calculation.
                         if (grid.IsEmpty(viewerContext.CoreModel)) continue;
 
-                        var valueFields = fc.RowColumn.Field as IInput;
-                        if (valueFields == null) continue;
+                        var columnInput = footerColumn.RowColumn.Field as IInput;
+                        if (columnInput == null) continue;
 
                         // generating calculation
                         Calculation calculation = new Calculation();
                         calculation.Parent = grid.Parent;
-                        var rowInst = grid.GetRowInstances(viewerContext.CoreModel);
-                        for (int j = 0; j < rowInst.Length; j++)
+                        var rowInstances = grid.GetRowInstances(viewerContext.CoreModel);
+                        for (int j = 0; j < rowInstances.Length; j++)
                         {
-                            var rowI = rowInst[j];
+                            var rowInstance = rowInstances[j];
 
                             // add the value as a number, and append with \" + \".
-                            calculation.CalculationUnits.Add(new Number(valueFields, new FieldIdentificator(rowI.RowInstanceID)));
+                            calculation.CalculationUnits.Add(new Number(columnInput, new FieldIdentificator(rowInstance.RowInstanceID)));
                             calculation.CalculationUnits.Add(new AdditionOperator());
                         }
 
@@ -88,7 +88,7 @@ namespace Garnoto.Components
                         }
 
                         // set the footer field as the output field of the calculation
-                        calculation.OutputFields.Add(ff);
+                        calculation.OutputFields.Add(footerField);
                         // Writes the column total into the footer field in the model before it is
                         // rendered.
                         calculation.UpdateOutputFields(viewerContext.CoreModel);

@@ -29,17 +29,17 @@ namespace Garnoto.Components
             if (ViewerContext.IsShowingSummaryPage)
             {
                 var form = (Models.Form) PropertyBag["form"];
-                var flowrules = ViewerContext.Template.Flow != null;
+                var hasFlow = ViewerContext.Template.Flow != null;
                 int flowrulescount = 0;
 
-                if (flowrules)
+                if (hasFlow)
                 {
                     var currentStatusName = ViewerContext.CoreModel.GetMeta("edoc:Workflow.CurrentStatus");
 
                     // Only rules leaving the document's current workflow status, compared without
                     // regard to case, are candidates.
-                    var flowrules2 = ViewerContext.Template.Flow.Rules.Where(
-                        rule2 => String.Compare(rule2.FromStatus.Name, currentStatusName, StringComparison.InvariantCultureIgnoreCase) == 0);
+                    var currentStatusRules = ViewerContext.Template.Flow.Rules.Where(
+                        rule => String.Compare(rule.FromStatus.Name, currentStatusName, StringComparison.InvariantCultureIgnoreCase) == 0);
 
                     // A rule that cannot be evaluated aborts rendering with an exception instead
                     // of being skipped.
@@ -49,7 +49,7 @@ namespace Garnoto.Components
                     };
 
                     var availableflowrules =
-                        flowrules2.Where(rule => ForwardSummarySubmitNavigatorButton.IsFlowRuleMatch(rule, ViewerContext, onError));
+                        currentStatusRules.Where(rule => ForwardSummarySubmitNavigatorButton.IsFlowRuleMatch(rule, ViewerContext, onError));
 
 
                     // The query is lazy, so Count and the foreach each run the rule matching
