@@ -49,7 +49,7 @@ namespace Garnoto.Components
                     pb.Set("columns", Grid.RowTemplate.RowColumns);
 
                     var attachmentGrid = false;
-                    if (Grid.RowTemplate.RowColumns.Cast<RowColumn>().Any(column => column.Field is FileBox))
+                    if (Grid.RowTemplate.RowColumns.Any(column => column.Field is FileBox))
                         pb.Set("attachmentgrid", attachmentGrid = true);
 
                     // One extra column for the delete or attachment action and one for the row

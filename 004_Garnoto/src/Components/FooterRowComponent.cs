@@ -31,7 +31,7 @@ namespace Garnoto.Components
             for (int i = 0; i < grid.RowTemplate.RowColumns.Count; i++)
             {
                 bool foundFooterField = false;
-                var column = grid.RowTemplate.RowColumns[i] as RowColumn;
+                var column = grid.RowTemplate.RowColumns[i];
 
                 if (column == null || column.Field == null || column.Visible == false)
                     continue;
