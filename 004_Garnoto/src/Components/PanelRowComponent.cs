@@ -19,7 +19,7 @@ namespace Garnoto.Components
 
         public PanelRowComponent()
         {
-            // Default used when the view passes no row number.
+            // Always overwritten: rowNumber is required, so binding fails without it.
             RowNumber = 1;
         }
         
@@ -34,8 +34,6 @@ namespace Garnoto.Components
                 scope.Set("spacebetweenrows", Panel.SpaceBetweenRows);
                 scope.Set("rownumber", RowNumber);
 
-                // Rendered into a buffer and written as text instead of going straight to the
-                // response writer.
                 RenderViewNow("/Components/Page/PanelRow");
             }
         }        

@@ -72,7 +72,7 @@ namespace Garnoto.Components
         }
 
         /// <summary>
-        /// Unlike RenderSection, a section the view does not define is skipped.
+        /// Renders the section only when the view defines it.
         /// </summary>
         protected void RenderSectionIfExists(string sectionName)
         {
