@@ -60,19 +60,19 @@ namespace Garnoto.Filters
             if (controller is RescueController && !context.CurrentControllerContext.CustomActionParameters.ContainsKey("consumer")) context.CurrentControllerContext.CustomActionParameters["consumer"] = CoreService.Default.GetConsumerContext().ConsumerContext.Consumer.Username;
             if (!context.CurrentControllerContext.CustomActionParameters.ContainsKey("consumer")) throw new KomException("err2");
 
-            var ks = context.CurrentControllerContext.CustomActionParameters["consumer"] as string;
-            if (string.IsNullOrEmpty(ks)) throw new KomException("err2");
+            var consumerUsername = context.CurrentControllerContext.CustomActionParameters["consumer"] as string;
+            if (string.IsNullOrEmpty(consumerUsername)) throw new KomException("err2");
 
-            var response = _service.GetConsumerContext(ks);
+            var response = _service.GetConsumerContext(consumerUsername);
             if (!response.IsSuccess)
             {
                 string redirectUrl;
                 // This error code sends the user to the "unknown" page; any other failure goes to
                 // the "unavailable" page.
                 if (response.ErrorCode == "EDOCSERVER-38")
-                    redirectUrl = string.Format("{0}/{1}/ukjent", context.ApplicationPath, ks);
+                    redirectUrl = string.Format("{0}/{1}/ukjent", context.ApplicationPath, consumerUsername);
                 else
-                    redirectUrl = string.Format("{0}/{1}/utilgjengelig", context.ApplicationPath, ks);
+                    redirectUrl = string.Format("{0}/{1}/utilgjengelig", context.ApplicationPath, consumerUsername);
                 RescueController.CreateJiraIssue(new CoreServiceException(response) { RedirectToUrl = redirectUrl });
                 // Returning false stops the action after the redirect.
                 context.Response.RedirectToUrl(redirectUrl);

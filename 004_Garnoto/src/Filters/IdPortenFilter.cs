@@ -40,7 +40,7 @@ namespace Garnoto.Filters
                     var returnUrl = new Uri(context.Request.Uri.Scheme + "://" + returnHost + context.Request.Url);
 
                     Log.DebugFormat("ReturnUrl ID-porten: {0}", returnUrl);
-                    var ks = controllerContext.CustomActionParameters["consumer"] as string;
+                    var consumerUsername = controllerContext.CustomActionParameters["consumer"] as string;
 
                     var req = context.Request.Uri.Host;
 
@@ -48,7 +48,7 @@ namespace Garnoto.Filters
 
                     // Only preprod and prod pass the "ssp"-prefixed consumer as service provider.
                     if (Global.IsPreprodOrProd(context.Request))
-                        Manager.Instance.Authenticate(returnUrl, level, "ssp" + ks, null);
+                        Manager.Instance.Authenticate(returnUrl, level, "ssp" + consumerUsername, null);
                     else
                         Manager.Instance.Authenticate(returnUrl, level, null, null);
                     // Returning false stops the action while the login flow takes over.

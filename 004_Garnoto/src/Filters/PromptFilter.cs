@@ -15,7 +15,7 @@ namespace Garnoto.Filters {
 		private static readonly ILog Log = LogManager.GetLogger ( typeof ( PromptFilter ).FullName );
 
 		public bool Perform ( ExecuteWhen exec, IEngineContext context, IController controller, IControllerContext controllerContext ) {
-			var isRefresh = controllerContext.Action == "Preview";
+			var isPreview = controllerContext.Action == "Preview";
 			var isResume = controllerContext.Action == "Resume";
 			var isNew = controllerContext.Action == "New";
 			var isLoggedIn = !string.IsNullOrEmpty ( controllerContext.PropertyBag[ "user" ] as string );
@@ -30,7 +30,7 @@ namespace Garnoto.Filters {
 			if ( isMobile )
 				return true;
 
-			if ( isRefresh )
+			if ( isPreview )
 				return true;
 
 			if ( hasPayment )
