@@ -89,13 +89,11 @@ namespace Garnoto
 		{
 			try
 			{
-				// Despite the variable name, this setting holds the certificate thumbprint, not an
-				// organisation number.
-				var orgNrString = ConfigurationManager.AppSettings.Get("Garnoto.Difi.Signering.CertificateThumbprint");
+				var certificateThumbprint = ConfigurationManager.AppSettings.Get("Garnoto.Difi.Signering.CertificateThumbprint");
 
 				// A missing or empty setting turns signing off on purpose, with nothing logged as
 				// an error.
-				if (string.IsNullOrEmpty(orgNrString))
+				if (string.IsNullOrEmpty(certificateThumbprint))
 				{
 					Log.Info("Skipping difi signering init because no cert thumbrpint was set in web.config.");
 
@@ -113,7 +111,7 @@ namespace Garnoto
 					// catch logs that as fatal. Passing false to Find means expired or untrusted
 					// certificates are still returned.
 					certificate = certificatesInStore
-						.Find(X509FindType.FindByThumbprint, orgNrString, false)[0];
+						.Find(X509FindType.FindByThumbprint, certificateThumbprint, false)[0];
 				}
 				finally
 				{
