@@ -27,11 +27,11 @@ namespace Garnoto.Common
 
             string[] filePaths = null;
 
-            string resourcePortOnlyCacheKey = string.Format("ResourceFiles({0})", resourceBaseName);
+            string cacheKey = string.Format("ResourceFiles({0})", resourceBaseName);
             // The file list is cached per base name in the ASP.NET cache; outside a request the
             // disk is scanned each time.
             if (HttpContext.Current != null)
-                filePaths = (string[])HttpContext.Current.Cache[resourcePortOnlyCacheKey];
+                filePaths = (string[])HttpContext.Current.Cache[cacheKey];
 
             // An empty cached list counts as a miss, so the disk is searched again.
             if (filePaths == null || filePaths.Length == 0)
@@ -41,7 +41,7 @@ namespace Garnoto.Common
                                        string.Format("{0}*.resx", resourceBaseName), SearchOption.AllDirectories);
 
                 if (HttpContext.Current != null)
-                    HttpContext.Current.Cache[resourcePortOnlyCacheKey] = filePaths;
+                    HttpContext.Current.Cache[cacheKey] = filePaths;
             }
 
             _hasCheckedForFiles = true;
@@ -187,19 +187,19 @@ namespace Garnoto.Common
             var blocks = GetBlocks(caption);
             if (blocks != null && blocks.Count > 0)
             {
-                foreach (var t in blocks)
+                foreach (var block in blocks)
                 {
-                    if (t == "Consumer.Name" && consumer != null)
+                    if (block == "Consumer.Name" && consumer != null)
                     {
-                        caption = caption.Replace("{" + t + "}", consumer.Name);
+                        caption = caption.Replace("{" + block + "}", consumer.Name);
                     }
                     else
                     {
                         // Needs a current HTTP request for any placeholder other than the consumer
                         // name.
-                        var value = HttpContext.Current.Request.QueryString[t];
+                        var value = HttpContext.Current.Request.QueryString[block];
                         if (value != null && value.Trim().Length > 0)
-                            caption = caption.Replace("{" + t + "}", HttpUtility.HtmlEncode(value));
+                            caption = caption.Replace("{" + block + "}", HttpUtility.HtmlEncode(value));
                     }
                 }
             }

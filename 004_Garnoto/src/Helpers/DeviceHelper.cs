@@ -102,10 +102,10 @@ namespace Garnoto.Helpers
             // Unparseable input is returned unchanged so the user's text is not lost. Example:
             // "31.12.2015" with format "dd.MM.yyyy" becomes "2015-12-31".
             if(string.IsNullOrEmpty(value)) return value;
-            DateTime ret;
-            var parsed = DateTime.TryParseExact(value, format, Thread.CurrentThread.CurrentCulture, DateTimeStyles.None, out ret);
+            DateTime date;
+            var parsed = DateTime.TryParseExact(value, format, Thread.CurrentThread.CurrentCulture, DateTimeStyles.None, out date);
             if (!parsed) return value;
-            var result = ret.ToString("yyyy-MM-dd", Thread.CurrentThread.CurrentCulture);
+            var result = date.ToString("yyyy-MM-dd", Thread.CurrentThread.CurrentCulture);
             return result;
         }
 

@@ -19,20 +19,20 @@ namespace Garnoto.Helpers
         /// Cache of per-host resource managers, keyed by host name with the "lab." part removed; it
         /// lives as long as this helper instance.
         /// </summary>
-        private readonly Dictionary<string, ResourceManager> _hostResourceManager;
+        private readonly Dictionary<string, ResourceManager> _hostResourceManagers;
 
         public ResHelper() : base()
         {
             _customResourceManager = new ResourceManager(@"Custom");
             _resourceManager = new ResourceManager(@"Resource");
-            _hostResourceManager = new Dictionary<string, ResourceManager>();
+            _hostResourceManagers = new Dictionary<string, ResourceManager>();
         }
 
         public ResHelper(IEngineContext engineContext) : base(engineContext)
         {
             _customResourceManager = new ResourceManager(@"Custom");
             _resourceManager = new ResourceManager(@"Resource");
-            _hostResourceManager = new Dictionary<string, ResourceManager>();
+            _hostResourceManagers = new Dictionary<string, ResourceManager>();
         }
 
         public string Get(string text)
@@ -70,12 +70,12 @@ namespace Garnoto.Helpers
             {
                 // Lab hosts share the resource set of the matching production host name.
                 serverName = serverName.Remove("lab.");
-                if (!_hostResourceManager.ContainsKey(serverName))
+                if (!_hostResourceManagers.ContainsKey(serverName))
                 {
-                    _hostResourceManager.Add(serverName, new ResourceManager(serverName));
+                    _hostResourceManagers.Add(serverName, new ResourceManager(serverName));
                 }
 
-                hostResourceManager = _hostResourceManager[serverName];
+                hostResourceManager = _hostResourceManagers[serverName];
             }
 
             // Lookup order: municipality-prefixed custom key, plain custom key, host resources,
