@@ -13,10 +13,7 @@ namespace Garnoto.Filters
                 controllerContext.PropertyBag["privacyurl"] = context.Request.QueryString["privacyurl"];
 
             if (!string.IsNullOrEmpty(context.Request.QueryString["iframeurl"]))
-            {
-                string iframeurl = context.Request.QueryString["iframeurl"];
-                controllerContext.PropertyBag["iframeurl"] = HttpUtility.UrlDecode(iframeurl);
-            }
+                controllerContext.PropertyBag["iframeurl"] = HttpUtility.UrlDecode(context.Request.QueryString["iframeurl"]);
 
             if (!string.IsNullOrEmpty(context.Request.QueryString["loginurl"]))
                 controllerContext.PropertyBag["loginurl"] = context.Request.QueryString["loginurl"];

@@ -42,9 +42,7 @@ namespace Garnoto.Filters
                     Log.DebugFormat("ReturnUrl ID-porten: {0}", returnUrl);
                     var consumerUsername = controllerContext.CustomActionParameters["consumer"] as string;
 
-                    var req = context.Request.Uri.Host;
-
-                    Log.DebugFormat("Context.Request.Uri.Host: {0}", req);
+                    Log.DebugFormat("Context.Request.Uri.Host: {0}", context.Request.Uri.Host);
 
                     // Only preprod and prod pass the "ssp"-prefixed consumer as service provider.
                     if (Global.IsPreprodOrProd(context.Request))

@@ -12,8 +12,7 @@ namespace Garnoto.Filters {
 	public class SessionTimeOutFilter : IFilter {
 		public bool Perform ( ExecuteWhen exec, IEngineContext context, IController controller, IControllerContext controllerContext ) {
 			if ( HttpContext.Current.Session != null ) {
-				var sessionTimeoutValue = HttpContext.Current.Session.Timeout;
-				controllerContext.PropertyBag[ "SessionTimeoutValue" ] = sessionTimeoutValue;
+				controllerContext.PropertyBag[ "SessionTimeoutValue" ] = HttpContext.Current.Session.Timeout;
 				if ( HttpContext.Current.Session.IsNewSession ) {
 					var sessionStateSection =
 							( SessionStateSection ) ConfigurationManager.GetSection ( "system.web/sessionState" );

@@ -50,8 +50,7 @@ namespace Garnoto.Filters
 				context.Items["pay_templateVersionId"] = context.Session["pay_templateVersionId"];
 				context.Session["pay"] = null;
 				context.Session["pay_templateVersionId"] = null;
-				var payId = context.Items["pay"] as string;
-				id = payId;
+				id = context.Items["pay"] as string;
 			}
 			else
 			{

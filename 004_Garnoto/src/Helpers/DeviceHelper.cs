@@ -47,8 +47,7 @@ namespace Garnoto.Helpers
         {
             var device = GetDevice();
             var capability = device.GetCapability("is_wireless_device");
-            var result = "true".Equals(capability, StringComparison.OrdinalIgnoreCase);
-            return result;
+            return "true".Equals(capability, StringComparison.OrdinalIgnoreCase);
         }
 
         public bool IsSafariOnIos()
@@ -87,8 +86,7 @@ namespace Garnoto.Helpers
         public string GetMobileBrowser()
         {
             var device = GetDevice();
-            var result = device.GetCapability("mobile_browser");
-            return result;
+            return device.GetCapability("mobile_browser");
         }
 
         /// <summary>
@@ -105,8 +103,7 @@ namespace Garnoto.Helpers
             DateTime date;
             var parsed = DateTime.TryParseExact(value, format, Thread.CurrentThread.CurrentCulture, DateTimeStyles.None, out date);
             if (!parsed) return value;
-            var result = date.ToString("yyyy-MM-dd", Thread.CurrentThread.CurrentCulture);
-            return result;
+            return date.ToString("yyyy-MM-dd", Thread.CurrentThread.CurrentCulture);
         }
 
         private string GetDeviceOs()
@@ -118,8 +115,7 @@ namespace Garnoto.Helpers
         {
             // Reads the device stored by the detection filter; it is null when detection did not
             // run, and callers above would then throw.
-            var device = CurrentContext.CurrentControllerContext.PropertyBag["wurflDevice"] as IDevice;
-            return device;
+            return CurrentContext.CurrentControllerContext.PropertyBag["wurflDevice"] as IDevice;
         }
     }
 }

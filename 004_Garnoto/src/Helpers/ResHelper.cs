@@ -46,8 +46,7 @@ namespace Garnoto.Helpers
             {
                 // A device-specific key is the plain key with the device name appended, tried
                 // before the generic key.
-                var n = text + deviceName;
-                var val = GetResourceValue(n);
+                var val = GetResourceValue(text + deviceName);
                 if (!string.IsNullOrEmpty(val)) return val;
             }
 
