@@ -137,7 +137,7 @@ namespace Garnoto.Common
             if (_resources.ContainsKey(CultureInfo.InvariantCulture))
                 return Get(key, CultureInfo.InvariantCulture, fallbackKeys);
 
-            return (null);
+            return null;
         }
 
     }

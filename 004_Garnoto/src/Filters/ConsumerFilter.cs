@@ -24,8 +24,6 @@ namespace Garnoto.Filters
 
     using ICoreService = eDocument.Core.Services.Service.ICoreService;
 
-    using log4net;
-
     public class ConsumerFilter : IFilter
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(ConsumerFilter).FullName);

@@ -17,8 +17,6 @@ namespace Garnoto.Filters
 
     using eDocument.Core.Services.Service;
 
-    using log4net;
-
     public class DeviceDetectFilter : IFilter
     {
         private static readonly ILog Log = LogManager.GetLogger(typeof(DeviceDetectFilter).FullName);

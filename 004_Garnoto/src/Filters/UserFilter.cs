@@ -27,7 +27,7 @@ namespace Garnoto.Filters
             context.CurrentControllerContext.PropertyBag["idPortenAuth"] = idPortenAuthEnabled;
             context.CurrentControllerContext.PropertyBag["umsAuth"] = umsAuthEnabled;
             context.CurrentControllerContext.PropertyBag["canLogIn"] = idPortenAuthEnabled || umsAuthEnabled;
-            context.CurrentControllerContext.PropertyBag["canCreateUser"] = umsAuthEnabled; ;
+            context.CurrentControllerContext.PropertyBag["canCreateUser"] = umsAuthEnabled;
 
            
             if (context.CurrentUser != null &&
