@@ -115,8 +115,6 @@ namespace Garnoto
 				}
 				finally
 				{
-					// The store is closed in finally so the handle is released even when the
-					// lookup throws.
 					certificateStore.Close();
 				}
 				var orgNo = CoreService.Default.GetConsumerContext().ConsumerContext.Consumer.OrgNo;
@@ -149,7 +147,6 @@ namespace Garnoto
 			// Example: file version 4.6.0.1234 gives appversionMobile "4.1234", Major and Revision
 			// with Minor and Build dropped.
 			AssemblyFileVersionAttribute assemblyFileVersion = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyFileVersionAttribute>();
-			// Without an informational version neither appversion nor appversionMobile is set.
 			if (assemblyVersion != null)
 			{
 				HttpContext.Current.Application["appversion"] = assemblyVersion.InformationalVersion;
@@ -196,7 +193,6 @@ namespace Garnoto
 
 			var wurflManager = WURFLManagerBuilder.Build(configurer);
 
-			// The built manager is shared through application state under the key "wurfl".
 			HttpContext.Current.Application["wurfl"] = wurflManager;
 
 			Log.Debug("Configured: Wurfl");
@@ -233,8 +229,6 @@ namespace Garnoto
 			var username = ConfigurationManager.AppSettings.Get("Garnoto.Jira.Username");
 			var password = ConfigurationManager.AppSettings.Get("Garnoto.Jira.Password");
 
-			// Issue reporting is set up only when a URL is given; the debug line below is written
-			// either way.
 			if (!string.IsNullOrEmpty(url))
 				Jira.Configure(url, username, password);
 			
@@ -242,9 +236,8 @@ namespace Garnoto
 		}
 
 		/// <summary>
-		/// Routes are registered in the order listed. The fixed /bruker/ny, /logginn and other
-		/// paths come after the "/bruker/[action]" route, and "/&lt;shortname&gt;/[action]" comes
-		/// before the numeric-version route, so matching may depend on which route is tried first.
+		/// The best-scoring route wins, a fixed segment scoring above a named one, so /bruker/ny
+		/// wins over the earlier "/bruker/[action]"; a tie goes to the route added first.
 		/// </summary>
 		private void ConfigureRoutes()
 		{
@@ -265,8 +258,6 @@ namespace Garnoto
 				.DefaultForArea().IsEmpty
 				.DefaultForController().Is("Rescue"));
 
-			// Error and Rescue require an action segment; Message falls back to Index when none is
-			// given.
 			RoutingModuleEx.Engine.Add(new PatternRoute("Error", "/<consumer>/Error/<action>")
 				.DefaultForArea().IsEmpty
 				.DefaultForController().Is("Error"));
@@ -534,7 +525,6 @@ namespace Garnoto
 		{
 			List<eDocument.Core.Services.Service.PrefillData> prefillDataList = new List<eDocument.Core.Services.Service.PrefillData>();
 
-			// Contact details are copied only when reservasjon is exactly "NEI".
 			if (!string.IsNullOrEmpty(authenticatedArgs.reservasjon) && authenticatedArgs.reservasjon == "NEI")
 			{
 				if (!string.IsNullOrEmpty(authenticatedArgs.email))
@@ -547,7 +537,6 @@ namespace Garnoto
 				}
 				if (prefillDataList.Count == 0)
 				{
-					// The uid is masked in every log line here.
 					Log.DebugFormat("Oppdaterer ikke kontaktinfo for bruker {0} fordi det hverken lå e-post eller mob i respons.", authenticatedArgs.uid.Mask(6));
 				}
 			}
@@ -562,7 +551,6 @@ namespace Garnoto
 				prefillDataList.Add(new eDocument.Core.Services.Service.PrefillData("UTFYLLER_FDATO", SocialSecurityNumberBox.GetBirthDateFromSocialSecurityNumber(authenticatedArgs.uid)));
 			}
 
-			// The service is never called with an empty list.
 			if (prefillDataList.Count > 0)
 			{
 				Log.DebugFormat("Oppdaterer preutfyllingsdata for bruker {0}.", authenticatedArgs.uid.Mask(6));
