@@ -6,8 +6,8 @@ using SSP.MinID;
 namespace Garnoto
 {
     /// <summary>
-    /// Wires MinID sign-in and sign-out to forms authentication and session state; Setup must run
-    /// once at startup, since each call adds another handler.
+    /// Wires MinID sign-in and sign-out to forms authentication and session state; each call of
+    /// Setup adds another pair of handlers.
     /// </summary>
     public class SSPMinIdEvents {
 
@@ -22,10 +22,6 @@ namespace Garnoto
             HttpContext.Current.Session.Abandon();
         }
 
-        /// <summary>
-        /// Session keys "Assertion" and "SecurityLevel" must match wherever they are read; the
-        /// cookie is non-persistent, so it ends with the browser.
-        /// </summary>
         private static void Authenticated(object sender, SSP.MinID.Core.AuthenticatedArgs e) {
             HttpContext.Current.Session["Assertion"] = e.Xml;
             HttpContext.Current.Session["SecurityLevel"] = e.securitylevel;

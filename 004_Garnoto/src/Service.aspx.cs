@@ -19,7 +19,6 @@ namespace Garnoto
 
 		public eDocument.Core.Services.Service.GetEDocumentTemplateResponse GetTemplate(string shortname)
 		{
-			// The second argument is always passed as null for lookups by short name alone.
 			return CoreService.Default.GetEDocumentTemplate(shortname, null);
 		}
 

@@ -77,8 +77,8 @@ namespace Garnoto.Helpers
                 hostResourceManager = _hostResourceManagers[serverName];
             }
 
-            // Lookup order: municipality-prefixed custom key, plain custom key, host resources,
-            // then default resources; the first non-empty value wins.
+            // Lookup order: custom key prefixed with the form's short name, plain custom key, host
+            // resources, then default resources; the first non-empty value wins.
             string result;
             var shortName = SessionVariables.Shortname;
             if (!string.IsNullOrEmpty(shortName))

@@ -1,8 +1,5 @@
 namespace Garnoto.Models
 {
-    /// <summary>
-    /// Values start at 1, so 0 is not a defined member.
-    /// </summary>
     public enum AuthenticateValues
     {
         Authenticated = 1,

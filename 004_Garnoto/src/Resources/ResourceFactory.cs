@@ -7,7 +7,7 @@ using Castle.MonoRail.Framework.Descriptors;
 
 namespace Garnoto.Resources
 {
-    /// Based on the resource factory in Castle Windsor: Castle.MonoRail.Framework.Resources.DefaultResourceFactory
+    /// Based on the resource factory in Castle MonoRail: Castle.MonoRail.Framework.Resources.DefaultResourceFactory
     /// This factory supports the neutral culture.
     public class ResourceFactory : IResourceFactory
     {

@@ -4,8 +4,8 @@ using Garnoto.Resources;
 namespace Garnoto.Validation
 {
     /// <summary>
-    /// Unlike Passwords, the length check here runs on every validation run; the repeat check only on
-    /// insert runs (new user), since log in has no repeat field.
+    /// The length check runs on every validation run; the repeat check only on insert runs (new
+    /// user), since log in has no repeat field.
     /// </summary>
     public class User {
         [ValidateNonEmpty(ErrorMessageKey = "EmailAddressRequired", ResourceType = typeof (Resource))]
