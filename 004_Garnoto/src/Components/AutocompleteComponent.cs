@@ -1,8 +1,6 @@
 using Castle.MonoRail.Framework;
 using eDocument.Controls;
 using eDocument.Core.Services.Service;
-using eDocument.Controls.FunctionTree;
-using eDocument.Controls.FunctionTree.Condition;
 
 using eDocument.Core;
 using eDocument.Core.Model;

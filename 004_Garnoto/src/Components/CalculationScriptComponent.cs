@@ -8,7 +8,6 @@ using eDocument.Controls.Calculation;
 using eDocument.Core;
 using eDocument.Core.Model;
 using eDocument.Core.Services.Service;
-using eDocument.Controls.FunctionTree.Condition;
 using Garnoto.Common;
 using Number = eDocument.Controls.Calculation.Number;
 

@@ -6,7 +6,6 @@ using eDocument.Core.Services;
 
 using eDocument.Core;
 using Garnoto.Common;
-using Environment = eDocument.Core.Environment;
 
 namespace Garnoto.Components
 {

@@ -8,8 +8,6 @@ using Filters;
 
 using Resources;
 
-using SmartFormFramework.Model;
-
 using Castle.MonoRail.Framework;
 
 using Exceptions;

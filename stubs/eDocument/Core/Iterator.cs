@@ -97,14 +97,6 @@ namespace eDocument.Core
     }
 }
 
-namespace eDocument.Core.Environment
-{
-    // The runtime environment of the engine; nothing in it is called yet.
-    internal static class EnvironmentNamespace
-    {
-    }
-}
-
 namespace eDocument.Core.Resources
 {
     using System.Resources;
@@ -118,29 +110,5 @@ namespace eDocument.Core.Resources
         {
             get { return _resourceManager ?? (_resourceManager = new ResourceManager("eDocument.Core.Resources.ValidationMessages", typeof(ValidationMessages).Assembly)); }
         }
-    }
-}
-
-namespace SmartFormFramework.Model
-{
-    // The form-model namespace of the older engine, still imported by the portal; nothing in it is called.
-    internal static class SmartFormModelNamespace
-    {
-    }
-}
-
-namespace eDocument.Controls.FunctionTree
-{
-    // The functions form scripts may call; nothing in it is called yet.
-    internal static class FunctionTreeNamespace
-    {
-    }
-}
-
-namespace eDocument.Controls.FunctionTree.Condition
-{
-    // The condition functions of form scripts; nothing in it is called yet.
-    internal static class ConditionFunctionNamespace
-    {
     }
 }
